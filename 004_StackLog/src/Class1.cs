@@ -1,0 +1,9 @@
+namespace StackLog
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    class Class1
+    {
+    }
+}
