@@ -36,7 +36,7 @@ namespace StackGameSettings
     {
         public enum TerrainType { Grass, Sea, Mountain, Desert, Forest, Barrow };
         public TerrainType Terrain;
-        public enum RaceColour { NONE, Red, Blue, Green, Yellow };
+        public enum RaceColour { NONE, Red, Blue, Green, Yellow, MAX };
         [ContentSerializer(Optional = true)]
         public RaceColour Colour;
         /// <summary>
@@ -300,7 +300,7 @@ namespace StackGameSettings
             /// between them to keep any range check on these markers correct.
             /// </summary>
             qb_start, QuickbattleTinyMap, QuickbattleSmallMap, QuickbattleMediumMap, QuickbattleLargeMap,
-            QuickbattleForestMap, QuickbattleMountainMap, qb_end
+            QuickbattleForestMap, QuickbattleMountainMap, qb_end, TOTAL
         };
         [ContentSerializer(Optional = true)]
         public string Prompt = string.Empty;

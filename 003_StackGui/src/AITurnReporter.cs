@@ -74,7 +74,7 @@ namespace StackGui
                     {
                         // Currently attaching, furtle with the attack so the
                         // animation takes place
-                        _mapRenderer.SetMode(MapRenderer.Mode.ProcessAttackPiece);
+                        _mapRenderer.SetMode(MapRenderer.Mode.ProcessAttackPiece, null, null);
                         // While the computer attacks, the map renderer is driven in attack mode so
                         // the attack animation plays.
                         _mapRenderer.ProcessAttackAnimationGamePadState(gameTime, current, previous);

@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using StackRen;
-using StackGui.MicroHelpControl;
+using static StackGui.MicroHelpControl;
 using StackLog;
 using Microsoft.Xna.Framework.Input;
-using MicroHelpControl;
+using static StackGui.MicroHelpControl;
 using System.Linq;
 
 namespace StackGui
@@ -160,7 +160,7 @@ namespace StackGui
             {
                 text = "|(A)| Skip the dice tumbling";
             }
-            MicroHelpControl.MicroHelpControl.componentiseText(text, _displayFont, ref _commandAComponents, ref position, _icons, MicroHelpControl.MicroHelpControl.Justifification.Left);
+            MicroHelpControl.componentiseText(text, _displayFont, ref _commandAComponents, ref position, _icons, MicroHelpControl.Justifification.Left);
         }
 
         private void createCommandYComponents()
@@ -171,7 +171,7 @@ namespace StackGui
             {
                 text = "|(Y)| Attempt Withdraw!\n|(X)| Sally forth!";
             }
-            MicroHelpControl.MicroHelpControl.componentiseText(text, _displayFont, ref _commandYComponents, ref position, _icons, MicroHelpControl.MicroHelpControl.Justifification.Right);
+            MicroHelpControl.componentiseText(text, _displayFont, ref _commandYComponents, ref position, _icons, MicroHelpControl.Justifification.Right);
         }
 
         /// <summary>
@@ -197,10 +197,10 @@ namespace StackGui
 
                 // Only the first piece of each side is checked; the whole side is taken to belong
                 // to that piece's player.
-                _humanAttacker = a[0].Race.PlayerType == StackGameSettings.MapSettings.PlayerType.Human;
+                _humanAttacker = a[0].Race.PlayerType == StackGameSettings.MapSettings.PlayerType.HUMAN;
                 // Sally is offered only to a human defender whose hex holds a settlement.
-                _humanDefenderInSettlement = d[0].Race.PlayerType == StackGameSettings.MapSettings.PlayerType.Human && d[0].Location.status().HasSettlement;
-                _humanAttackerAndDefender = a[0].Race.PlayerType == StackGameSettings.MapSettings.PlayerType.Human && d[0].Race.PlayerType == StackGameSettings.MapSettings.PlayerType.Human;
+                _humanDefenderInSettlement = d[0].Race.PlayerType == StackGameSettings.MapSettings.PlayerType.HUMAN && d[0].Location.status().HasSettlement;
+                _humanAttackerAndDefender = a[0].Race.PlayerType == StackGameSettings.MapSettings.PlayerType.HUMAN && d[0].Race.PlayerType == StackGameSettings.MapSettings.PlayerType.HUMAN;
 
                 setBackgroundTexture();
 

@@ -86,12 +86,12 @@ namespace StackGui
 			// Any flow other than the three handled cases yields null.
 			switch(_menu.Flow())
 			{
-				case StackGameSettings.MenuSettings.FlowControl.Back:
+				case StackGameSettings.MenuSettings.FlowControl.MainMenu:
 					return new MainMenuSequence();
-				case StackGameSettings.MenuSettings.FlowControl.ChangeUsers:
+				case StackGameSettings.MenuSettings.FlowControl.ChangeProfile:
 					// A fresh instance restarts the sign-in prompt for another profile.
 					return new ChangeProfileSequence();
-				case StackGameSettings.MenuSettings.FlowControl.Purchase:
+				case StackGameSettings.MenuSettings.FlowControl.PurchaseGame:
 					return new PurchaseGameSequence();
 				default:
 					return null;

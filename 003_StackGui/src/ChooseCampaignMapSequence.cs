@@ -50,7 +50,7 @@ namespace StackGui
                     sgd.InMenus = true;
                     _campaign.populateSaveGame(sgd);
                     sgd.VoiceOverStage = 0;
-                    StorageManager.Instance().persistGame(sgd,StorageManager.SaveType.Auto);
+                    StorageManager.Instance().persistGame(sgd,StorageManager.SaveType.Autosave);
                 }
             }
         }
@@ -118,13 +118,13 @@ namespace StackGui
 			// What kind of Campaign is being requested?
 			switch (_flow)
 			{
-                case MenuSettings.FlowControl.NewTutorialCampaign:
+                case MenuSettings.FlowControl.TutorialCampaign:
                     _campaign = new Campaign("Campaigns/Tutorial", content);
                     break;
-                case MenuSettings.FlowControl.NewMainCampaign:
+                case MenuSettings.FlowControl.MainCampaign:
                     _campaign = new Campaign("Campaigns/Main", content);
                     break;
-                case MenuSettings.FlowControl.NewQuickbattle:
+                case MenuSettings.FlowControl.QuickbattleCampaign:
                     _campaign = new Campaign("Campaigns/Quickbattle", content);
                     break;
                 default:
@@ -138,29 +138,29 @@ namespace StackGui
 			// What kind of Campaign is being requested?
 			switch (_flow)
 			{
+                case MenuSettings.FlowControl.TutorialCampaignMoveAndAttack:
+				case MenuSettings.FlowControl.TutorialCampaignBuildNewPieces:
+				case MenuSettings.FlowControl.TutorialCampaignTestBed:
                 case MenuSettings.FlowControl.TutorialCampaign:
-				case MenuSettings.FlowControl.TutorialCampaignHard:
-				case MenuSettings.FlowControl.TutorialCampaignContinue:
-                case MenuSettings.FlowControl.NewTutorialCampaign:
 					_settings = content.Load<SequenceSettings>("sequence/ChooseTutorialCampaignSequence");
 					break;
 
+                case MenuSettings.FlowControl.MainCampaignInvestigation:
+                case MenuSettings.FlowControl.MainCampaignSwiftDefense:
+                case MenuSettings.FlowControl.MainCampaignCrossTheBorder:
+                case MenuSettings.FlowControl.MainCampaignInvasion:
+                case MenuSettings.FlowControl.MainCampaignHolyWeapon:
+                case MenuSettings.FlowControl.MainCampaignEscortTheAbbot:
                 case MenuSettings.FlowControl.MainCampaign:
-                case MenuSettings.FlowControl.MainCampaignSkirmish:
-                case MenuSettings.FlowControl.MainCampaignKingdomOnly:
-                case MenuSettings.FlowControl.MainCampaignDOM:
-                case MenuSettings.FlowControl.MainCampaignHard:
-                case MenuSettings.FlowControl.MainCampaignContinue:
-                case MenuSettings.FlowControl.NewMainCampaign:
-                case MenuSettings.FlowControl.MainCampaignUndeadOnly:
-                case MenuSettings.FlowControl.MainCampaignRDOM:
+                case MenuSettings.FlowControl.MainCampaignForestOfCadeby:
+                case MenuSettings.FlowControl.MainCampaignBloodOfDeath:
                     _settings = content.Load<SequenceSettings>("sequence/ChooseMainCampaignSequence");
                     break;
 
-                case MenuSettings.FlowControl.NewQuickbattle:
-                case MenuSettings.FlowControl.Quickbattle:
-                case MenuSettings.FlowControl.QuickbattleContinue:
-                case MenuSettings.FlowControl.QuickbattleNoCaptureCitiesWin:
+                case MenuSettings.FlowControl.QuickbattleCampaign:
+                case MenuSettings.FlowControl.QuickbattleTinyMap:
+                case MenuSettings.FlowControl.QuickbattleSmallMap:
+                case MenuSettings.FlowControl.QuickbattleMediumMap:
                     _settings = content.Load<SequenceSettings>("sequence/ChooseQuickbattleSequence");
                     break;
 
@@ -224,72 +224,72 @@ namespace StackGui
             // listed returns null.
             switch (_menu.Flow())
             {
-                case MenuSettings.FlowControl.MainMenu:
+                case MenuSettings.FlowControl.ChooseCampaignMenu:
                     {
                         return new ChooseCampaignSequence();
                     }
-                case MenuSettings.FlowControl.TutorialCampaign:
+                case MenuSettings.FlowControl.TutorialCampaignMoveAndAttack:
                     {
-                        return new IngameSequence(MenuSettings.FlowControl.TutorialCampaign, _campaign);
+                        return new IngameSequence(MenuSettings.FlowControl.TutorialCampaignMoveAndAttack, _campaign);
                     }
-                case MenuSettings.FlowControl.TutorialCampaignHard:
+                case MenuSettings.FlowControl.TutorialCampaignBuildNewPieces:
                     {
-                        return new IngameSequence(MenuSettings.FlowControl.TutorialCampaignHard, _campaign);
+                        return new IngameSequence(MenuSettings.FlowControl.TutorialCampaignBuildNewPieces, _campaign);
                     }
-                case MenuSettings.FlowControl.TutorialCampaignContinue:
+                case MenuSettings.FlowControl.TutorialCampaignTestBed:
                     {
-                        return new IngameSequence(MenuSettings.FlowControl.TutorialCampaignContinue, _campaign);
+                        return new IngameSequence(MenuSettings.FlowControl.TutorialCampaignTestBed, _campaign);
                     }
 
-                case MenuSettings.FlowControl.MainCampaign:
+                case MenuSettings.FlowControl.MainCampaignInvestigation:
                     {
-                        return new IngameSequence(MenuSettings.FlowControl.MainCampaign, _campaign);
+                        return new IngameSequence(MenuSettings.FlowControl.MainCampaignInvestigation, _campaign);
                     }
-                case MenuSettings.FlowControl.MainCampaignSkirmish:
+                case MenuSettings.FlowControl.MainCampaignSwiftDefense:
                     {
-                        return new IngameSequence(MenuSettings.FlowControl.MainCampaignSkirmish, _campaign);
+                        return new IngameSequence(MenuSettings.FlowControl.MainCampaignSwiftDefense, _campaign);
                     }
-                case MenuSettings.FlowControl.MainCampaignKingdomOnly:
+                case MenuSettings.FlowControl.MainCampaignCrossTheBorder:
                     {
-                        return new IngameSequence(MenuSettings.FlowControl.MainCampaignKingdomOnly, _campaign);
+                        return new IngameSequence(MenuSettings.FlowControl.MainCampaignCrossTheBorder, _campaign);
                     }
-                case MenuSettings.FlowControl.MainCampaignUndeadOnly:
+                case MenuSettings.FlowControl.MainCampaignForestOfCadeby:
                     {
-                        return new IngameSequence(MenuSettings.FlowControl.MainCampaignUndeadOnly, _campaign);
+                        return new IngameSequence(MenuSettings.FlowControl.MainCampaignForestOfCadeby, _campaign);
                     }
-                case MenuSettings.FlowControl.MainCampaignDOM:
+                case MenuSettings.FlowControl.MainCampaignInvasion:
                     {
-                        return new IngameSequence(MenuSettings.FlowControl.MainCampaignDOM, _campaign);
+                        return new IngameSequence(MenuSettings.FlowControl.MainCampaignInvasion, _campaign);
                     }
-                case MenuSettings.FlowControl.MainCampaignRDOM:
+                case MenuSettings.FlowControl.MainCampaignBloodOfDeath:
                     {
-                        return new IngameSequence(MenuSettings.FlowControl.MainCampaignRDOM, _campaign);
+                        return new IngameSequence(MenuSettings.FlowControl.MainCampaignBloodOfDeath, _campaign);
                     }
-                case MenuSettings.FlowControl.MainCampaignHard:
+                case MenuSettings.FlowControl.MainCampaignHolyWeapon:
                     {
-                        return new IngameSequence(MenuSettings.FlowControl.MainCampaignHard, _campaign);
+                        return new IngameSequence(MenuSettings.FlowControl.MainCampaignHolyWeapon, _campaign);
                     }
-                case MenuSettings.FlowControl.MainCampaignContinue:
+                case MenuSettings.FlowControl.MainCampaignEscortTheAbbot:
                     {
-                        return new IngameSequence(MenuSettings.FlowControl.MainCampaignContinue, _campaign);
+                        return new IngameSequence(MenuSettings.FlowControl.MainCampaignEscortTheAbbot, _campaign);
                     }
-                case MenuSettings.FlowControl.Quickbattle:
+                case MenuSettings.FlowControl.QuickbattleTinyMap:
                     {
-                        return new IngameSequence(MenuSettings.FlowControl.Quickbattle, _campaign);
+                        return new IngameSequence(MenuSettings.FlowControl.QuickbattleTinyMap, _campaign);
                     }
-                case MenuSettings.FlowControl.QuickbattleContinue:
+                case MenuSettings.FlowControl.QuickbattleSmallMap:
                     {
-                        return new IngameSequence(MenuSettings.FlowControl.QuickbattleContinue, _campaign);
+                        return new IngameSequence(MenuSettings.FlowControl.QuickbattleSmallMap, _campaign);
                     }
-                case MenuSettings.FlowControl.QuickbattleNoCaptureCitiesWin:
+                case MenuSettings.FlowControl.QuickbattleMediumMap:
                     {
-                        return new IngameSequence(MenuSettings.FlowControl.QuickbattleNoCaptureCitiesWin, _campaign);
+                        return new IngameSequence(MenuSettings.FlowControl.QuickbattleMediumMap, _campaign);
                     }
-                case MenuSettings.FlowControl.ShowCredits:
+                case MenuSettings.FlowControl.ShowCreditsMenu:
                     {
                         return new ShowCreditsSequence();
                     }
-                case MenuSettings.FlowControl.MainMenuRoot:
+                case MenuSettings.FlowControl.MainMenu:
                     {
                         return new MainMenuSequence();
                     }

@@ -87,11 +87,11 @@ namespace StackGui
         {
             switch (_menu.Flow())
             {
-                case StackGameSettings.MenuSettings.FlowControl.GoBribeMap:
-                    return new ChooseCampaignMapSequence(StackGameSettings.MenuSettings.FlowControl.GoBribeMap);
-                case StackGameSettings.MenuSettings.FlowControl.GoConquerMap:
-                    return new ChooseCampaignMapSequence(StackGameSettings.MenuSettings.FlowControl.GoConquerMap);
-                case StackGameSettings.MenuSettings.FlowControl.Back:
+                case StackGameSettings.MenuSettings.FlowControl.TutorialCampaign:
+                    return new ChooseCampaignMapSequence(StackGameSettings.MenuSettings.FlowControl.TutorialCampaign);
+                case StackGameSettings.MenuSettings.FlowControl.MainCampaign:
+                    return new ChooseCampaignMapSequence(StackGameSettings.MenuSettings.FlowControl.MainCampaign);
+                case StackGameSettings.MenuSettings.FlowControl.MainMenu:
                     return new MainMenuSequence();
                 default:
                     return null;

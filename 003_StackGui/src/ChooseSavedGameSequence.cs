@@ -52,7 +52,7 @@ namespace StackGui
             _savedGameControl = new ScrollingListRenderHelper(_safeRectangle, content);
             _savedGameControl.Font = smallFont;
             Dictionary<string, Texture2D> icons = new Dictionary<string, Texture2D>(20);
-            MicroHelpControl.MicroHelpControl.addIconsToDictionary(content, icons);
+            MicroHelpControl.addIconsToDictionary(content, icons);
             _savedGameControl.Icons = icons;
 
             // Font and icons must be assigned first, since Activate lays out the text with them.

@@ -58,10 +58,10 @@ namespace StackGui
 			// value throws.
 			switch (_flow)
 			{
-			case MenuSettings.FlowControl.Tutorial:
+			case MenuSettings.FlowControl.TutorialCampaign:
 				_campaign = new Campaign ("Campaigns/Tutorial", content);
 				break;
-			case MenuSettings.FlowControl.Campaign:
+			case MenuSettings.FlowControl.MainCampaign:
 				_campaign = new Campaign ("Campaigns/Main", content);
 				break;
 			default:

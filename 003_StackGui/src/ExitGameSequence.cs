@@ -83,11 +83,10 @@ namespace StackGui
         {
             switch (_menu.Flow())
             {
-                case MenuSettings.FlowControl.MainMenuSequence:
+                case MenuSettings.FlowControl.MainMenu:
                     return new MainMenuSequence();
-                case MenuSettings.FlowControl.ExitGameConfirmationSequence:
+                case MenuSettings.FlowControl.ExitGameConfirmed:
                     return new ExitGameConfirmedSequence();
-                case MenuSettings.FlowControl.None:
                 default:
                     return null;
             }

@@ -288,7 +288,7 @@ namespace StackGui
 
             // The victory sound plays only when the winner is a local player. AI wins play the
             // defeat sound.
-            if (_campaign.CurrentMap.Winner.PlayerType == StackGameSettings.MapSettings.PlayerType.Local)
+            if (_campaign.CurrentMap.Winner.PlayerType == StackGameSettings.MapSettings.PlayerType.HUMAN)
             {
                 SoundManager.Instance().PlaySound("extra_life");
             }

@@ -353,7 +353,7 @@ namespace StackGui
                                 _race.Map.Campaign.populateSaveGame(s);
                                 s.VoiceOverStage = _sequence.currentVoiceOverStage();
                                 s.InMenus = false;
-                                StorageManager.Instance().persistGame(s, StorageManager.SaveType.Created);
+                                StorageManager.Instance().persistGame(s, StorageManager.SaveType.UserSave);
                                 _mode = Mode.ConfirmGameSaved;
                                 setText(gameTime, "Game successfully saved |(A)|");
                                 SoundManager.Instance().PlaySound("pickup_mana");
@@ -376,7 +376,7 @@ namespace StackGui
                                 s.PlayerTag = signedInGamer.Gamertag;
                                 _race.Map.Campaign.populateSaveGame(s);
                                 s.InMenus = false;
-                                StorageManager.Instance().persistGame(s, StorageManager.SaveType.Created);
+                                StorageManager.Instance().persistGame(s, StorageManager.SaveType.UserSave);
                                 _mode = Mode.ConfirmGameSavedThenExit;
                                 setText(gameTime, "Game successfully saved |(A)|");
                             }

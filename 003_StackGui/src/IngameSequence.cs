@@ -158,7 +158,7 @@ namespace StackGui
 
         private string loadSavedGameCampaign(ContentManager content)
         {
-            Campaign.loadSavedGameCampaign(content, this._saveGameData, ref this._campaign, ref this._flow);
+            Campaign.loadSavedGameCampaign(content, this._saveGameData, out this._campaign, out this._flow);
 
             string voiceOver = _campaign.voiceOverForFlow(this._flow);
 
@@ -253,7 +253,7 @@ namespace StackGui
             this._humanBuildQueue = new Dictionary<Race, BuildingQueueControl>(_campaign.CurrentMap.Race.Count);
             foreach (Race r in _campaign.CurrentMap.Race)
             {
-                if (r.PlayerType == MapSettings.PlayerType.Human)
+                if (r.PlayerType == MapSettings.PlayerType.HUMAN)
                 {
                     BuildingQueueControl buildingQueueControl = new BuildingQueueControl(graphics, content, r, _mapRenderer);
                     buildingQueueControl.Font = this._smallFont;
@@ -314,7 +314,7 @@ namespace StackGui
                 {
                     gc.MicroHelp = _microHelp;
                 }
-                if (kvp.Key.PlayerType == MapSettings.PlayerType.Human)
+                if (kvp.Key.PlayerType == MapSettings.PlayerType.HUMAN)
                 {
                     // For human sides index 2 places the help right after the renderer and message
                     // display, drawing it before the build queue and menus.
@@ -436,7 +436,7 @@ namespace StackGui
             {
                 default:
                     break;
-                case MapSettings.PlayerType.Human:
+                case MapSettings.PlayerType.HUMAN:
                     _raceGoldOnSetText = _campaign.CurrentMap.WhosTurn.Gold;
                     _microHelp.setTextLineTwo(null, String.Format("Press Right Shoulder (RB) to end turn. Turn number {0}", _campaign.CurrentMap.TurnCount));
                     _activeControl = _humanBuildQueue[_campaign.CurrentMap.WhosTurn];
@@ -483,7 +483,7 @@ namespace StackGui
                     return new IngameSequence(this._desiredSaveGame);
                 }
             }
-            else if (_flow >= MenuSettings.FlowControl.FLOW_SKIRMISH_SELECT_MAP && _flow <= MenuSettings.FlowControl.FLOW_SKIRMISH_MAP_0)
+            else if (_flow >= MenuSettings.FlowControl.qb_start && _flow <= MenuSettings.FlowControl.qb_end)
             {
                 return new QuickbattleOptionsSequence();
             }

@@ -90,27 +90,27 @@ namespace StackGui
         {
             switch (_menu.Flow())
             {
-                case MenuSettings.FlowControl.CONTINUECAMPAIGNMENU:
+                case MenuSettings.FlowControl.ContinueCampaign:
                     return new ContinueCampaignSequence(); 
-                case MenuSettings.FlowControl.EXITMENU:
+                case MenuSettings.FlowControl.ExitGameMenu:
                     return new ExitGameSequence();
-                case MenuSettings.FlowControl.CHOOSECAMPAIGNMENU:
+                case MenuSettings.FlowControl.ChooseCampaignMenu:
                     return new ChooseCampaignSequence();
-                case MenuSettings.FlowControl.CHANGEPROFILEMENU:
+                case MenuSettings.FlowControl.ChangeProfile:
                     return new ChangeProfileSequence();
-                case MenuSettings.FlowControl.PURCHASEGAMEMENU:
+                case MenuSettings.FlowControl.PurchaseGame:
                     return new PurchaseGameSequence();
-                case MenuSettings.FlowControl.SAVEDGAMEMENU:
+                case MenuSettings.FlowControl.ChooseSavedGameMenu:
                     return new ChooseSavedGameSequence();
-                case MenuSettings.FlowControl.HOWTOPLAYMENU:
+                case MenuSettings.FlowControl.HowToPlayMenu:
                     return new HowToPlaySequence();
-                case MenuSettings.FlowControl.OPTIONSMENU:
+                case MenuSettings.FlowControl.OptionsMenu:
                     return new OptionsMenuSequence();
-                case MenuSettings.FlowControl.CONTROLLERICONSMENU:
+                case MenuSettings.FlowControl.ShowControllerMenu:
                     return new ShowControllerSequence();
-                case MenuSettings.FlowControl.CREDITSMENU:
+                case MenuSettings.FlowControl.ShowCreditsMenu:
                     return new ShowCreditsSequence();
-                case MenuSettings.FlowControl.QUICKBATTLEOPTIONSMENU:
+                case MenuSettings.FlowControl.ChooseQuickbattleMenu:
                     return new QuickbattleOptionsSequence();
                 default:
                     return null;

@@ -723,7 +723,7 @@ namespace StackGui
       // must hold at least one piece while the animation runs.
       this.DrawPiecesInvolvedInAttackMapAnimation(gameTime, spriteBatch, _map.WhosTurn.Attackers[0], _map.WhosTurn.Defenders[0]);
       bool finished = this._attackAnimation.Draw(gameTime, spriteBatch);
-      if (_map.WhosTurn.PlayerType == PlayerType.OnScreenPlayer)
+      if (_map.WhosTurn.PlayerType == PlayerType.HUMAN)
       {
         //player is not AI so computer cannot change queue!!
         _buildingQueueControl[_map.WhosTurn].supressDrawingOneFrame();
@@ -870,7 +870,7 @@ namespace StackGui
             // Pieces whose dead-frame count has run out are gathered here and removed after the
             // loop, because removing them from DeadOccupants inside the foreach would break the
             // enumeration.
-            if (p.incrementFramesRenderedDead() == Piece.Visibility.RemoveCompletly)
+            if (p.incrementFramesRenderedDead() == Piece.Visibility.None)
             {
               piecesToRemove.Add(p);
             }
@@ -929,7 +929,7 @@ namespace StackGui
           }
           // The pulsing cursor and the move arrow appear only for an on-screen player while this
           // control is active. Its size swings by ±0.25 around the scale, once every 4 s.
-          if (this._active && this._map.WhosTurn.PlayerType == PlayerType.OnScreenPlayer && i == this._x[this._map.WhosTurn] && j == this._y[this._map.WhosTurn])
+          if (this._active && this._map.WhosTurn.PlayerType == PlayerType.HUMAN && i == this._x[this._map.WhosTurn] && j == this._y[this._map.WhosTurn])
           {
             this._rotation = (float) gameTime.TotalGameTime.TotalSeconds*MathHelper.PiOver2;
             Vector2 size = new Vector2(this._scale) + Vector2.Multiply(new Vector2(0.25f), (float) Math.Sin((double) this._rotation));
@@ -1138,7 +1138,7 @@ namespace StackGui
       this._microHelp.setText(null, String.Format("Race {0} is attacking! [|(Men)|{1} vs |(Men)|{2}]", _map.WhosTurn.Colour.ToString(), attackStrength,defenseStrength));
       // For a computer turn the cursor jumps to the first attacker, and the view is centred there
       // so the player can see the attack.
-      if (_map.WhosTurn.PlayerType == PlayerType.ComputerPlayer)
+      if (_map.WhosTurn.PlayerType == PlayerType.AI)
       {
         this._x[this._map.WhosTurn] = _map.WhosTurn.Attackers[0].Location.X;
         this._y[this._map.WhosTurn] = _map.WhosTurn.Attackers[0].Location.Y;
@@ -1354,7 +1354,7 @@ namespace StackGui
         this._currentRectangle = 13;
       else if (this._map.hex(this._startx, this._starty).IsMoveAllowed(i, j))
       {
-        if (destroyablePieceCount(this._map.hex(i, j).Occupants) > 0 && this._map.hex(i, j).Occupants[0].Race.PlayerType == PlayerType.ComputerPlayer)
+        if (destroyablePieceCount(this._map.hex(i, j).Occupants) > 0 && this._map.hex(i, j).Occupants[0].Race.PlayerType == PlayerType.AI)
         {
           this._currentRectangle = 11;
         }

@@ -78,7 +78,7 @@ namespace StackGui
                         _menuSettings.Option.Add( new MenuSettings.MenuOption 
                             {
                                 Text = "Unlock failed with this profile - %gamertag%, change profile?",
-                                Flow = MenuSettings.FlowControl.ChangeProfileSequence
+                                Flow = MenuSettings.FlowControl.ChangeProfile
                             });
                     }
 
@@ -89,7 +89,7 @@ namespace StackGui
                     _menuSettings.Option.Add(new MenuSettings.MenuOption
                         {
                             Text = "Unlock failed with this profile - %gamertag%, change profile?",
-                            Flow = MenuSettings.FlowControl.ChangeProfileSequence
+                            Flow = MenuSettings.FlowControl.ChangeProfile
                         });
                 }
             }
@@ -98,7 +98,7 @@ namespace StackGui
                 _menuSettings.Option.Add(new MenuSettings.MenuOption
                     {
                         Text = "No signed in gamers, change profile?",
-                        Flow = MenuSettings.FlowControl.ChangeProfileSequence
+                        Flow = MenuSettings.FlowControl.ChangeProfile
                     });
             }
         }
@@ -138,14 +138,13 @@ namespace StackGui
         {
             switch (_menu.Flow())
             {
-                case MenuSettings.FlowControl.MainMenuSequence:
+                case MenuSettings.FlowControl.MainMenu:
                     return new MainMenuSequence();
-                case MenuSettings.FlowControl.ChangeProfileSequence:
+                case MenuSettings.FlowControl.ChangeProfile:
                     return new ChangeProfileSequence();
                 // A new instance re-runs startSequence, which makes another purchase attempt.
-                case MenuSettings.FlowControl.PurchaseSequence:
+                case MenuSettings.FlowControl.PurchaseGame:
                     return new PurchaseGameSequence();
-                case MenuSettings.FlowControl.None:
                 default:
                     return null;
             }

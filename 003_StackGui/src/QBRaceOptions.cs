@@ -113,7 +113,7 @@ namespace StackGui
                 case StackLog.Race.QBPlayerType.AI:
                     _controls[0].Index = 1;
                     break;
-                case StackLog.Race.QBPlayerType.None:
+                case StackLog.Race.QBPlayerType.none:
                     _controls[0].Index = 2;
                     break;
             }
@@ -127,8 +127,8 @@ namespace StackGui
             Color col = HexSettings.getRenderColorFromColour(_colour, false);
             // A side with no player is drawn greyed out: its text and icon go dark grey and its
             // background is dimmed to a fifth.
-            Color textCol = (_playerType != StackLog.Race.QBPlayerType.None) ? Color.White : Color.DarkGray;
-            if (_playerType == StackLog.Race.QBPlayerType.None)
+            Color textCol = (_playerType != StackLog.Race.QBPlayerType.none) ? Color.White : Color.DarkGray;
+            if (_playerType == StackLog.Race.QBPlayerType.none)
             {
                 col = Color.Multiply(col, 0.2f);
             }
@@ -152,7 +152,7 @@ namespace StackGui
             sp.DrawString(_font, typeString, typePos, textCol);
 
             bool focus = _hasFocus && (_controlId == 0);
-            _controls[0].Draw(gt, sp, focus, (_playerType != StackLog.Race.QBPlayerType.None), ref highlightRectangle);
+            _controls[0].Draw(gt, sp, focus, (_playerType != StackLog.Race.QBPlayerType.none), ref highlightRectangle);
 
             focus = _hasFocus && (_controlId == 1);
             // Difficulty can only be chosen when the side is played by the computer.

@@ -81,10 +81,10 @@ namespace StackGui
                 targetRects[index] = new Rectangle(left + index * group, _safeRectangle.Top + 128, group - 8, 512);
             }
 
-            _race.Add(new QBRaceOptions(HexSettings.RaceColour.Blue, Race.QBPieceSelection.Standard, Race.QBPlayerType.Local, targetRects[0], content, font));
-            _race.Add(new QBRaceOptions(HexSettings.RaceColour.Green, Race.QBPieceSelection.BigThings, Race.QBPlayerType.FriendlyAI, targetRects[1], content, font));
-            _race.Add(new QBRaceOptions(HexSettings.RaceColour.Yellow, Race.QBPieceSelection.Standard, Race.QBPlayerType.SwitchedOff, targetRects[2], content, font));
-            _race.Add(new QBRaceOptions(HexSettings.RaceColour.Red, Race.QBPieceSelection.BigThings, Race.QBPlayerType.SwitchedOff, targetRects[3], content, font));
+            _race.Add(new QBRaceOptions(HexSettings.RaceColour.Blue, Race.QBPieceSelection.Kingdom, Race.QBPlayerType.Local, targetRects[0], content, font));
+            _race.Add(new QBRaceOptions(HexSettings.RaceColour.Green, Race.QBPieceSelection.Undead, Race.QBPlayerType.AI, targetRects[1], content, font));
+            _race.Add(new QBRaceOptions(HexSettings.RaceColour.Yellow, Race.QBPieceSelection.Kingdom, Race.QBPlayerType.none, targetRects[2], content, font));
+            _race.Add(new QBRaceOptions(HexSettings.RaceColour.Red, Race.QBPieceSelection.Undead, Race.QBPlayerType.none, targetRects[3], content, font));
 
             // Only the first column starts with focus. A value of -1 in _raceWithFocus means the
             // map selector has focus instead.
@@ -137,7 +137,7 @@ namespace StackGui
                 {
                     _anyLocalPlayers = true;
                 }
-                if (race.playerType != Race.QBPlayerType.SwitchedOff)
+                if (race.playerType != Race.QBPlayerType.none)
                 {
                     _playerCount++;
                 }
@@ -351,30 +351,30 @@ namespace StackGui
         {
             if (_map.Index == 0)
             {
-                return new IngameSequence(StackGameSettings.MenuSettings.FlowControl.FirstQuickbattleSequenceId, _campaign, _race);
+                return new IngameSequence(StackGameSettings.MenuSettings.FlowControl.QuickbattleTinyMap, _campaign, _race);
             }
 
             if (_map.Index == 1)
             {
-                return new IngameSequence(StackGameSettings.MenuSettings.FlowControl.SecondQuickbattleSequenceId, _campaign, _race);
+                return new IngameSequence(StackGameSettings.MenuSettings.FlowControl.QuickbattleSmallMap, _campaign, _race);
             }
 
             if (_map.Index == 2)
             {
-                return new IngameSequence(StackGameSettings.MenuSettings.FlowControl.ThirdQuickbattleSequenceId, _campaign, _race);
+                return new IngameSequence(StackGameSettings.MenuSettings.FlowControl.QuickbattleMediumMap, _campaign, _race);
             }
 
             if (_map.Index == 3)
             {
-                return new IngameSequence(StackGameSettings.MenuSettings.FlowControl.MountainPasses, _campaign, _race);
+                return new IngameSequence(StackGameSettings.MenuSettings.FlowControl.QuickbattleMountainMap, _campaign, _race);
             }
 
             if (_map.Index == 4)
             {
-                return new IngameSequence(StackGameSettings.MenuSettings.FlowControl.ForestShowdown, _campaign, _race);
+                return new IngameSequence(StackGameSettings.MenuSettings.FlowControl.QuickbattleForestMap, _campaign, _race);
             }
 
-            return new IngameSequence(StackGameSettings.MenuSettings.FlowControl.FourthQuickbattleSequenceId, _campaign, _race);
+            return new IngameSequence(StackGameSettings.MenuSettings.FlowControl.QuickbattleLargeMap, _campaign, _race);
         }
     }
 }

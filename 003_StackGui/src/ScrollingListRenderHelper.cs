@@ -4,7 +4,7 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using MicroHelpControl;
+using static StackGui.MicroHelpControl;
 using StackRen;
 using StackLog;
 
@@ -116,11 +116,11 @@ namespace StackGui
                     if (save.InMenus)
                     {
                         // Only the last '/'-separated part of each settings path is shown.
-                        MicroHelpControl.MicroHelpControl.componentiseText(String.Format("(Autosave) Campaign: {0} Just beaten Map: {1}\nSaved: {2} {3}", save.CampaignSettings.Split(new char[] { '/' }).Last(), save.MapSettings.Split(new char[] { '/' }).Last(), save.SaveTime.ToLongDateString(), save.SaveTime.ToLongTimeString()), _font, ref components, ref position, _icons, Justifification.Left);
+                        MicroHelpControl.componentiseText(String.Format("(Autosave) Campaign: {0} Just beaten Map: {1}\nSaved: {2} {3}", save.CampaignSettings.Split(new char[] { '/' }).Last(), save.MapSettings.Split(new char[] { '/' }).Last(), save.SaveTime.ToLongDateString(), save.SaveTime.ToLongTimeString()), _font, ref components, ref position, _icons, Justifification.Left);
                     }
                     else
                     {
-                        MicroHelpControl.MicroHelpControl.componentiseText(String.Format("Campaign: {0} Map: {1} Turn: {4}\nSaved: {2} {3}", save.CampaignSettings.Split(new char[] { '/' }).Last(), save.MapSettings.Split(new char[] { '/' }).Last(), save.SaveTime.ToLongDateString(), save.SaveTime.ToLongTimeString(), save.TurnCount), _font, ref components, ref position, _icons, Justifification.Left);
+                        MicroHelpControl.componentiseText(String.Format("Campaign: {0} Map: {1} Turn: {4}\nSaved: {2} {3}", save.CampaignSettings.Split(new char[] { '/' }).Last(), save.MapSettings.Split(new char[] { '/' }).Last(), save.SaveTime.ToLongDateString(), save.SaveTime.ToLongTimeString(), save.TurnCount), _font, ref components, ref position, _icons, Justifification.Left);
                     }
                     _textComponents.Add(components);
                     position.Y += yGap;

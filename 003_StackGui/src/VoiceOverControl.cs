@@ -116,7 +116,7 @@ namespace StackGui
                     default:
                     case VoiceOverSettings.ScriptElement.ControlElementToHighlight.Map:
                         return;
-                    case VoiceOverSettings.ScriptElement.ControlElementToHighlight.MainControl:
+                    case VoiceOverSettings.ScriptElement.ControlElementToHighlight.BuildQueueControl:
                         controlRect = _mapRenderer.ControlRectangle;
                         break;
                 }
@@ -272,17 +272,17 @@ namespace StackGui
                     {
                         break;
                     }
-                case VoiceOverSettings.ScriptElement.Trigger.onButtonPress:
+                case VoiceOverSettings.ScriptElement.Trigger.AtStart:
                     {
                         startNewStage();
                         break;
                     }
-                case VoiceOverSettings.ScriptElement.Trigger.onKeyPress:
+                case VoiceOverSettings.ScriptElement.Trigger.AfterPreviousEntry:
                     {
                         startNewStage();
                         break;
                     }
-                case VoiceOverSettings.ScriptElement.Trigger.OnSelectionByActivePlayer:
+                case VoiceOverSettings.ScriptElement.Trigger.SelectedCount:
                     {
                         if (_mapRenderer.Selected != null && _mapRenderer.Selected.Count > 0)
                         {
@@ -293,7 +293,7 @@ namespace StackGui
                         }
                         break;
                     }
-                case VoiceOverSettings.ScriptElement.Trigger.OnMoving:
+                case VoiceOverSettings.ScriptElement.Trigger.SelectedNoMoves:
                     {
                         if (_mapRenderer.Selected != null && _mapRenderer.Selected.Count > 0)
                         {
@@ -307,7 +307,7 @@ namespace StackGui
                         }
                         break;
                     }
-                case VoiceOverSettings.ScriptElement.Trigger.OnTurnChange:
+                case VoiceOverSettings.ScriptElement.Trigger.NotSelectedCount:
                     {
                         // A turn change is recognised when the selection is empty but not null.
                         if (_mapRenderer.Selected != null)
@@ -319,7 +319,7 @@ namespace StackGui
                         }
                         break;
                     }
-                case VoiceOverSettings.ScriptElement.Trigger.OnBuilding:
+                case VoiceOverSettings.ScriptElement.Trigger.ReinforcementsAvailable:
                     {
                         if (_mapRenderer.buildingQueueControl(_race).IsActive())
                         {
@@ -327,15 +327,15 @@ namespace StackGui
                         }
                         break;
                     }
-                case VoiceOverSettings.ScriptElement.Trigger.OnChoosePiece:
+                case VoiceOverSettings.ScriptElement.Trigger.DeployingReinforcement:
                     {
-                        if (_mapRenderer.GetMode() == MapRenderer.Mode.Normal)
+                        if (_mapRenderer.GetMode() == MapRenderer.Mode.SelectPiece)
                         {
                             startNewStage();
                         }
                         break;
                     }
-                case VoiceOverSettings.ScriptElement.Trigger.OnEnemyTurn:
+                case VoiceOverSettings.ScriptElement.Trigger.MapNotActive:
                     {
                         if (!_mapRenderer.IsActive())
                         {
@@ -343,7 +343,7 @@ namespace StackGui
                         }
                         break;
                     }
-                case VoiceOverSettings.ScriptElement.Trigger.OnAttacking:
+                case VoiceOverSettings.ScriptElement.Trigger.Attacking:
                     {
                         if (_race.isAttacking)
                         {

@@ -27,12 +27,12 @@ namespace StackLog
       {
          switch (_action.ActionToApply)
          {
-            case StackGameSettings.MapSettings.Action.ActionType.ChangeRaceStrategy:
+            case StackGameSettings.MapSettings.Action.ActionType.SetStrategy:
                {
                   _condition.Race.setNewStrategy(_condition.Race.Map.createAppropriateStrategy(_action.NewStrategy));
 
                } break;
-            case StackGameSettings.MapSettings.Action.ActionType.SetVariable:
+            case StackGameSettings.MapSettings.Action.ActionType.SetVariables:
                {
                   // SetVariable can set one flag true and another false in the same firing; an
                   // empty or null name skips that half.
@@ -47,22 +47,22 @@ namespace StackLog
                   }
                } break;
 
-            case StackGameSettings.MapSettings.Action.ActionType.EnableActionWithName:
+            case StackGameSettings.MapSettings.Action.ActionType.EnableAction:
                {
                   // This case reuses SetVariableTrue as the name of the action to enable.
                   _condition.Race.enableActionWithName(_action.SetVariableTrue);
                } break;
-            case StackGameSettings.MapSettings.Action.ActionType.MakeReinforcements:
+            case StackGameSettings.MapSettings.Action.ActionType.AddReinforcements:
                {
                   _action.ReinforcementsPiecesSettings.ForEach(s => _condition.Race.Map.createPieceFromSettingsPath(s, _condition.Race, null, null));
                } break;
-            case StackGameSettings.MapSettings.Action.ActionType.ShowMessage:
+            case StackGameSettings.MapSettings.Action.ActionType.DisplayUserMessage:
                {
                   // ShowMessage reuses SetVariableTrue as the message text and SetVariableFalse as
                   // its second argument.
                   _condition.Race.Map.addUserMessage(new DesiredUserMessage(_action.SetVariableTrue, _action.SetVariableFalse));
                } break;
-            case StackGameSettings.MapSettings.Action.ActionType.AllyQuitsGame:
+            case StackGameSettings.MapSettings.Action.ActionType.SuicideAllAllyPieces:
                {
                   // set all other allies to quit
                   foreach(Race r in _condition.Race.Map.Race)
@@ -74,7 +74,7 @@ namespace StackLog
                      }
                   }
                } break;
-            case StackGameSettings.MapSettings.Action.ActionType.AllyWins:
+            case StackGameSettings.MapSettings.Action.ActionType.SignalAllyWin:
                {
                   // set all other allies to win... Should really only be done with 2 players
                   foreach (Race r in _condition.Race.Map.Race)
@@ -85,7 +85,7 @@ namespace StackLog
                      }
                   }
                } break;
-            case StackGameSettings.MapSettings.Action.ActionType.EnemiesWin:
+            case StackGameSettings.MapSettings.Action.ActionType.SignalEnemyWin:
                {
                   // set all other races to lose, i.e. win. Should really only be done with 2 players
                   foreach (Race r in _condition.Race.Map.Race)
@@ -103,7 +103,7 @@ namespace StackLog
                {
                   fireCreateSpecialBarrowHex();
                } break;
-            case StackGameSettings.MapSettings.Action.ActionType.Victory:
+            case StackGameSettings.MapSettings.Action.ActionType.SignalWin:
                {
                   _condition.Race.setHasWon();
                } break;

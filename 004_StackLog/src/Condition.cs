@@ -22,16 +22,16 @@ namespace StackLog
                     // than a relative one.
                     conditionMet = _race.Map.TurnCount >= _condition.IntValue;
                     break;
-                case MapSettings.Condition.Check.VictoryState:
+                case MapSettings.Condition.Check.HasWon:
                     conditionMet = _race.hasWon;
                     break;
-                case MapSettings.Condition.Check.OccupiedLocation:
+                case MapSettings.Condition.Check.HexOwned:
                     conditionMet = _race.Map.hex(_condition.XValue, _condition.YValue).OwnedBy == _race;
                     break;
-                case MapSettings.Condition.Check.EnemyDiscovered:
+                case MapSettings.Condition.Check.DetectTheEnemy:
                     conditionMet = _race.detectedTheEnemy();
                     break;
-                case MapSettings.Condition.Check.PieceExistance:
+                case MapSettings.Condition.Check.NoActorWithName:
                     // This is met when no piece of the race has the named piece type, for example
                     // once a named unit has been destroyed.
                     conditionMet = true;
@@ -44,7 +44,7 @@ namespace StackLog
                         }
                     }
                     break;
-                case MapSettings.Condition.Check.PieceIsOnLocation:
+                case MapSettings.Condition.Check.ActorWithNameAtSettlement:
                     conditionMet = false;
                     foreach (Piece piece in _race.Piece)
                     {

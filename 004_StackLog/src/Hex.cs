@@ -40,7 +40,7 @@ namespace StackLog
         public int Y { get { return _y; } }
         public List<Piece> Occupants { get { return _occupants; } }
         public List<Piece> DeadOccupants { get { return _deadOccupants; } }
-        public HexSettings.RaceColour OwnedByColour() { if (_ownedBy != null) return _ownedBy.Colour; return HexSettings.RaceColour.NEUTRAL; }
+        public HexSettings.RaceColour OwnedByColour() { if (_ownedBy != null) return _ownedBy.Colour; return HexSettings.RaceColour.NONE; }
 
         public Hex(HexSettings settings, int x, int y, Map map)
         {
@@ -158,7 +158,7 @@ namespace StackLog
             }
             // On DARK terrain a human race always sees the hex, while a computer race sees it only
             // when it holds an adjacent hex.
-            if (_settings.Terrain == HexSettings.TerrainType.DARK)
+            if (_settings.Terrain == HexSettings.TerrainType.Forest)
             {
                 for (int raceIndex = 0; raceIndex != (int)HexSettings.RaceColour.MAX; ++raceIndex)
                 {
@@ -235,8 +235,8 @@ namespace StackLog
         private bool IsMoveAllowed()
         {
             // Water and mountain hexes can never be entered; every other terrain can.
-            return !(Terrain == HexSettings.TerrainType.WATER
-                || Terrain == HexSettings.TerrainType.MOUNTAIN);
+            return !(Terrain == HexSettings.TerrainType.Sea
+                || Terrain == HexSettings.TerrainType.Mountain);
         }
 
         /// <summary>

@@ -197,17 +197,17 @@ namespace StackLog
         {
             switch (strategy)
             {
-                case MapSettings.Strategy.None:
+                case MapSettings.Strategy.Null:
                     return null;
                 case MapSettings.Strategy.DoNothing:
                     return new StrategyDoNothing();
-                case MapSettings.Strategy.MassivelyStackUp:
+                case MapSettings.Strategy.BuildMassiveStacks:
                     return new StrategyBuildMassiveStacks();
-                case MapSettings.Strategy.Random:
+                case MapSettings.Strategy.RandomMoves:
                     return new StrategyRandomMoves();
                 case MapSettings.Strategy.BeClever:
                     return new StrategyBeClever();
-                case MapSettings.Strategy.MoveToSettlement:
+                case MapSettings.Strategy.MoveToTown:
                     return new StrategyMoveToSettlement();
             }
             throw new ArgumentOutOfRangeException("strategy");
@@ -410,7 +410,7 @@ namespace StackLog
             {
                 for (int y = 0; y != Height; ++y)
                 {
-                    for (Hex.MoveDirection md = Hex.MoveDirection.NORTH; md < Hex.MoveDirection.END; ++md)
+                    for (Hex.MoveDirection md = Hex.MoveDirection.NORTH; md < Hex.MoveDirection.NUM_MAX; ++md)
                     {
                         _hex[x][y].setBorderHex(determineBorderHex(x, y, md), md);                        
                     }
@@ -436,7 +436,7 @@ namespace StackLog
             {
                 for (int y = 0; y != Height; ++y)
                 {
-                    for (Hex.MoveDirection md = Hex.MoveDirection.NORTH; md < Hex.MoveDirection.END; ++md)
+                    for (Hex.MoveDirection md = Hex.MoveDirection.NORTH; md < Hex.MoveDirection.NUM_MAX; ++md)
                     {
                         _hex[x][y].setBorderHex(determineBorderHex(x, y, md), md);
                     }
@@ -565,7 +565,7 @@ namespace StackLog
         {
             for (int i = 0; i != _race.Count; ++i)
             {
-                if (_race[i].PlayerType == MapSettings.PlayerType.Human)
+                if (_race[i].PlayerType == MapSettings.PlayerType.HUMAN)
                 {
                     return _race[i];                        
                 }
@@ -605,7 +605,7 @@ namespace StackLog
                     // human win also asks the campaign for an autosave.
                     r.checkActions();
                     _winner = r;
-                    if (r.PlayerType == MapSettings.PlayerType.Human)
+                    if (r.PlayerType == MapSettings.PlayerType.HUMAN)
                     {
                         _campaign.AutoSaveRequired = true;
                     }
@@ -631,7 +631,7 @@ namespace StackLog
         {
             for (int i = 0; i != _race.Count; ++i)
             {
-                if (_race[i].PlayerType == MapSettings.PlayerType.Computer)
+                if (_race[i].PlayerType == MapSettings.PlayerType.AI)
                 {                                        
                     return _race[i];
                 }
@@ -696,7 +696,7 @@ namespace StackLog
         /// </summary>
         public Race otherRace(Race race)
         {
-            if (race.PlayerType == MapSettings.PlayerType.Computer)
+            if (race.PlayerType == MapSettings.PlayerType.AI)
             {
                 return HumanRace();
             }
@@ -786,13 +786,13 @@ namespace StackLog
                 Hex winner = hexes[_random.Next(hexes.Count)];            
                 StackGameSettings.MapSettings.Condition c1 = new StackGameSettings.MapSettings.Condition()
                 {
-                    CheckType = StackGameSettings.MapSettings.Condition.Check.Move,
+                    CheckType = StackGameSettings.MapSettings.Condition.Check.HexOwned,
                     XValue = winner.X,
                     YValue = winner.Y
                 };
                 StackGameSettings.MapSettings.Action a1 = new StackGameSettings.MapSettings.Action()
                 {
-                    ActionToApply = StackGameSettings.MapSettings.Action.ActionType.AddGold,
+                    ActionToApply = StackGameSettings.MapSettings.Action.ActionType.SignalWin,
                     Condition = c1,
                     WithMessage = new StackGameSettings.MapSettings.Action.MessageToUser()
                     {
@@ -807,13 +807,13 @@ namespace StackLog
                 {
                     StackGameSettings.MapSettings.Condition c2 = new StackGameSettings.MapSettings.Condition()
                     {
-                        CheckType = StackGameSettings.MapSettings.Condition.Check.Move,
+                        CheckType = StackGameSettings.MapSettings.Condition.Check.HexOwned,
                         XValue = h.X,
                         YValue = h.Y
                     };
                     StackGameSettings.MapSettings.Action a2 = new StackGameSettings.MapSettings.Action()
                     {
-                        ActionToApply = StackGameSettings.MapSettings.Action.ActionType.SetVariable,
+                        ActionToApply = StackGameSettings.MapSettings.Action.ActionType.DisplayUserMessage,
                         Condition = c2,
                         SetVariableTrue = "It isn't here. Keep looking!",
                         SetVariableFalse = "spell_run_out"

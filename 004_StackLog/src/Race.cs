@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using StackGameSettings;
 using Microsoft.Xna.Framework;
-using StackGameSettings.MapSettings;
+using static StackGameSettings.MapSettings;
 using System.Xml.Serialization;
 using Microsoft.Xna.Framework.Storage;
 using Pathfind;
@@ -185,12 +185,12 @@ namespace StackLog
 					foreach (MapSettings.WinCondition wc in _winCondition)
 						switch (wc)
 						{
-							case MapSettings.WinCondition.MostTerritoryAtTurnLimit:
+							case MapSettings.WinCondition.MostHexes:
 								// Compares only against the single opposing race from otherRace,
 								// so it needs a local-against-AI game.
 								_hasWon = (remainingHexCount() > otherRace().remainingHexCount());
 								break;
-							case MapSettings.WinCondition.Annihilation:
+							case MapSettings.WinCondition.NoEnemy:
                                 bool enemyLeft = false;
                                 // Allies are skipped only when they list this race as an ally, so
                                 // the alliance has to be registered on both sides.
@@ -199,15 +199,15 @@ namespace StackLog
                                         enemyLeft = true;
 _hasWon = !(enemyLeft);
 								break;
-							case MapSettings.WinCondition.AllNonerivalTerritories:
+							case MapSettings.WinCondition.NoEnemyHexes:
 								_hasWon = (otherRace().remainingHexCount() == 0);
 								break;
-							case MapSettings.WinCondition.OccupyRivalCapital:
+							case MapSettings.WinCondition.StillAlive:
 								break;
-							case MapSettings.WinCondition.OccupySettlements:
+							case MapSettings.WinCondition.AllAtSettlement:
 								_hasWon = hasPiecesLeft() && allPiecesInSettlement();
 								break;
-                            case MapSettings.WinCondition.OccupySettlementsAllies:
+                            case MapSettings.WinCondition.AllyWin:
                                 _hasWon = true;
                                 foreach(Race r in _allies)
                                     if (!r.checkForWin())
@@ -216,7 +216,7 @@ _hasWon = !(enemyLeft);
                                         break;
                                     }
                                 break;
-                            case MapSettings.WinCondition.Survive:
+                            case MapSettings.WinCondition.AllStartersAtSettlement:
                                 // Survive needs the piece count unchanged since the first turn.
                                 // One loss fails it, but one loss plus one recruit passes.
                                 _hasWon = _piece.Count == _startingPieceCount && allPiecesInSettlement();
@@ -263,7 +263,7 @@ _hasWon = !(enemyLeft);
             // that use it will throw.
             switch (_playerType)
             {
-                case MapSettings.PlayerType.Local:
+                case MapSettings.PlayerType.HUMAN:
                     return _map.AIRace();
                 case MapSettings.PlayerType.AI:
                     return _map.HumanRace();
@@ -450,7 +450,7 @@ _hasWon = !(enemyLeft);
         private MapSettings.Strategy safeStrategyType()
         {
             if (_strategy == null)
-                return Strategy.None;
+                return Strategy.Null;
             else
                 return _strategy.StrategyType();
         }
@@ -492,10 +492,10 @@ _hasWon = !(enemyLeft);
             switch (type)
             {
                 case QBPlayerType.none:
-                    if (_colour != HexSettings.RaceColour.Neutral)
+                    if (_colour != HexSettings.RaceColour.NONE)
                     {
                         foreach (Race r in _map.Race)
-                            if (r.Colour == HexSettings.RaceColour.Neutral)
+                            if (r.Colour == HexSettings.RaceColour.NONE)
                             {
                                 // Works on a copy, because safeChangeRacialOwnership can take
                                 // pieces out of _piece while the loop runs.
@@ -510,11 +510,11 @@ _hasWon = !(enemyLeft);
                                 break;
                             }
                     }
-                    setNewStrategy(_map.createAppropriateStrategy(Strategy.None));
+                    setNewStrategy(_map.createAppropriateStrategy(Strategy.DoNothing));
                     _playerType = PlayerType.AI;
                     break;
                 case QBPlayerType.Local:
-                    _playerType = PlayerType.Local;
+                    _playerType = PlayerType.HUMAN;
                     // Set directly, so the old strategy keeps its Race reference, but it is never
                     // called again.
                     _strategy = null;
@@ -524,10 +524,10 @@ _hasWon = !(enemyLeft);
                     switch (difficulty)
                     {
                         case QBAIDifficulty.Normal:
-                            setNewStrategy(_map.createAppropriateStrategy(Strategy.SimpleAI));
+                            setNewStrategy(_map.createAppropriateStrategy(Strategy.BuildMassiveStacks));
                             break;
                         case QBAIDifficulty.Hard:
-                            setNewStrategy(_map.createAppropriateStrategy(Strategy.StandardAI));
+                            setNewStrategy(_map.createAppropriateStrategy(Strategy.BeClever));
                             break;
                     }
                     break;

@@ -135,7 +135,7 @@ namespace StackLog
 
         public MapSettings.Strategy StrategyType()
         {
-            return MapSettings.Strategy.BE_CLEVER;
+            return MapSettings.Strategy.BeClever;
         }
     }
 }

@@ -1,5 +1,5 @@
 using StackGameSettings;
-using StackGameSettings.MapSettings;
+using static StackGameSettings.MapSettings;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -75,7 +75,7 @@ namespace StackLog
                                     if (!_piece[_pieceIndex].moveTowardsTargetLocation(ref possibleHex))
                                         if (possibleHex != null)
                                         {
-                                            HexStatus status = possibleHex.status();
+                                            Hex.OccupanyStatus status = possibleHex.status();
                                             if (possibleHex.OccupiedBy != _race)
                                             {
                                                 bool canBegin = true;
@@ -254,7 +254,7 @@ namespace StackLog
         public StackGameSettings.MapSettings.Strategy StrategyType()
         {
             // Reports SimpleAI, so a saved game restores this race with the SimpleAI strategy.
-            return Strategy.SimpleAI;
+            return Strategy.BuildMassiveStacks;
         }
 
         public Race Race

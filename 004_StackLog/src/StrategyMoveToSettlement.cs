@@ -202,7 +202,7 @@ namespace StackLog
       }
       public StackGameSettings.MapSettings.Strategy StrategyType()
       {
-         return StackGameSettings.MapSettings.Strategy.MoveTowardsSettlements;
+         return StackGameSettings.MapSettings.Strategy.MoveToTown;
       }
 
       private Race _race;

@@ -181,7 +181,7 @@ namespace StackLog
 
         public MapSettings.Strategy StrategyType()
         {
-            return MapSettings.Strategy.RANDOM_MOVES;
+            return MapSettings.Strategy.RandomMoves;
         }
     }
 }
