@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
@@ -16,7 +17,8 @@ namespace StackTests
     /// Runs the real game frame by frame: pumps the window's events (as the game's own loop does,
     /// so the virtual pad is seen), then runs one Update and Draw. One game serves every test (the
     /// engine's sound system does not start twice in a process); Start puts it back on the title
-    /// screen with fresh storage and nobody signed in.
+    /// screen, as at a new start of the program, with nobody signed in and, unless kept, an empty
+    /// storage folder.
     /// </summary>
     public sealed class GameHarness
     {
@@ -25,8 +27,14 @@ namespace StackTests
         private readonly object _platform;
         private readonly MethodInfo _pumpEvents;
 
-        public static GameHarness Start()
+        public static GameHarness Start(bool keepStorage = false)
         {
+            if (!keepStorage)
+            {
+                string storage = Path.Combine(Path.GetTempPath(), "stacktests-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(storage);
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", storage);
+            }
             if (_shared == null)
             {
                 _shared = new GameHarness();
@@ -92,6 +100,33 @@ namespace StackTests
             }
             Frames(2);
             Press(Buttons.A);
+        }
+
+        /// <summary>The first object of type T reachable through the fields of root.</summary>
+        public static T Find<T>(object root) where T : class
+        {
+            Queue<object> open = new Queue<object>();
+            HashSet<object> seen = new HashSet<object>(ReferenceEqualityComparer.Instance);
+            open.Enqueue(root);
+            while (open.Count > 0)
+            {
+                object o = open.Dequeue();
+                if (o == null || !seen.Add(o)) continue;
+                if (o is T) return (T)o;
+                if (o is System.Collections.IEnumerable && !(o is string))
+                {
+                    foreach (object item in (System.Collections.IEnumerable)o)
+                        open.Enqueue(item is System.Collections.DictionaryEntry ? ((System.Collections.DictionaryEntry)item).Value : item);
+                }
+                string space = o.GetType().Namespace ?? string.Empty;
+                if (space.StartsWith("Stack") || space.StartsWith("System.Collections"))
+                {
+                    for (Type t = o.GetType(); t != null; t = t.BaseType)
+                        foreach (FieldInfo f in t.GetFields(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+                            if (!f.FieldType.IsValueType || f.FieldType.IsGenericType) open.Enqueue(f.GetValue(o));
+                }
+            }
+            return null;
         }
 
         public static object Field(object owner, string name)

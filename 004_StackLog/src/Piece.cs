@@ -725,8 +725,10 @@ namespace StackLog
 		internal void populatePieceSaveGameData (PieceSaveGameData psgd)
 		{
 			psgd.Health = _health;
+			if (_location != null) {
 			psgd.X = _location.X;
 			psgd.Y = _location.Y;
+			}
 			psgd.HasTargetLocation = hasTargetLocation ();
 			if (hasTargetLocation ()) {
 				psgd.TargetX = _targetLocation.X;

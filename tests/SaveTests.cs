@@ -1,0 +1,153 @@
+using System;
+using System.IO;
+using System.Linq;
+using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Input;
+using StackGameSettings;
+using StackGui;
+using StackLog;
+using Xunit;
+
+namespace StackTests
+{
+    public class SaveTests : IDisposable
+    {
+        public SaveTests()
+        {
+            // Saving and loading in game are shut in trial mode; only a test turns it off.
+            Guide.IsTrialMode = false;
+        }
+
+        public void Dispose()
+        {
+            Guide.IsTrialMode = true;
+        }
+
+        private static string storage
+        {
+            get { return Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), "StackStorage"); }
+        }
+
+        /// <summary>A start of the game, signed in through Change Profile, back at the main menu.</summary>
+        private static GameHarness signedInAtMainMenu(bool keepStorage)
+        {
+            GameHarness h = GameHarness.Start(keepStorage);
+            h.Press(Buttons.Start);
+            h.Choose("Change Profile");
+            Assert.True(StorageManager.Instance().HasStorageDevice());
+            h.Press(Buttons.B);
+            Assert.IsType<MainMenuSequence>(h.Sequence);
+            return h;
+        }
+
+        private static Map playFirstMainCampaignMap(GameHarness h)
+        {
+            h.Choose("New Campaign");
+            h.Choose("Main Campaign");
+            h.Choose("Investigation");
+            h.Frames(10);
+            Assert.IsType<IngameSequence>(h.Sequence);
+            return GameHarness.Find<Campaign>(h.Sequence).CurrentMap;
+        }
+
+        private static void saveFromTheIngameMenu(GameHarness h)
+        {
+            h.Press(Buttons.Start);
+            IngameMenuControl menu = GameHarness.Find<IngameMenuControl>(h.Sequence);
+            for (int i = 0; i < 200 && GameHarness.Field(menu, "_mode").ToString() != "Save"; i++)
+            {
+                h.Frames(1);
+                Stubs.VirtualGamePad.SetButton(Buttons.DPadDown, true);
+            }
+            Stubs.VirtualGamePad.SetButton(Buttons.DPadDown, false);
+            h.Frames(2);
+            h.Press(Buttons.A);
+            Assert.Equal("ConfirmGameSaved", GameHarness.Field(menu, "_mode").ToString());
+        }
+
+        [Fact]
+        public void OptionsAreWrittenAndReadBackAtTheNextStart()
+        {
+            GameHarness h = signedInAtMainMenu(false);
+            float before = SoundManager.Instance().SfxVolume();
+            h.Choose("Options");
+            h.Press(Buttons.DPadLeft);
+            float changed = SoundManager.Instance().SfxVolume();
+            h.Press(Buttons.A);
+            Assert.NotEqual(before, changed);
+            SoundManager.Instance().SfxVolume(before);
+
+            signedInAtMainMenu(true);
+            Assert.Equal(changed, SoundManager.Instance().SfxVolume());
+        }
+
+        [Fact]
+        public void AGameInProgressIsSavedAndLoaded()
+        {
+            GameHarness h = signedInAtMainMenu(false);
+            Map map = playFirstMainCampaignMap(h);
+            h.Press(Buttons.RightShoulder, 120);
+            int turn = map.TurnCount;
+            int gold = map.HumanRace().Gold;
+            saveFromTheIngameMenu(h);
+            Assert.Single(Directory.GetFiles(storage, "*.sav", SearchOption.AllDirectories));
+
+            h = signedInAtMainMenu(true);
+            h.Choose("Load Game");
+            Assert.IsType<ChooseSavedGameSequence>(h.Sequence);
+            h.Press(Buttons.A, 10);
+            Assert.IsType<IngameSequence>(h.Sequence);
+            Map loaded = GameHarness.Find<Campaign>(h.Sequence).CurrentMap;
+            Assert.Equal(turn, loaded.TurnCount);
+            Assert.Equal(gold, loaded.HumanRace().Gold);
+        }
+
+        [Fact]
+        public void ContinueResumesTheNewestSave()
+        {
+            GameHarness h = signedInAtMainMenu(false);
+            Map map = playFirstMainCampaignMap(h);
+            saveFromTheIngameMenu(h);
+
+            h = signedInAtMainMenu(true);
+            h.Choose("Continue");
+            h.Frames(10);
+            Assert.IsType<IngameSequence>(h.Sequence);
+            Assert.Equal(map.HumanRace().Gold, GameHarness.Find<Campaign>(h.Sequence).CurrentMap.HumanRace().Gold);
+        }
+
+        [Fact]
+        public void AWonCampaignMapIsAutosavedAndResumesInTheMenus()
+        {
+            GameHarness h = signedInAtMainMenu(false);
+            Map map = playFirstMainCampaignMap(h);
+            map.HumanRace().setHasWon();
+            map.checkForWin();
+            for (int i = 0; i < 40 && !(h.Sequence is ChooseCampaignMapSequence); i++)
+            {
+                h.Press(Buttons.A, 10);
+            }
+            Assert.IsType<ChooseCampaignMapSequence>(h.Sequence);
+            Assert.Single(Directory.GetFiles(storage, "autosave.sav", SearchOption.AllDirectories));
+
+            h = signedInAtMainMenu(true);
+            h.Choose("Continue");
+            Assert.IsType<ChooseCampaignMapSequence>(h.Sequence);
+            h.Choose("Swift Defense");
+            h.Frames(10);
+            Assert.IsType<IngameSequence>(h.Sequence);
+        }
+
+        [Fact]
+        public void ASideWithPiecesStillToPlaceIsSaved()
+        {
+            GameHarness h = GameHarness.Start();
+            Campaign campaign = new Campaign("Campaigns/Tutorial", h.Game.Content);
+            campaign.setMapOnFlow(MenuSettings.FlowControl.TutorialCampaignBuildNewPieces, h.Game.Content);
+            Assert.NotEmpty(campaign.CurrentMap.HumanRace().toBePlacedPieces());
+            SaveGameData save = new SaveGameData();
+            campaign.populateSaveGame(save);
+            Assert.NotEmpty(save.Race.SelectMany(r => r.ToBePlacedPiece));
+        }
+    }
+}
