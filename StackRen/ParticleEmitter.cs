@@ -128,6 +128,14 @@ namespace StackRen
         public void Update(GameTime gameTime)
         {
             float seconds = (float)gameTime.ElapsedGameTime.TotalSeconds;
+            foreach (Particle p in _particles)
+            {
+                p.Age += seconds;
+                p.Velocity += _settings.Force * seconds;
+                p.Position += p.Velocity * seconds;
+                p.Rotation += _settings.RotationSpeed * seconds;
+            }
+            _particles.RemoveAll(p => p.Age >= p.LifeTime);
             if (_settings.EmissionTime > 0)
             {
                 _emissionCounter += seconds;
@@ -138,14 +146,6 @@ namespace StackRen
                     emit();
                 }
             }
-            foreach (Particle p in _particles)
-            {
-                p.Age += seconds;
-                p.Velocity += _settings.Force * seconds;
-                p.Position += p.Velocity * seconds;
-                p.Rotation += _settings.RotationSpeed * seconds;
-            }
-            _particles.RemoveAll(p => p.Age >= p.LifeTime);
         }
 
         /// <summary>
