@@ -36,6 +36,21 @@ namespace StackTests
         }
 
         [Fact]
+        public void ChooseSavedGameOpensAnEmptyListOnceSignedIn()
+        {
+            GameHarness h = atMainMenu();
+            h.Choose("Load Game");
+            Assert.IsType<MainMenuSequence>(h.Sequence);
+            h.Choose("Change Profile");
+            h.Press(Buttons.B);
+            h.Choose("Load Game");
+            Assert.IsType<ChooseSavedGameSequence>(h.Sequence);
+            h.Frames(5);
+            h.Press(Buttons.B);
+            Assert.IsType<MainMenuSequence>(h.Sequence);
+        }
+
+        [Fact]
         public void HowToPlayTurnsItsNinePages()
         {
             GameHarness h = atMainMenu();
