@@ -1126,7 +1126,6 @@ namespace StackGui
           this.setAttackText();
           break;
         case Mode.DisplayAttackResults:
-          this.setAttackText();
           break;
       }
     }
