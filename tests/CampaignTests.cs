@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Microsoft.Xna.Framework.Input;
 using StackGameSettings;
 using StackGui;
 using StackLog;
-using Stubs;
 using Xunit;
 
 namespace StackTests
@@ -80,7 +78,7 @@ namespace StackTests
             // The player abandons the battle from the in-game menu.
             h.Press(Buttons.Start);
             object menu = Assert.IsType<IngameMenuControl>(GameHarness.Field(seq, "_activeControl"));
-            holdUntil(h, Buttons.DPadDown, () => GameHarness.Field(menu, "_mode").ToString() == "AbandonCurrentGame");
+            h.HoldUntil(Buttons.DPadDown, () => GameHarness.Field(menu, "_mode").ToString() == "AbandonCurrentGame");
             h.Press(Buttons.A);
             h.Press(Buttons.A);
             Assert.True(m.HasWinner);
@@ -145,7 +143,7 @@ namespace StackTests
             for (int i = 0; i < 8 && chosen() != "Fletcher"; i++)
             {
                 string before = chosen() + GameHarness.Field(panel, "_currentSelection");
-                holdUntil(h, Buttons.DPadRight, () => chosen() + GameHarness.Field(panel, "_currentSelection") != before);
+                h.HoldUntil(Buttons.DPadRight, () => chosen() + GameHarness.Field(panel, "_currentSelection") != before);
             }
             h.Press(Buttons.A);
             h.Press(Buttons.B);
@@ -187,7 +185,7 @@ namespace StackTests
         private static IngameSequence startMap(GameHarness h, string campaign, MenuSettings.FlowControl flow)
         {
             IngameSequence seq = new IngameSequence(flow, new Campaign(campaign, h.Game.Content));
-            typeof(GuiSequencer).GetField("_currentSequence", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(h.Game.Sequencer, seq);
+            h.Sequence = seq;
             h.Frames(3);
             return seq;
         }
@@ -217,18 +215,6 @@ namespace StackTests
             h.Press(button);
         }
 
-        private static void holdUntil(GameHarness h, Buttons button, Func<bool> done)
-        {
-            VirtualGamePad.SetButton(button, true);
-            for (int i = 0; i < 60 && !done(); i++)
-            {
-                h.Frames(1);
-            }
-            VirtualGamePad.SetButton(button, false);
-            h.Frames(2);
-            Assert.True(done(), button + " did nothing");
-        }
-
         /// <summary>Steps the map cursor with the D-pad; sideways steps keep the row.</summary>
         private static void cursorTo(GameHarness h, int x, int y)
         {
@@ -239,12 +225,12 @@ namespace StackTests
             while (cx() != x)
             {
                 int from = cx();
-                holdUntil(h, from < x ? Buttons.DPadRight : Buttons.DPadLeft, () => cx() != from);
+                h.HoldUntil(from < x ? Buttons.DPadRight : Buttons.DPadLeft, () => cx() != from);
             }
             while (cy() != y)
             {
                 int from = cy();
-                holdUntil(h, from < y ? Buttons.DPadDown : Buttons.DPadUp, () => cy() != from);
+                h.HoldUntil(from < y ? Buttons.DPadDown : Buttons.DPadUp, () => cy() != from);
             }
         }
     }

@@ -81,6 +81,19 @@ namespace StackTests
             Frames(2);
         }
 
+        /// <summary>Holds a pad button down until done holds (a held direction repeats every 0.2 s).</summary>
+        public void HoldUntil(Buttons button, Func<bool> done)
+        {
+            VirtualGamePad.SetButton(button, true);
+            for (int i = 0; i < 600 && !done(); i++)
+            {
+                Frames(1);
+            }
+            VirtualGamePad.SetButton(button, false);
+            Frames(2);
+            Assert.True(done(), button + " did nothing");
+        }
+
         /// <summary>
         /// Moves the current screen's menu highlight with the D-pad to the option with that text,
         /// then presses A.
@@ -91,42 +104,10 @@ namespace StackTests
             List<MenuSettings.MenuOption> options = ((MenuSettings)Field(menu, "_settings")).Option;
             int target = options.FindIndex(o => o.Text.StartsWith(text));
             Assert.True(target >= 0, "no menu option " + text);
-            for (int i = 0; i < 400 && (int)Field(menu, "_currentSelection") != target; i++)
-            {
-                Buttons direction = (int)Field(menu, "_currentSelection") < target ? Buttons.DPadDown : Buttons.DPadUp;
-                VirtualGamePad.SetButton(direction, true);
-                Frames(1);
-                VirtualGamePad.SetButton(direction, false);
-            }
-            Frames(2);
+            int from = (int)Field(menu, "_currentSelection");
+            if (from != target)
+                HoldUntil(from < target ? Buttons.DPadDown : Buttons.DPadUp, () => (int)Field(menu, "_currentSelection") == target);
             Press(Buttons.A);
-        }
-
-        /// <summary>The first object of type T reachable through the fields of root.</summary>
-        public static T Find<T>(object root) where T : class
-        {
-            Queue<object> open = new Queue<object>();
-            HashSet<object> seen = new HashSet<object>(ReferenceEqualityComparer.Instance);
-            open.Enqueue(root);
-            while (open.Count > 0)
-            {
-                object o = open.Dequeue();
-                if (o == null || !seen.Add(o)) continue;
-                if (o is T) return (T)o;
-                if (o is System.Collections.IEnumerable && !(o is string))
-                {
-                    foreach (object item in (System.Collections.IEnumerable)o)
-                        open.Enqueue(item is System.Collections.DictionaryEntry ? ((System.Collections.DictionaryEntry)item).Value : item);
-                }
-                string space = o.GetType().Namespace ?? string.Empty;
-                if (space.StartsWith("Stack") || space.StartsWith("System.Collections"))
-                {
-                    for (Type t = o.GetType(); t != null; t = t.BaseType)
-                        foreach (FieldInfo f in t.GetFields(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
-                            if (!f.FieldType.IsValueType || f.FieldType.IsGenericType) open.Enqueue(f.GetValue(o));
-                }
-            }
-            return null;
         }
 
         public static object Field(object owner, string name)
@@ -140,6 +121,10 @@ namespace StackTests
             {
                 return (IGuiSequence)typeof(GuiSequencer).GetField("_currentSequence", BindingFlags.NonPublic | BindingFlags.Instance)
                     .GetValue(Game.Sequencer);
+            }
+            set
+            {
+                typeof(GuiSequencer).GetField("_currentSequence", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Game.Sequencer, value);
             }
         }
 

@@ -47,20 +47,14 @@ namespace StackTests
             h.Choose("Investigation");
             h.Frames(10);
             Assert.IsType<IngameSequence>(h.Sequence);
-            return GameHarness.Find<Campaign>(h.Sequence).CurrentMap;
+            return ((Campaign)GameHarness.Field(h.Sequence, "_campaign")).CurrentMap;
         }
 
         private static void saveFromTheIngameMenu(GameHarness h)
         {
             h.Press(Buttons.Start);
-            IngameMenuControl menu = GameHarness.Find<IngameMenuControl>(h.Sequence);
-            for (int i = 0; i < 200 && GameHarness.Field(menu, "_mode").ToString() != "Save"; i++)
-            {
-                h.Frames(1);
-                Stubs.VirtualGamePad.SetButton(Buttons.DPadDown, true);
-            }
-            Stubs.VirtualGamePad.SetButton(Buttons.DPadDown, false);
-            h.Frames(2);
+            object menu = Assert.IsType<IngameMenuControl>(GameHarness.Field(h.Sequence, "_activeControl"));
+            h.HoldUntil(Buttons.DPadDown, () => GameHarness.Field(menu, "_mode").ToString() == "Save");
             h.Press(Buttons.A);
             Assert.Equal("ConfirmGameSaved", GameHarness.Field(menu, "_mode").ToString());
         }
@@ -97,7 +91,7 @@ namespace StackTests
             Assert.IsType<ChooseSavedGameSequence>(h.Sequence);
             h.Press(Buttons.A, 10);
             Assert.IsType<IngameSequence>(h.Sequence);
-            Map loaded = GameHarness.Find<Campaign>(h.Sequence).CurrentMap;
+            Map loaded = ((Campaign)GameHarness.Field(h.Sequence, "_campaign")).CurrentMap;
             Assert.Equal(turn, loaded.TurnCount);
             Assert.Equal(gold, loaded.HumanRace().Gold);
         }
@@ -113,7 +107,7 @@ namespace StackTests
             h.Choose("Continue");
             h.Frames(10);
             Assert.IsType<IngameSequence>(h.Sequence);
-            Assert.Equal(map.HumanRace().Gold, GameHarness.Find<Campaign>(h.Sequence).CurrentMap.HumanRace().Gold);
+            Assert.Equal(map.HumanRace().Gold, ((Campaign)GameHarness.Field(h.Sequence, "_campaign")).CurrentMap.HumanRace().Gold);
         }
 
         [Fact]
