@@ -133,15 +133,24 @@ namespace StackTests
         }
 
         [Fact]
-        public void ASideWithPiecesStillToPlaceIsSaved()
+        public void ASideWithPiecesStillToPlaceIsSavedAndLoaded()
         {
             GameHarness h = GameHarness.Start();
             Campaign campaign = new Campaign("Campaigns/Tutorial", h.Game.Content);
             campaign.setMapOnFlow(MenuSettings.FlowControl.TutorialCampaignBuildNewPieces, h.Game.Content);
-            Assert.NotEmpty(campaign.CurrentMap.HumanRace().toBePlacedPieces());
+            Race human = campaign.CurrentMap.HumanRace();
+            Assert.NotEmpty(human.toBePlacedPieces());
             SaveGameData save = new SaveGameData();
             campaign.populateSaveGame(save);
             Assert.NotEmpty(save.Race.SelectMany(r => r.ToBePlacedPiece));
+
+            Campaign loadedCampaign;
+            MenuSettings.FlowControl flow;
+            Campaign.loadSavedGameCampaign(h.Game.Content, save, out loadedCampaign, out flow);
+            Race loaded = loadedCampaign.CurrentMap.HumanRace();
+            Assert.Equal(human.toBePlacedPieces().Select(p => p.Name()), loaded.toBePlacedPieces().Select(p => p.Name()));
+            Assert.All(loaded.toBePlacedPieces(), p => Assert.Null(p.Location));
+            Assert.Equal(human.Piece.Count, loaded.Piece.Count);
         }
     }
 }

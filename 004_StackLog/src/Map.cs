@@ -245,6 +245,11 @@ namespace StackLog
                     Hex location = hex(psgd.X, psgd.Y);
                     createPiece(ps, r, location, psgd);
                 }
+                // Pieces still to deploy come back without a hex, on the race's to-be-placed list.
+                foreach (PieceSaveGameData psgd in rsgd.ToBePlacedPiece)
+                {
+                    createPiece(_pieceSetting.Values.First(ps => ps.Name == psgd.SettingsName), r, null, psgd);
+                }
             }
         }
 

@@ -420,7 +420,7 @@ _hasWon = !(enemyLeft);
 			rsgd.Colour = _colour;
 			rsgd.Gold = _gold;
             rsgd.StartingPieceCount = _startingPieceCount;
-			_piece.ForEach(p =>
+			_piece.Except(_toBePlacedPiece).ToList().ForEach(p =>
 			                   	{
 									PieceSaveGameData d = new PieceSaveGameData();
 									p.populatePieceSaveGameData(d);
