@@ -105,13 +105,23 @@ namespace StackTests
                     MoveAll(blue, home);
                     break;
                 case WC.AllyWin:
+                    // Allies that both wait on each other win only with their own pieces in settlements.
                     blue.addAlly(red);
-                    OnlyWinCondition(red, WC.StillAlive);
+                    red.addAlly(blue);
+                    OnlyWinCondition(red, WC.AllyWin);
                     Assert.False(blue.checkForWin());
+                    Assert.False(red.checkForWin());
+                    OnlyWinCondition(red, WC.StillAlive);
                     red.setHasWon();
+                    Assert.False(blue.checkForWin());
+                    MoveAll(blue, home);
                     break;
                 case WC.AllStartersAtSettlement:
-                    blue.BeginTurn(); // counts the 5 starters
+                    // A reinforcement still to place counts once among the starters.
+                    Piece reinforcement = map.createPieceFromSettingsPath("pieces/levy", blue, null, null);
+                    blue.BeginTurn(); // counts the 6 starters
+                    blue.removeToBePlacedPiece(reinforcement);
+                    reinforcement.assignTo(map.hex(0, 1));
                     Assert.False(blue.checkForWin());
                     MoveAll(blue, home);
                     Piece recruit = map.createPieceFromSettingsPath("pieces/levy", blue, home, null);
@@ -346,6 +356,94 @@ namespace StackTests
                 Assert.Same(neutral, map.hex(0, 0).OwnedBy);
                 Assert.True(race.Update(new GameTime()));
             }
+        }
+
+        [Fact]
+        public void HexesWithinRadiusHoldEveryHexThatFewStepsAway()
+        {
+            Map map = Load("Main", "MainCampaignBloodOfDeath");
+            Hex centre = map.hex(4, 4);
+            HashSet<Hex> expected = new HashSet<Hex> { centre };
+            for (int step = 0; step < 3; step++)
+                foreach (Hex h in expected.ToList())
+                    expected.UnionWith(h.borderHexes().Where(b => b != null));
+            Assert.Equal(expected.OrderBy(h => h.X * 100 + h.Y), map.hexesWithinRadius(centre, 3).OrderBy(h => h.X * 100 + h.Y));
+        }
+
+        [Fact]
+        public void ASettlementBuildsUpToItsCapAndEveryQueuedRecruitAdvances()
+        {
+            Map map = Tutorial();
+            Race blue = map.Race[1];
+            Piece millbrook = blue.Piece.First(p => p.Name() == "Millbrook");
+            PieceSettings levy = blue.Piece.First(p => p.Name() == "Levy").Settings;
+            for (int i = 0; i < millbrook.recruitsPerTurn() + 2; i++)
+                millbrook.AddToRecruitmentQueue(levy);
+            millbrook.RecruitingQueue.ForEach(e => e.AmountBuilt = levy.TurnsToBuild - 1);
+            millbrook.instantiateNewRecruits();
+            Assert.Equal(1 + millbrook.recruitsPerTurn(), map.hex(0, 0).Occupants.Count);
+            Assert.Equal(2, millbrook.RecruitingQueue.Count);
+            Assert.All(millbrook.RecruitingQueue, e => Assert.Equal(levy.TurnsToBuild, e.AmountBuilt));
+        }
+
+        /// <summary>The AI's stacks: Red's camp Grimhollow at (4,4), its spearmen at (3,4) and (4,3).</summary>
+        [Fact]
+        public void AnAIStackOnASettlementKeepsThreeMoversBackAndLeavesAnAllyAlone()
+        {
+            Map map = Tutorial();
+            Race red = map.Race[0], blue = map.Race[1];
+            map.NextPlayersTurn();
+            map.NextPlayersTurn();
+            for (int i = 0; i < 5; i++)
+                map.createPieceFromSettingsPath("pieces/zspearmen", red, map.hex(4, 4), null);
+            PieceStack camp = new PieceStack();
+            camp.Location(map.hex(4, 4));
+            Assert.Equal(2, ((List<Piece>)GameHarness.Field(camp, "_piecesThatCanMove")).Count);
+
+            red.addAlly(blue);
+            blue.Piece.First(p => p.Name() == "Levy").assignTo(map.hex(2, 4));
+            PieceStack stack = new PieceStack();
+            stack.Location(map.hex(3, 4));
+            typeof(PieceStack).GetField("_targetHex", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .SetValue(stack, map.hex(2, 4));
+            stack.movePieces(map);
+            Assert.False(red.isAttacking);
+        }
+
+        [Fact]
+        public void TheMassiveStacksAIFinishesItsTurnWhenABlockedStackCannotAttack()
+        {
+            Map map = Tutorial();
+            Race red = map.Race[0], blue = map.Race[1];
+            map.NextPlayersTurn();
+            map.NextPlayersTurn();
+            List<Piece> stack = map.hex(4, 3).Occupants.ToList();
+            stack[0].setAttackedThisTurn();
+            blue.Piece.First(p => p.Name() == "Levy").assignTo(map.hex(3, 3));
+            stack.ForEach(p => p.TargetLocation = map.hex(3, 3));
+            red.setNewStrategy(map.createAppropriateStrategy(Strategy.BuildMassiveStacks));
+            Assert.Contains(Enumerable.Range(0, 500), i => red.Update(new GameTime()));
+            Assert.False(red.isAttacking);
+        }
+
+        [Fact]
+        public void AnAIPieceLooksForRoomBesideFullHexes()
+        {
+            Map map = Tutorial();
+            Race red = map.Race[0];
+            // No neighbour of Millbrook has room for Red.
+            Assert.Null(map.hex(0, 0).randomLegalMoveNeighbourWithSpace(red));
+            // Red holds only its full camp, so the room it finds is beside it.
+            foreach (Piece p in red.Piece.Where(p => !p.IsSettlement).ToList())
+                p.BecomeDead();
+            while (map.hex(4, 4).Occupants.Count < 7)
+                map.createPieceFromSettingsPath("pieces/zspearmen", red, map.hex(4, 4), null);
+            StrategyBuildMassiveStacks strategy = (StrategyBuildMassiveStacks)map.createAppropriateStrategy(Strategy.BuildMassiveStacks);
+            strategy.Race = red;
+            Hex room = (Hex)typeof(StrategyBuildMassiveStacks).GetMethod("findNearestStackWithSpaceNearestEnemy", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(strategy, null);
+            Assert.True(map.hex(4, 4).IsBorderHex(room));
+            Assert.True(room.IsMovePiecesToMeAllowed(red, 2));
         }
     }
 }

@@ -450,7 +450,10 @@ namespace StackLog
                     legalNeighbour.Add(testHex);
                 }
             }
-            return legalNeighbour[_map.Random.Next(legalNeighbour.Count)];
+            // Returns null when no neighbour has space.
+            if (legalNeighbour.Count > 0)
+                return legalNeighbour[_map.Random.Next(legalNeighbour.Count)];
+            return null;
         }
 
         public Beacon Beacon

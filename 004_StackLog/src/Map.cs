@@ -847,11 +847,12 @@ namespace StackLog
             }
             foreach (Hex h in location.borderHexes())
             {
-                // Null entries at board edges are skipped. Hexes already collected are not
-                // expanded again.
-                if (h!= null && !results.Contains(h))
+                // Null entries at board edges are skipped. Hexes already collected are not added
+                // again, but are still expanded, as this route may reach them with more depth left.
+                if (h!= null)
                 {
-                    results.Add(h);
+                    if (!results.Contains(h))
+                        results.Add(h);
                     recursiveAddHexesWithinRadius(results, h, depth - 1);
                 }
             }

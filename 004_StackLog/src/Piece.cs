@@ -563,13 +563,10 @@ namespace StackLog
 			foreach (BuildQueueEntry bqe in _recruiting) {
 				bqe.AmountBuilt++;
 
-				if (_location.IsDeployAllowed(_race) && (bqe.AmountBuilt >= bqe.settings.TurnsToBuild)) {
+				if (recruits < recruitsPerTurn() && _location.IsDeployAllowed(_race) && (bqe.AmountBuilt >= bqe.settings.TurnsToBuild)) {
 					_race.Map.createPiece(bqe.settings, _race, _location, null);
 					removeList.Add (bqe);
 					recruits++;
-					if (recruits >= recruitsPerTurn()) {
-						break;
-					}
 				}
 			}
 			foreach (BuildQueueEntry bqe in removeList) {

@@ -60,7 +60,7 @@ namespace StackLog
             _piecesThatCanMove = new List<Piece>(10);
             _piecesThatCanAttack = new List<Piece>(10);
 
-            int moveCount = _piece.Count;
+            int moveCount = _piece.Count(p => p.IsAbleToMove());
 
             if (HasSettlement())
             {
@@ -392,7 +392,7 @@ namespace StackLog
                             if (failedHex != null)
                             {
                                 Hex.OccupanyStatus status = failedHex.status();
-                                if (failedHex.OccupiedBy != _race)
+                                if (failedHex.OccupiedBy != _race && !_race.isAlly(failedHex.OccupiedBy))
                                 {
                                     //  we only want to do this if every other stack member is also able to attack... otherwise should stop here
                                     if (_race.isAttacking)
@@ -412,7 +412,7 @@ namespace StackLog
                                     if (allCanAttack && !_race.isAttacking)
                                     {
                                         _race.beginAttack(empty.Location.Occupants, failedHex.Occupants);
-                                        foundAction = false;
+                                        foundAction = true;
                                     }
                                     break;
                                 }

@@ -208,9 +208,11 @@ _hasWon = !(enemyLeft);
 								_hasWon = hasPiecesLeft() && allPiecesInSettlement();
 								break;
                             case MapSettings.WinCondition.AllyWin:
-                                _hasWon = true;
+                                // Own pieces must all be in settlements; the flag is set first so an
+                                // ally that asks back about this race gets an answer.
+                                _hasWon = allPiecesInSettlement();
                                 foreach(Race r in _allies)
-                                    if (!r.checkForWin())
+                                    if (!_hasWon || !r.checkForWin())
                                     {
                                         _hasWon = false;
                                         break;
@@ -304,7 +306,7 @@ _hasWon = !(enemyLeft);
                 p.instantiateNewRecruits();
             checkActions();
             if (_startingPieceCount == -1)
-                _startingPieceCount = _piece.Count + _toBePlacedPiece.Count;
+                _startingPieceCount = _piece.Count;
 		}
 
 		/// <summary>

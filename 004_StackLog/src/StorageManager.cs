@@ -69,11 +69,12 @@ namespace StackLog
         public PlayerIndex Player
         {
             get { return _player; }
-            // Every set adds another SignedIn handler and none is removed, so setting the player
-            // twice makes each sign-in raise the handler twice.
+            // The SignedIn handler is removed before it is added, so it is held once however often
+            // the player is set.
             set
             {
                 _player = value;
+                SignedInGamer.SignedIn -= new EventHandler<SignedInEventArgs>(SignedInGamer_SignedIn);
                 SignedInGamer.SignedIn += new EventHandler<SignedInEventArgs>(SignedInGamer_SignedIn);
             }
         }
@@ -194,7 +195,8 @@ namespace StackLog
                             serializer.Serialize(stream, saveGame);
                             // The save is added to the in-memory list only after serializing
                             // succeeds, which lets it be found without enumerating the container
-                            // again.
+                            // again; an entry for the file it overwrote is dropped.
+                            _savedGames.RemoveAll(g => g.Filename == filename);
                             _savedGames.Add(saveGame);
                         }
                     }

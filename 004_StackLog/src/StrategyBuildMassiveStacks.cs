@@ -82,10 +82,14 @@ namespace StackLog
                                                 foreach (Piece p in _piece[_pieceIndex].Location.Occupants)
                                                     if (!p.canAttack())
                                                         canBegin = false;
-                                                // The index is not advanced, so this piece is tried
-                                                // again on the next call.
+                                                // A stack that cannot attack together gives up this
+                                                // target and the next piece goes on.
                                                 if (!canBegin)
+                                                {
+                                                    _piece[_pieceIndex].TargetLocation = null;
+                                                    _pieceIndex++;
                                                     break;
+                                                }
                                                 // The whole stack attacks together; the index stays
                                                 // put so the piece carries on after the attack ends.
                                                 _race.beginAttack(_piece[_pieceIndex].Location.Occupants, possibleHex.Occupants);
@@ -178,11 +182,11 @@ namespace StackLog
         {
             List<Piece> stack = new List<Piece>(occupants.Count);
             // Settlement hexes keep 2 non-settlement pieces back as a garrison. For example, 8
-            // occupants on a settlement send at most 6.
+            // occupants on a settlement, one of them the settlement, send at most 5.
             int spacesRemaining = occupants.Count;
             bool infrastucture = occupants[0].Location.status().HasSettlement;
             if (infrastucture)
-                spacesRemaining = occupants.Count - 2;
+                spacesRemaining = occupants.Count(p => !p.IsSettlement) - 2;
             foreach (Piece p in occupants)
                 if (!p.IsSettlement)
                     if (spacesRemaining-- > 0)
@@ -242,8 +246,11 @@ namespace StackLog
                 if (h.IsMovePiecesToMeAllowed(_race,2))
                     return h;
             foreach (Hex h in myHex)
-                if (h.randomLegalMoveNeighbour().IsMovePiecesToMeAllowed(_race,2))
-                    return h;
+            {
+                Hex neighbour = h.randomLegalMoveNeighbour();
+                if (neighbour.IsMovePiecesToMeAllowed(_race,2))
+                    return neighbour;
+            }
             return null;
         }
 
