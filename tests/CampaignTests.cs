@@ -117,6 +117,78 @@ namespace StackTests
         }
 
         [Fact]
+        public void TheLastCombatTurnsDiceAreResolvedBeforeTheBattleEnds()
+        {
+            GameHarness h = GameHarness.Start();
+            IngameSequence seq = startMap(h, "Campaigns/Tutorial", MenuSettings.FlowControl.TutorialCampaignMoveAndAttack);
+            Map m = map(seq);
+            endTurn(h, m);
+            m.AIRace().Piece.First(p => !p.IsSettlement).assignTo(m.hex(2, 0));
+            h.Press(Buttons.B);
+            h.Press(Buttons.B);
+            h.Press(Buttons.A);
+            h.Press(Buttons.A);
+            cursorTo(h, 2, 0);
+            h.Press(Buttons.A);
+            object battle = GameHarness.Field(GameHarness.Field(seq, "_mapRenderer"), "_attackAnimation");
+            Func<string> stage = () => GameHarness.Field(battle, "_stage").ToString();
+            Func<int> health = () => new[] { "_attackerIcons", "_defenderIcons" }
+                .Sum(side => ((System.Collections.IEnumerable)GameHarness.Field(battle, side)).Cast<object>().Sum(pd => (int)GameHarness.Field(pd, "_health")));
+            for (int i = 0; i < 3000 && stage() != "DiceTumbling"; i++)
+            {
+                h.Frames(1);
+            }
+            // The first exchange becomes the turn before the last.
+            battle.GetType().GetField("_turnCount", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(battle, 26);
+            for (int i = 0; i < 3000 && stage() != "MoveAndFight"; i++)
+            {
+                h.Frames(1);
+            }
+            int before = health();
+            for (int i = 0; i < 3000 && stage() != "Finished"; i++)
+            {
+                h.Frames(1);
+            }
+            Assert.True(health() < before);
+        }
+
+        [Fact]
+        public void TheSettlementPanelKeepsItsSelectionOnEntriesThatExist()
+        {
+            GameHarness h = GameHarness.Start();
+            IngameSequence seq = startMap(h, "Campaigns/Tutorial", MenuSettings.FlowControl.TutorialCampaignBuildNewPieces);
+            Map m = map(seq);
+            for (int i = 0; i < 3; i++)
+            {
+                h.Press(Buttons.A);
+                h.Press(Buttons.A);
+            }
+            h.Press(Buttons.LeftShoulder);
+            cursorTo(h, 1, 1);
+            // Oakvale has three recruits and one upgrade queued.
+            Piece oakvale = m.hex(1, 1).status().Settlement;
+            for (int i = 0; i < 3; i++)
+            {
+                oakvale.AddToRecruitmentQueue(oakvale.racialAbleToRecruit()[0]);
+            }
+            oakvale.UpgradeQueue.Add(new Piece.BuildQueueUpgradeEntry { Upgrade = oakvale.AvailableUpgrades[0] });
+            h.Press(Buttons.Y);
+            object panel = Assert.IsType<SettlementControl>(GameHarness.Field(seq, "_activeControl"));
+            Func<string, object> field = name => GameHarness.Field(panel, name);
+            // Y from the info panel's upgrade row starts building on the first recruit.
+            h.HoldUntil(Buttons.DPadDown, () => (bool)field("_selectionOnUpgrades"));
+            h.Press(Buttons.Y);
+            Assert.False((bool)field("_selectionOnUpgrades"));
+            // The third queued recruit, up, across to the upgrades and down into their shorter queue.
+            h.HoldUntil(Buttons.DPadDown, () => !(bool)field("_selectionOnNewRecruits"));
+            h.HoldUntil(Buttons.DPadRight, () => (int)field("_currentRecruitingSelection") == 2);
+            h.HoldUntil(Buttons.DPadUp, () => (bool)field("_selectionOnNewRecruits"));
+            h.HoldUntil(Buttons.DPadRight, () => (bool)field("_selectionOnUpgrades"));
+            h.HoldUntil(Buttons.DPadDown, () => !(bool)field("_selectionOnNewRecruits"));
+            Assert.Equal(0, (int)field("_currentRecruitingSelection"));
+        }
+
+        [Fact]
         public void ASettlementRecruitsAndUpgradesOnceTheReinforcementsAreDeployed()
         {
             GameHarness h = GameHarness.Start();

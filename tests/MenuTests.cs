@@ -1,4 +1,5 @@
 using System;
+using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using StackGui;
 using StackLog;
@@ -68,9 +69,14 @@ namespace StackTests
             GameHarness h = atMainMenu();
             h.Choose("Options");
             float before = SoundManager.Instance().SfxVolume();
-            h.Press(Buttons.DPadLeft);
+            // A tap that meets the screen's 0.2 s repeat check steps once.
+            OptionsDataControl control = (OptionsDataControl)GameHarness.Field(h.Sequence, "_control");
+            GamePadState left = new GamePadState(Vector2.Zero, Vector2.Zero, 0, 0, Buttons.DPadLeft);
+            TimeSpan later = TimeSpan.FromHours(1);
+            control.ProcessGamePadState(new GameTime(later, TimeSpan.Zero), left, new GamePadState());
+            control.ProcessGamePadState(new GameTime(later + TimeSpan.FromSeconds(0.05), TimeSpan.Zero), new GamePadState(), left);
             float after = SoundManager.Instance().SfxVolume();
-            Assert.True(after < before);
+            Assert.Equal(before - 0.1f, after, 3);
             h.Press(Buttons.A);
             Assert.IsType<MainMenuSequence>(h.Sequence);
             Assert.Equal(after, SoundManager.Instance().SfxVolume());

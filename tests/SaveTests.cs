@@ -84,7 +84,11 @@ namespace StackTests
             int turn = map.TurnCount;
             int gold = map.HumanRace().Gold;
             saveFromTheIngameMenu(h);
-            Assert.Single(Directory.GetFiles(storage, "*.sav", SearchOption.AllDirectories));
+            string saved = Assert.Single(Directory.GetFiles(storage, "*.sav", SearchOption.AllDirectories));
+            for (int i = 10; i < 22; i++)
+            {
+                File.Copy(saved, Path.Combine(Path.GetDirectoryName(saved), "HordeOfTheDamned-200001" + i + "T000000.sav"));
+            }
 
             h = signedInAtMainMenu(true);
             h.Choose("Load Game");
@@ -94,6 +98,19 @@ namespace StackTests
             Map loaded = ((Campaign)GameHarness.Field(h.Sequence, "_campaign")).CurrentMap;
             Assert.Equal(turn, loaded.TurnCount);
             Assert.Equal(gold, loaded.HumanRace().Gold);
+
+            // The in-game load list, scrolled down, left and opened again, shows its selection.
+            h.Press(Buttons.Start);
+            object menu = GameHarness.Field(h.Sequence, "_activeControl");
+            h.HoldUntil(Buttons.DPadDown, () => GameHarness.Field(menu, "_mode").ToString() == "Load");
+            h.Press(Buttons.A);
+            object list = GameHarness.Field(menu, "_savedGameControl");
+            h.HoldUntil(Buttons.DPadDown, () => (int)GameHarness.Field(list, "_startDisplay") > 0);
+            h.Press(Buttons.B);
+            h.Press(Buttons.A);
+            Assert.Equal("ChooseSavedGame", GameHarness.Field(menu, "_mode").ToString());
+            int selected = (int)GameHarness.Field(list, "_currentSelection");
+            Assert.InRange(selected, (int)GameHarness.Field(list, "_startDisplay"), (int)GameHarness.Field(list, "_endDisplay") - 1);
         }
 
         [Fact]
@@ -102,6 +119,13 @@ namespace StackTests
             GameHarness h = signedInAtMainMenu(false);
             Map map = playFirstMainCampaignMap(h);
             saveFromTheIngameMenu(h);
+            // Up on the saved confirmation does not step into the abandon confirmation.
+            IngameMenuControl menu = (IngameMenuControl)GameHarness.Field(h.Sequence, "_activeControl");
+            menu.ProcessGamePadState(new Microsoft.Xna.Framework.GameTime(TimeSpan.FromHours(1), TimeSpan.Zero),
+                new GamePadState(Microsoft.Xna.Framework.Vector2.Zero, Microsoft.Xna.Framework.Vector2.Zero, 0, 0, Buttons.DPadUp), new GamePadState());
+            h.Press(Buttons.A);
+            Assert.Equal("ReturnToGame", GameHarness.Field(menu, "_mode").ToString());
+            Assert.False(map.HumanRace().wantsToQuit);
 
             h = signedInAtMainMenu(true);
             h.Choose("Continue");

@@ -262,7 +262,9 @@ namespace StackGui
                         moveAndFightTroops(gameTime);
                         _nextMoveTime = gameTime.TotalGameTime.TotalSeconds + turnGap;
                     }
-                    checkForFinished();
+                    // A turn that rolled dice is checked once they have landed and been resolved.
+                    if (_stage == Stage.MoveAndFight)
+                        checkForFinished();
                     drawPieceDisplay(gameTime, spriteBatch);
                     break;
                 // While dice tumble, no troops move; drawDice moves the stage on to DiceFinished
@@ -585,10 +587,10 @@ namespace StackGui
         private void createDiceRoll(PieceDisplay pd)
         {
             Die a = findInActiveDie();
-            a.IsAttacker = true;
+            a.IsAttacker = _whosTurn == WhosTurn.Attacker;
             a.goToStartPosition(pd.Position, 0.5f);
             Die d = findInActiveDie();
-            d.IsAttacker = false;
+            d.IsAttacker = !a.IsAttacker;
             d.goToStartPosition(pd.Enemy.Position, 0.5f);
 
             HitAndDamageRoll hd = new HitAndDamageRoll
@@ -882,8 +884,8 @@ namespace StackGui
         public void Dispose()
         {
             _dice.Clear();
-            _attackers.Clear();
-            _defenders.Clear();
+            _attackers = null;
+            _defenders = null;
             _titleFont = null;
             _displayFont = null;
 
@@ -1295,7 +1297,7 @@ namespace StackGui
                 {
                     spriteBatch.Draw(_skullIcon, this._position, null, Color.White, this._rotation, this._origin, 1.0f, SpriteEffects.None, 0.0f);
                 }
-                float factor = _health / (float)_startingHealth;
+                float factor = Math.Max(0, _health / (float)_startingHealth);
                 spriteBatch.Draw(_healthBar, new Rectangle((int)(_position.X - _origin.X), (int)(_position.Y - _origin.Y - 8), (int)(_icon.Width * factor), 8), Color.Lerp(Color.Red, Color.Green, factor));
 
             }

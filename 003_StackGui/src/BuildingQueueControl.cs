@@ -222,9 +222,10 @@ namespace StackGui
 
 				// draw the boxes
 				int BoxesDrawn;
-				// Draws no more than three boxes, so units beyond the third cannot be seen even
-				// though the selection index can reach them.
-				for (BoxesDrawn = 0, target = _targetUnitbox; BoxesDrawn < readyToBePlaced.Count && BoxesDrawn < 3; target.Y += _unitbox.Height, BoxesDrawn++)
+				// Draws no more than three boxes; past the third unit they show the three that end at
+				// the selected one.
+				int first = Math.Max(0, _selectedReadyUnit - 2);
+				for (BoxesDrawn = 0, target = _targetUnitbox; first + BoxesDrawn < readyToBePlaced.Count && BoxesDrawn < 3; target.Y += _unitbox.Height, BoxesDrawn++)
 				{
 					Rectangle highlightTarget = target;
 					highlightTarget.X += 8;
@@ -232,7 +233,7 @@ namespace StackGui
 					highlightTarget.Height = 68;
 					highlightTarget.Width = 162;
 					
-					if (BoxesDrawn == _selectedReadyUnit)
+					if (first + BoxesDrawn == _selectedReadyUnit)
 					{
 						spriteBatch.Draw (_unitbox, target, _targetUnitColourSelected);
 						spriteBatch.Draw (_highlight, highlightTarget, _highlightRectangle, Color.White);
@@ -246,17 +247,17 @@ namespace StackGui
 
 					// Scales the name to fit 141 pixels; a name 282 pixels wide is drawn at half
 					// size. An empty name measures zero and gives an infinite scale.
-					float scale = (highlightTarget.Width -21) / _font.MeasureString (readyToBePlaced [BoxesDrawn].Name ()).X;
-					spriteBatch.DrawString (_font, readyToBePlaced [BoxesDrawn].Name (), new Vector2 (target.X + 20, target.Y + 13), Color.Black, 0, Vector2.Zero, scale, SpriteEffects.None, 0);
+					float scale = (highlightTarget.Width -21) / _font.MeasureString (readyToBePlaced [first + BoxesDrawn].Name ()).X;
+					spriteBatch.DrawString (_font, readyToBePlaced [first + BoxesDrawn].Name (), new Vector2 (target.X + 20, target.Y + 13), Color.Black, 0, Vector2.Zero, scale, SpriteEffects.None, 0);
 					
-					if (_displayInfo && BoxesDrawn == _selectedReadyUnit)
+					if (_displayInfo && first + BoxesDrawn == _selectedReadyUnit)
 					{
 						Rectangle InfoTarget = new Rectangle(target.Right, target.Y, _infoPane.Width, _infoPane.Height);
 						spriteBatch.Draw(_infoPane, InfoTarget, Color.White);
 						
-						spriteBatch.DrawString(_font, readyToBePlaced[BoxesDrawn].Attack().ToString(), new Vector2(InfoTarget.X + 72, InfoTarget.Y + 22), Color.Black);
-						spriteBatch.DrawString(_font, readyToBePlaced[BoxesDrawn].Defense().ToString(), new Vector2(InfoTarget.X + 72, InfoTarget.Y + 57), Color.Black);
-						spriteBatch.DrawString(_font, readyToBePlaced[BoxesDrawn].Movement().ToString(), new Vector2(InfoTarget.X + 72, InfoTarget.Y + 96), Color.Black);
+						spriteBatch.DrawString(_font, readyToBePlaced[first + BoxesDrawn].Attack().ToString(), new Vector2(InfoTarget.X + 72, InfoTarget.Y + 22), Color.Black);
+						spriteBatch.DrawString(_font, readyToBePlaced[first + BoxesDrawn].Defense().ToString(), new Vector2(InfoTarget.X + 72, InfoTarget.Y + 57), Color.Black);
+						spriteBatch.DrawString(_font, readyToBePlaced[first + BoxesDrawn].Movement().ToString(), new Vector2(InfoTarget.X + 72, InfoTarget.Y + 96), Color.Black);
 					}
 				}
 			}

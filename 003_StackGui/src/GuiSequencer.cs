@@ -82,7 +82,7 @@ namespace StackGui
       // Alpha goes down by 10 per frame, so the fade lasts 26 frames from 255.
       if (_previousSequenceColor.A > 0)
       {
-        spriteBatch.Draw(_previousSequenceTexture, _previousSequenceTarget, _previousSequenceColor);
+        spriteBatch.Draw(_previousSequenceTexture, _previousSequenceTarget, Color.White * (_previousSequenceColor.A / 255f));
         _previousSequenceColor.A = (byte)Math.Max(0, _previousSequenceColor.A - 10);
         _previousSequenceTarget.X += _xinc;
         // The slide speeds up by half each frame, with integer truncation: 10, 15, 22, 33 pixels

@@ -291,7 +291,7 @@ namespace StackGui
                     if (current.IsButtonDown(Buttons.DPadUp) ||
                         current.ThumbSticks.Left.Y > 0.0f)
                     {
-                        if ((int)_mode > (int)Mode.ReturnToGame)
+                        if ((int)_mode > (int)Mode.ReturnToGame && (int)_mode <= (int)Mode.SaveAndExit)
                         {
                             _mode--;
                             SoundManager.Instance().PlaySound("menu_highlight");
@@ -371,10 +371,10 @@ namespace StackGui
                         {
                             if (StorageManager.Instance().HasStorageDevice())
                             {
-                                // This path leaves VoiceOverStage at its default.
                                 SaveGameData s = new SaveGameData();
                                 s.PlayerTag = signedInGamer.Gamertag;
                                 _race.Map.Campaign.populateSaveGame(s);
+                                s.VoiceOverStage = _sequence.currentVoiceOverStage();
                                 s.InMenus = false;
                                 StorageManager.Instance().persistGame(s, StorageManager.SaveType.UserSave);
                                 _mode = Mode.ConfirmGameSavedThenExit;

@@ -155,9 +155,10 @@ namespace StackGui
 
             // Acts on release rather than press, so the press that opened the message cannot also
             // close it.
-            if (buttonJustPressed(Buttons.A) || buttonJustPressed(Buttons.Start))
+            if (buttonJustPressed(Buttons.A) || buttonJustPressed(Buttons.B) || buttonJustPressed(Buttons.Start))
             {
                 _active = false;
+                _microhelp.setTextLineTwo(null, _microHelpLineTwoText);
                 // Only the flags are cleared here; the control itself is still returned, so the
                 // caller has to check IsEnabled or IsActive.
                 Enable(false);

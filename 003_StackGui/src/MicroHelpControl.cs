@@ -495,9 +495,9 @@ namespace StackGui
                 {
                     minimum.X = c._position.X;
                 }
-                if (c._position.Y > minimum.Y)
+                if (c._position.Y + c._height > minimum.Y)
                 {
-                    minimum.Y = c._position.Y;
+                    minimum.Y = c._position.Y + c._height;
                 }
             }
             _microhelpbackgroundRect.X = (int)minimum.X;

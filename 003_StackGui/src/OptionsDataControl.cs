@@ -179,14 +179,17 @@ namespace StackGui
             _current = current;
             _previous = previous;
 
-            bool left = buttonJustPressed(Buttons.DPadLeft);
-            bool right = buttonJustPressed(Buttons.DPadRight);
-            bool up = buttonJustPressed(Buttons.DPadUp);
-            bool down = buttonJustPressed(Buttons.DPadDown);
+            bool left = current.IsButtonDown(Buttons.DPadLeft) && previous.IsButtonUp(Buttons.DPadLeft);
+            bool right = current.IsButtonDown(Buttons.DPadRight) && previous.IsButtonUp(Buttons.DPadRight);
+            bool up = current.IsButtonDown(Buttons.DPadUp) && previous.IsButtonUp(Buttons.DPadUp);
+            bool down = current.IsButtonDown(Buttons.DPadDown) && previous.IsButtonUp(Buttons.DPadDown);
 
-
-            // Held D-pad or stick repeats every 0.2 seconds, on top of single presses picked up on
-            // release; only one direction counts per repeat.
+            // A D-pad press counts once, when it goes down, and restarts the repeat delay; held
+            // D-pad or stick then repeats every 0.2 seconds; only one direction counts per repeat.
+            if (left || right || up || down)
+            {
+                _lastUpdateTime = gameTime.TotalGameTime;
+            }
             if (((gameTime.TotalGameTime - _lastUpdateTime)).TotalSeconds > 0.2)
             {
 

@@ -192,12 +192,16 @@ namespace StackGui
             _current = current;
             _previous = previous;
 
-            // A just-pressed button counts here as a release (up now, down last frame), so a tap
-            // registers when the button is let go.
-            bool left = buttonJustPressed(Buttons.DPadLeft);
-            bool right = buttonJustPressed(Buttons.DPadRight);
-            bool up = buttonJustPressed(Buttons.DPadUp);
-            bool down = buttonJustPressed(Buttons.DPadDown);
+            // A D-pad press counts once, when it goes down, and restarts the repeat delay, so a
+            // tap is not counted again by the repeat or on release.
+            bool left = current.IsButtonDown(Buttons.DPadLeft) && previous.IsButtonUp(Buttons.DPadLeft);
+            bool right = current.IsButtonDown(Buttons.DPadRight) && previous.IsButtonUp(Buttons.DPadRight);
+            bool up = current.IsButtonDown(Buttons.DPadUp) && previous.IsButtonUp(Buttons.DPadUp);
+            bool down = current.IsButtonDown(Buttons.DPadDown) && previous.IsButtonUp(Buttons.DPadDown);
+            if (left || right || up || down)
+            {
+                _lastUpdateTime = gameTime.TotalGameTime;
+            }
 
             // filter out multiple button presses by repeat delay
             if ((gameTime.TotalGameTime - _lastUpdateTime).TotalSeconds > 0.2)
@@ -238,8 +242,7 @@ namespace StackGui
                         down = true;
                     }
                 }
-                // The timer restarts even when nothing is held, so a press counts at once only if
-                // 0.2 s have passed since the last check.
+                // The timer restarts even when nothing is held; a press has already counted above.
                 _lastUpdateTime = gameTime.TotalGameTime;
             }
 

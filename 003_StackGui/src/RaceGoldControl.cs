@@ -71,9 +71,8 @@ namespace StackGui
                 scale = _background.Width / size.X;
             }
 
-            // Centres on the unscaled width and places the text just below the background, so
-            // scaled-down text sits left of centre.
-            _goldPosition  = new Vector2(_targetBackground.Center.X - (size.X / 2), _targetBackground.Bottom);
+            // Centres on the scaled width and places the text just below the background.
+            _goldPosition  = new Vector2(_targetBackground.Center.X - (size.X * scale / 2), _targetBackground.Bottom);
             _goldPositionShadow = new Vector2(_goldPosition.X + 1 , _goldPosition.Y + 1);
 
             // Shadow goes first, one pixel down and right, so the white text drawn next lands on
@@ -98,7 +97,7 @@ namespace StackGui
 
         public bool IsEnabled()
         {
-            return true;
+            return _enabled;
         }
 
         public void Enable(bool newValue)

@@ -102,6 +102,7 @@ namespace StackGui
             Vector2 position = new Vector2(_targetRectangle.X+32, _targetRectangle.Y+32);
 
             _startDisplay = 0;
+            _currentSelection = 0;
 
             // May be null; every later use of _savedGames checks for that.
             _savedGames = StorageManager.Instance().signedInGamerSavedGames();

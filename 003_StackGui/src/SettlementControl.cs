@@ -591,10 +591,19 @@ namespace StackGui
                         if (_selectionOnNewRecruits && !_selectionOnUpgrades && _recruiting.Count > 0)
                         {
                             _selectionOnNewRecruits = false;
+                            // Both queues share one index, so it is clamped to this queue.
+                            if (_currentRecruitingSelection >= _recruiting.Count)
+                            {
+                                _currentRecruitingSelection = _recruiting.Count - 1;
+                            }
                             setBuildPieceText(gameTime);
                         } else if (_selectionOnNewRecruits && _selectionOnUpgrades && _upgrading.Count > 0)
                         {
                             _selectionOnNewRecruits = false;
+                            if (_currentRecruitingSelection >= _upgrading.Count)
+                            {
+                                _currentRecruitingSelection = _upgrading.Count - 1;
+                            }
                             setBuildPieceText(gameTime);
                         }
                     } else if (_mode == State.ShowInfo)
@@ -704,6 +713,7 @@ namespace StackGui
                         _currentSelection = 0;
                         _currentRecruitingSelection = 0;
                         _selectionOnNewRecruits = true;
+                        _selectionOnUpgrades = false;
                         setBuildPieceText(gameTime);
                     }
                 }
@@ -1073,12 +1083,12 @@ namespace StackGui
                     return;
                 }
                 PieceUpgradeSettings ps = _piece.AvailableUpgrades[_currentSelection].Settings;
-                // The affordability check comes before hasUpgrade, so the "already has" message
-                // shows only when the race cannot upgrade.
-                if (_race.IsAbleToUpgrade(ps))
+                // An upgrade already owned or queued gets the "already has" message, whatever the
+                // gold, as A does nothing for it.
+                if (_race.IsAbleToUpgrade(ps) && !_piece.hasUpgrade(ps) && !hasMatchingBuildQueueEntry(ps))
                 {
                     setText(gameTime, String.Format("|(A)| to upgrade {0} with {1} [|(Gold)|{2}] |(B)| to close menu", _piece.Name(), ps.Name, ps.UpgradeCost));
-                } else if (_piece.hasUpgrade(ps))
+                } else if (_piece.hasUpgrade(ps) || hasMatchingBuildQueueEntry(ps))
                 {
                     setText(gameTime, String.Format("{0} already has {1} |(B)| to close menu", _piece.Name(), ps.Name));
                 }

@@ -120,10 +120,9 @@ namespace StackGui
                         controlRect = _mapRenderer.ControlRectangle;
                         break;
                 }
-                // Integer division: the highlight is scaled to twice the control's size in whole
-                // steps only. For example, a 300-pixel control and a 256-pixel texture give
-                // 600/256 = 2.
-                Vector2 scale = new Vector2(2 * controlRect.Width / _highlight.Width, 2 * controlRect.Height / _highlight.Height);
+                // The highlight is scaled to twice the control's size. For example, a 300-pixel
+                // control and a 256-pixel texture give 600/256 = 2.34.
+                Vector2 scale = new Vector2(2f * controlRect.Width / _highlight.Width, 2f * controlRect.Height / _highlight.Height);
                 Vector2 controlPos = new Vector2(controlRect.Center.X, controlRect.Center.Y);
 
                 spriteBatch.Draw( _highlight, controlPos, null, Color.White, _rotation, _origin, scale, SpriteEffects.None, 0);
@@ -362,7 +361,7 @@ namespace StackGui
 
         private bool _enabled = true;
         public bool IsEnabled() {
-            return true;
+            return _enabled;
         }
         public void Enable(bool newValue)
         {
