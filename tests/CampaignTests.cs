@@ -90,19 +90,9 @@ namespace StackTests
         public void AnAttackIsFoughtOutWithTheDiceAndItsResultShown()
         {
             GameHarness h = GameHarness.Start();
-            IngameSequence seq = startMap(h, "Campaigns/Tutorial", MenuSettings.FlowControl.TutorialCampaignMoveAndAttack);
+            Piece zombie = spearmenAttack(h, out IngameSequence seq);
             Map m = map(seq);
-            endTurn(h, m);
-            Piece zombie = m.AIRace().Piece.First(p => !p.IsSettlement);
-            zombie.assignTo(m.hex(2, 0));
             List<Piece> spearmen = m.hex(1, 0).Occupants.ToList();
-            // Two buttons for the voice-over's lines, select the spearmen, one for its next line.
-            h.Press(Buttons.B);
-            h.Press(Buttons.B);
-            h.Press(Buttons.A);
-            h.Press(Buttons.A);
-            cursorTo(h, 2, 0);
-            h.Press(Buttons.A);
             Assert.True(m.HumanRace().isAttacking);
             // A skips the dice tumbling.
             h.Press(Buttons.A);
@@ -120,35 +110,23 @@ namespace StackTests
         public void TheLastCombatTurnsDiceAreResolvedBeforeTheBattleEnds()
         {
             GameHarness h = GameHarness.Start();
-            IngameSequence seq = startMap(h, "Campaigns/Tutorial", MenuSettings.FlowControl.TutorialCampaignMoveAndAttack);
-            Map m = map(seq);
-            endTurn(h, m);
-            m.AIRace().Piece.First(p => !p.IsSettlement).assignTo(m.hex(2, 0));
-            h.Press(Buttons.B);
-            h.Press(Buttons.B);
-            h.Press(Buttons.A);
-            h.Press(Buttons.A);
-            cursorTo(h, 2, 0);
-            h.Press(Buttons.A);
+            spearmenAttack(h, out IngameSequence seq);
             object battle = GameHarness.Field(GameHarness.Field(seq, "_mapRenderer"), "_attackAnimation");
-            Func<string> stage = () => GameHarness.Field(battle, "_stage").ToString();
+            void until(string stage)
+            {
+                for (int i = 0; i < 3000 && GameHarness.Field(battle, "_stage").ToString() != stage; i++)
+                {
+                    h.Frames(1);
+                }
+            }
             Func<int> health = () => new[] { "_attackerIcons", "_defenderIcons" }
                 .Sum(side => ((System.Collections.IEnumerable)GameHarness.Field(battle, side)).Cast<object>().Sum(pd => (int)GameHarness.Field(pd, "_health")));
-            for (int i = 0; i < 3000 && stage() != "DiceTumbling"; i++)
-            {
-                h.Frames(1);
-            }
+            until("DiceTumbling");
             // The first exchange becomes the turn before the last.
             battle.GetType().GetField("_turnCount", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(battle, 26);
-            for (int i = 0; i < 3000 && stage() != "MoveAndFight"; i++)
-            {
-                h.Frames(1);
-            }
+            until("MoveAndFight");
             int before = health();
-            for (int i = 0; i < 3000 && stage() != "Finished"; i++)
-            {
-                h.Frames(1);
-            }
+            until("Finished");
             Assert.True(health() < before);
         }
 
@@ -260,6 +238,27 @@ namespace StackTests
             h.Sequence = seq;
             h.Frames(3);
             return seq;
+        }
+
+        /// <summary>
+        /// On the first tutorial map, after a turn, the spearmen at (1,0) attack an undead piece
+        /// put at (2,0); returns that piece.
+        /// </summary>
+        private static Piece spearmenAttack(GameHarness h, out IngameSequence seq)
+        {
+            seq = startMap(h, "Campaigns/Tutorial", MenuSettings.FlowControl.TutorialCampaignMoveAndAttack);
+            Map m = map(seq);
+            endTurn(h, m);
+            Piece zombie = m.AIRace().Piece.First(p => !p.IsSettlement);
+            zombie.assignTo(m.hex(2, 0));
+            // Two buttons for the voice-over's lines, select the spearmen, one for its next line.
+            h.Press(Buttons.B);
+            h.Press(Buttons.B);
+            h.Press(Buttons.A);
+            h.Press(Buttons.A);
+            cursorTo(h, 2, 0);
+            h.Press(Buttons.A);
+            return zombie;
         }
 
         private static void endTurn(GameHarness h, Map m)
