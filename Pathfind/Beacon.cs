@@ -209,13 +209,12 @@ namespace Pathfind
 			foreach (Arc arc in _arcs)
 			{
 				// check each arc in turn
-				Arc joiningArc=arc;
-				Beacon fromBeacon=joiningArc.fromBeacon();
-				Beacon toBeacon=joiningArc.toBeacon();
+				Beacon fromBeacon=arc.fromBeacon();
+				Beacon toBeacon=arc.toBeacon();
 				if ((fromBeacon==this && toBeacon==otherBeacon) ||
 					(toBeacon==this && fromBeacon==otherBeacon))
 				{
-					foundArc=joiningArc;
+					foundArc=arc;
 					break;
 				}
 			}

@@ -83,7 +83,7 @@ namespace Pathfind
 			// construct a pathfind and get it to perform a pathfind "immediately", i.e. within 100ms
 			Pathfinder pathfind=new Pathfinder(this, from, to, minRadius);
 			// Update ignores the time budget, so this always finishes the search before returning.
-			pathfind.update((double)(100));
+			pathfind.update(100);
 			return pathfind;
 		}   
 		

@@ -267,14 +267,14 @@ namespace Pathfind
 				// mark the beacon with the shortest seen route to get here so far, thereby
 				// updating its estimated route-via-here cost (saving the beacon we came here
 				// from as PathFindPreviousBeacon)
-				float oldEstimate=0;
+				float costSaving=0;
 				Beacon.PathFindState state=neighbour.pathFindState;
 				if (state!=Beacon.PathFindState.UNVISITED)
 				{
 					// Positive means the new route is cheaper by this amount; e.g. old 50, new 42
 					// gives 8, which is passed on as the saving for a closed beacon.
-					oldEstimate=neighbour.pathFindCostToHere()-thisBeaconDistance;
-					if (oldEstimate<=0.0)
+					costSaving=neighbour.pathFindCostToHere()-thisBeaconDistance;
+					if (costSaving<=0.0)
 					{
 						// this beacon already has a shorter route to here, so no need
 						// to do anything
@@ -315,7 +315,7 @@ namespace Pathfind
 					// the beacon was closed, but we found a better way to get here...
 					// we'll claw back the performance loss by propagating our estimate
 					// savings into subsequent beacons
-					propogateCostSaving(neighbour, oldEstimate);
+					propagateCostSaving(neighbour, costSaving);
 				}
 			}
 			
@@ -333,14 +333,14 @@ namespace Pathfind
 			// just reorder the specified open beacon so that the list is
 			// properly ordered again by pathFindTotalEstimate()
 			float newEstimate=beacon.pathFindTotalEstimate();
-			bool foundOldPosition=false;
+			bool foundNewPosition=false;
 			int newPosition=openBeacons_.Count;
 			for (int iterator=0; iterator!=openBeacons_.Count; iterator++)
 			{
 				Beacon currentBeacon=openBeacons_[iterator];
 				if (currentBeacon==beacon)
 				{
-					if (!foundOldPosition)
+					if (!foundNewPosition)
 					{
 						// the beacon is already in the correct position, so do nothing
 						break;
@@ -356,10 +356,10 @@ namespace Pathfind
 				}
 				
 				// perform a test on the finding of the new position as it is cheap
-				if (foundOldPosition==false && currentBeacon.pathFindTotalEstimate()>=newEstimate)
+				if (foundNewPosition==false && currentBeacon.pathFindTotalEstimate()>=newEstimate)
 				{
 					// we've found the position where the altered beacon should be
-					foundOldPosition=true;
+					foundNewPosition=true;
 					newPosition=iterator;
 				}
 			}
@@ -371,7 +371,7 @@ namespace Pathfind
 		/// predecessor from an earlier search also match the predecessor test, so only closed
 		/// beacons recurse.
 		/// </summary>
-		private void propogateCostSaving(Beacon beacon, float costSaving)
+		private void propagateCostSaving(Beacon beacon, float costSaving)
 		{
 			// we want to propagate a cost saving advantage (i.e. a reduction in our estimate
 			// as to how far it is from this beacon back to the start) back to all downstream
@@ -399,7 +399,7 @@ namespace Pathfind
 							// improved the estimate supplied through this beacon, we want to
 							// repropagate downstream again to update any downstream estimate
 							// accordingly
-							propogateCostSaving(neighbour, costSaving);
+							propagateCostSaving(neighbour, costSaving);
 						}
 						else
 						{
