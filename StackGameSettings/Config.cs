@@ -47,19 +47,19 @@ namespace StackGameSettings
         {
             switch (c)
             {
-                case HexSettings.RaceColour.Red:
+                case RaceColour.Red:
                     {
                         if (!dice) return Color.Red; else return Color.Tomato;
                     }
-                case HexSettings.RaceColour.Blue:
+                case RaceColour.Blue:
                     {
                         if (!dice) return Color.Blue; else return Color.LightBlue;
                     }
-                case HexSettings.RaceColour.Green:
+                case RaceColour.Green:
                     {
                         if (!dice) return Color.Green; else return Color.LightGreen;
                     }
-                case HexSettings.RaceColour.Yellow:
+                case RaceColour.Yellow:
                     {
                         if (!dice) return Color.Yellow; else return Color.Khaki;
                     }
