@@ -137,7 +137,7 @@ namespace StackLog
                     int power = h.status().Power;
                     // An immediate threat is a bordering enemy hex whose power times 1.2 exceeds
                     // ours; for example power 9 gives 10.8, which beats 10.
-                    if ((float)power * 1.2f > ourPower && !immediateThreat && h.IsBorderHex(_location))
+                    if (power * 1.2f > ourPower && !immediateThreat && h.IsBorderHex(_location))
                     {
                         immediateThreat = true;
                     }
@@ -330,18 +330,18 @@ namespace StackLog
         /// </summary>
         private void chooseRecruitment(RecruitmentChoice choice)
         {
-            List<PieceSettings> races = _location.status().Settlement.racialAbleToRecruit().ToList();
-            races.Sort(
+            List<PieceSettings> recruitable = _location.status().Settlement.racialAbleToRecruit().ToList();
+            recruitable.Sort(
                 delegate(PieceSettings x, PieceSettings y) 
                 { return y.RecruitmentCost.CompareTo(x.RecruitmentCost);});
 
             if (choice == RecruitmentChoice.CheapestBest)
             {
-                races.Reverse();
+                recruitable.Reverse();
             }
 
             bool addedToQueue = false;
-            races.ForEach(
+            recruitable.ForEach(
                 ps =>
                 {
                     if (!addedToQueue)
@@ -380,13 +380,13 @@ namespace StackLog
             bool foundAction = false;
             if (_targetHex != _location)
             {
-                foreach (Piece empty in _piecesThatCanMove)
+                foreach (Piece piece in _piecesThatCanMove)
                 {
-                    empty.TargetLocation = _targetHex;
-                    if (empty.hasTargetLocation() && empty.IsAbleToMove())
+                    piece.TargetLocation = _targetHex;
+                    if (piece.hasTargetLocation() && piece.IsAbleToMove())
                     {
                         Hex failedHex = null;
-                        if (!empty.moveTowardsTargetLocation(ref failedHex))
+                        if (!piece.moveTowardsTargetLocation(ref failedHex))
                         {
                             //  wasn't able to move there, is there an enemy there?
                             if (failedHex != null)
@@ -401,7 +401,7 @@ namespace StackLog
                                     }
 
                                     bool allCanAttack = true;
-                                    foreach (Piece p in empty.Location.Occupants)
+                                    foreach (Piece p in piece.Location.Occupants)
                                     {
                                         if (!p.canAttack())
                                         {
@@ -411,14 +411,14 @@ namespace StackLog
                                     }
                                     if (allCanAttack && !_race.isAttacking)
                                     {
-                                        _race.beginAttack(empty.Location.Occupants, failedHex.Occupants);
+                                        _race.beginAttack(piece.Location.Occupants, failedHex.Occupants);
                                         foundAction = true;
                                     }
                                     break;
                                 }
-                                else if (_race.Map.TurnCount - empty.LastMovedTurn > 1)
+                                else if (_race.Map.TurnCount - piece.LastMovedTurn > 1)
                                 {
-                                    empty.DisableAllyOccupiedBeaconsOnNextPathfind = true;
+                                    piece.DisableAllyOccupiedBeaconsOnNextPathfind = true;
                                 }
                                 else
                                 {
@@ -428,7 +428,7 @@ namespace StackLog
                         }
                         else
                         {
-                            foundAction |= empty.IsAbleToMove();
+                            foundAction |= piece.IsAbleToMove();
                         }
                     }
                 }
