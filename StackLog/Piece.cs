@@ -183,19 +183,19 @@ namespace StackLog
 		/// any restored upgrades.
 		/// </summary>
 		public Piece(PieceSettings settings, Race race,
-					 Dictionary<Race,List<PieceSettings>> atr,
-					 List<PieceUpgrade> au, Dictionary<string, PieceUpgradeSettings> dictPus,
+					 Dictionary<Race,List<PieceSettings>> ableToRecruit,
+					 List<PieceUpgrade> allUpgrades, Dictionary<string, PieceUpgradeSettings> dictPus,
 				     PieceSaveGameData psgd) {
 			_location = null;
 			_race = race;
 			_settings = settings;
 			_alive = true;
-			_ableToRecruit = atr;
+			_ableToRecruit = ableToRecruit;
 			_dictionaryOfPus = dictPus;
 			_recruiting = new List<BuildQueueEntry> (10);
 			_upgrading = new List<BuildQueueUpgradeEntry> (10);
 			_upgrades = new List<PieceUpgrade> (10);
-			_allUpgrades = au;
+			_allUpgrades = allUpgrades;
 			_health = settings.Health;
 			_startingHealth = _health;
 			foreach (PieceUpgrade pu in _allUpgrades) {
@@ -208,8 +208,8 @@ namespace StackLog
 			computeAvailableRacialAbleToRecruit ();
 		}
 
-		private PieceSettings findSettingsNameMatch(List<PieceSettings> lps, string name) {
-			foreach (PieceSettings ps in lps) {
+		private PieceSettings findSettingsNameMatch(List<PieceSettings> candidates, string name) {
+			foreach (PieceSettings ps in candidates) {
 				if (ps.Name == name) {
 					return ps;
 				}
@@ -292,8 +292,8 @@ namespace StackLog
 				bool prereqSatisfied = !hasUpgrade(pu.Settings);
 				if (prereqSatisfied && pu.Settings.PrerequisiteUpgrades != null) {
 					bool passed = true;
-					foreach (string str in pu.Settings.PrerequisiteUpgrades) {
-						if (!hasUpgrade(_dictionaryOfPus[str])) {
+					foreach (string prerequisiteName in pu.Settings.PrerequisiteUpgrades) {
+						if (!hasUpgrade(_dictionaryOfPus[prerequisiteName])) {
 							passed = false;
 							break;
 						}
@@ -391,23 +391,22 @@ namespace StackLog
 
 		public int Attack() {
 			int att = _settings.Attack;
-			foreach (PieceUpgrade puAttr in _upgrades) {
-				att += puAttr.Settings.Attack;
+			foreach (PieceUpgrade pu in _upgrades) {
+				att += pu.Settings.Attack;
 			}
 			return att;
 		}
 
 		public int Defense() {
 			int def = _settings.Defense;
-			foreach (PieceUpgrade puAttr in _upgrades) {
-				def += puAttr.Settings.Defense;
+			foreach (PieceUpgrade pu in _upgrades) {
+				def += pu.Settings.Defense;
 			}
 			return def;
 		}
 
 		public int Movement() {
-			int mov = _settings.Movement;
-			return mov;
+			return _settings.Movement;
 		}
 
 		public string Name() {
@@ -635,7 +634,6 @@ namespace StackLog
 		/// </summary>
 		public void instantiateNewUpgrades() {
 			List<BuildQueueUpgradeEntry> removeList = new List<BuildQueueUpgradeEntry>(10);
-			int generatedDone = 0;
 			foreach (BuildQueueUpgradeEntry bqu in _upgrading) {
 				bqu.AmountBuilt++;
 
@@ -644,7 +642,6 @@ namespace StackLog
 					computeAvailableUpgrades ();
 					computeAvailableRacialAbleToRecruit ();
 					removeList.Add (bqu);
-					generatedDone++;
 				}
 			}
 			foreach (BuildQueueUpgradeEntry bqu in removeList) {
@@ -657,8 +654,8 @@ namespace StackLog
 		/// </summary>
 		public float DefenseMultiplier() {
 			float mult = _settings.DefenseMultiplier;
-			foreach (PieceUpgrade puucp in _upgrades) {
-				mult *= puucp.Settings.DefenseMultiplier;
+			foreach (PieceUpgrade pu in _upgrades) {
+				mult *= pu.Settings.DefenseMultiplier;
 			}
 			return mult;
 		}
@@ -666,8 +663,8 @@ namespace StackLog
 		/// True for upgrades on offer and for those already owned.
 		/// </summary>
 		public bool IsAllowedUpgradeForPiece(PieceUpgradeSettings pus) {
-			foreach (PieceUpgrade availability in _availableUpgrades) {
-				if (availability.Settings == pus) {
+			foreach (PieceUpgrade pu in _availableUpgrades) {
+				if (pu.Settings == pus) {
 					return true;
 				}
 			}
@@ -690,8 +687,8 @@ namespace StackLog
 			List<PieceUpgrade> ret = new List<PieceUpgrade>(10);
 			foreach (PieceUpgrade pu in _allUpgrades) {
 				if (pu.Settings.PrerequisiteUpgrades != null) {
-					foreach (string str in pu.Settings.PrerequisiteUpgrades) {
-						if (_dictionaryOfPus[str] == p.Settings) {
+					foreach (string prerequisiteName in pu.Settings.PrerequisiteUpgrades) {
+						if (_dictionaryOfPus[prerequisiteName] == p.Settings) {
 							ret.Add(pu);
 							break;
 						}
