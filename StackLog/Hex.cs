@@ -51,7 +51,7 @@ namespace StackLog
             _deadOccupants = new List<Piece>(10);
             _map = map;
             // The starting owner comes from the hex colour in the settings and can be null, which
-            // OwnedByColour reports as NEUTRAL.
+            // OwnedByColour reports as NONE.
             _ownedBy = map.convertColourToRace(_settings.Colour);
             _x = x;
             _y = y;
@@ -151,12 +151,12 @@ namespace StackLog
             }
             // An empty hex, or one whose total attack is zero, ends with zero power.
             _occupancyStatus.Power *= _occupancyStatus.Attack;
-            // Every race sees every hex by default; only DARK terrain limits visibility.
+            // Every race sees every hex by default; only Forest terrain limits visibility.
             for (int raceIndex = 0; raceIndex != (int)HexSettings.RaceColour.MAX; ++raceIndex)
             {
                 _occupancyStatus.IsVisibleTo((HexSettings.RaceColour)raceIndex, true);
             }
-            // On DARK terrain a human race always sees the hex, while a computer race sees it only
+            // On Forest terrain a human race always sees the hex, while a computer race sees it only
             // when it holds an adjacent hex.
             if (_settings.Terrain == HexSettings.TerrainType.Forest)
             {
@@ -176,7 +176,7 @@ namespace StackLog
                         }
                     }
                 }
-                // The race that occupies a dark hex always sees it, whatever the neighbour check
+                // The race that occupies a forest hex always sees it, whatever the neighbour check
                 // gave.
                 if (_occupancyStatus.IsOccupied)
                 {
@@ -415,11 +415,11 @@ namespace StackLog
         public bool IsMoveAllowed(int x, int y)
         {
             bool retVal = false;
-            foreach (Hex testDirection in _borderHex)
+            foreach (Hex neighbour in _borderHex)
             {
-                if (testDirection != null && testDirection.X == x && testDirection.Y == y)
+                if (neighbour != null && neighbour.X == x && neighbour.Y == y)
                 {
-                    retVal = testDirection.IsMoveAllowed();
+                    retVal = neighbour.IsMoveAllowed();
                     break;
                 }
             }
