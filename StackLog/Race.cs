@@ -25,7 +25,7 @@ namespace StackLog
         Color _renderColor;
         Color _renderUnableToMoveColor;
         Color _diceColor;
-        StackGameSettings.MapSettings.PlayerType _playerType;
+        MapSettings.PlayerType _playerType;
         Map _map;
         List<WinCondition> _winCondition;
         int _gold;
@@ -64,7 +64,7 @@ namespace StackLog
         public HexSettings.RaceColour Colour { get { return _colour; } }
         public MapSettings.PlayerType PlayerType { get { return _playerType; } }
 
-		public Race(HexSettings.RaceColour raceColour, StackGameSettings.MapSettings.PlayerType playerType, Map map, IStrategy strategy,RaceSaveGameData rsgd)
+		public Race(HexSettings.RaceColour raceColour, MapSettings.PlayerType playerType, Map map, IStrategy strategy,RaceSaveGameData rsgd)
 		{
             _colour = raceColour;
             _renderColor = HexSettings.getRenderColorFromColour(_colour, false);
@@ -197,7 +197,7 @@ namespace StackLog
                                 foreach (Race r in _map.Race)
                                     if (r != this && !r.isAlly(this) && r.hasPiecesLeft())
                                         enemyLeft = true;
-_hasWon = !(enemyLeft);
+_hasWon = !enemyLeft;
 								break;
 							case MapSettings.WinCondition.NoEnemyHexes:
 								_hasWon = (otherRace().remainingHexCount() == 0);
@@ -354,14 +354,14 @@ _hasWon = !(enemyLeft);
             return _gold >= ps.RecruitmentCost && ps.CanBeRecruited;
 		}
 
-		public void removeGold(int p)
+		public void removeGold(int amount)
 		{
-            _gold -= p;
+            _gold -= amount;
 		}
 
-        public void addGold(int p)
+        public void addGold(int amount)
         {
-            _gold += p;
+            _gold += amount;
         }
 
 		/// <summary>
@@ -392,7 +392,7 @@ _hasWon = !(enemyLeft);
             return _gold >= ps.UpgradeCost;
 		}
 
-        internal void addActionWithCondition(StackGameSettings.MapSettings.Action action)
+        internal void addActionWithCondition(MapSettings.Action action)
         {
             Condition c = new Condition(this, action.Condition);
             Action a = new Action(c, action);
@@ -472,9 +472,9 @@ _hasWon = !(enemyLeft);
             return _hasDetectedTheEnemy;
         }
 
-        internal void detectedTheEnemy(bool p)
+        internal void detectedTheEnemy(bool detected)
         {
-            _hasDetectedTheEnemy = p;
+            _hasDetectedTheEnemy = detected;
         }
 
         internal void setHasWon()
