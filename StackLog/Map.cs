@@ -770,8 +770,8 @@ namespace StackLog
         }
 
         /// <summary>
-        /// Among all barrow hexes, one chosen at random gives gold when a piece moves there. Every
-        /// other barrow sets a variable instead. With no barrows, no actions are added.
+        /// Among all barrow hexes, one chosen at random gives the win when a piece moves there. Every
+        /// other barrow shows a message instead. With no barrows, no actions are added.
         /// </summary>
         internal void createSpecialBarrowHexConditions(Race r)
         {            
@@ -780,7 +780,7 @@ namespace StackLog
             {
                 for (int y = 0; y != Height; ++y)
                 {
-                    if (hex(x, y).Terrain == StackGameSettings.HexSettings.TerrainType.Barrow)
+                    if (hex(x, y).Terrain == HexSettings.TerrainType.Barrow)
                     {
                         hexes.Add(hex(x, y));
                     }
@@ -789,41 +789,41 @@ namespace StackLog
             if (hexes.Count > 0)
             {
                 Hex winner = hexes[_random.Next(hexes.Count)];            
-                StackGameSettings.MapSettings.Condition c1 = new StackGameSettings.MapSettings.Condition()
+                MapSettings.Condition winCondition = new MapSettings.Condition()
                 {
-                    CheckType = StackGameSettings.MapSettings.Condition.Check.HexOwned,
+                    CheckType = MapSettings.Condition.Check.HexOwned,
                     XValue = winner.X,
                     YValue = winner.Y
                 };
-                StackGameSettings.MapSettings.Action a1 = new StackGameSettings.MapSettings.Action()
+                MapSettings.Action winAction = new MapSettings.Action()
                 {
-                    ActionToApply = StackGameSettings.MapSettings.Action.ActionType.SignalWin,
-                    Condition = c1,
-                    WithMessage = new StackGameSettings.MapSettings.Action.MessageToUser()
+                    ActionToApply = MapSettings.Action.ActionType.SignalWin,
+                    Condition = winCondition,
+                    WithMessage = new MapSettings.Action.MessageToUser()
                     {
                         Text = "You found it!",
                         Sound = "magic_birth"
                     }
                 };
-                r.addActionWithCondition(a1);
-                // The chosen hex is removed so that it gets only the gold action.
+                r.addActionWithCondition(winAction);
+                // The chosen hex is removed so that it gets only the win action.
                 hexes.Remove(winner);
                 foreach (Hex h in hexes)
                 {
-                    StackGameSettings.MapSettings.Condition c2 = new StackGameSettings.MapSettings.Condition()
+                    MapSettings.Condition messageCondition = new MapSettings.Condition()
                     {
-                        CheckType = StackGameSettings.MapSettings.Condition.Check.HexOwned,
+                        CheckType = MapSettings.Condition.Check.HexOwned,
                         XValue = h.X,
                         YValue = h.Y
                     };
-                    StackGameSettings.MapSettings.Action a2 = new StackGameSettings.MapSettings.Action()
+                    MapSettings.Action messageAction = new MapSettings.Action()
                     {
-                        ActionToApply = StackGameSettings.MapSettings.Action.ActionType.DisplayUserMessage,
-                        Condition = c2,
+                        ActionToApply = MapSettings.Action.ActionType.DisplayUserMessage,
+                        Condition = messageCondition,
                         SetVariableTrue = "It isn't here. Keep looking!",
                         SetVariableFalse = "spell_run_out"
                     };
-                    r.addActionWithCondition(a2);
+                    r.addActionWithCondition(messageAction);
                 }
             }            
         }
