@@ -191,7 +191,7 @@ namespace StackLog
         }
 
         /// <summary>
-        /// None yields no strategy object. Any value not handled here throws.
+        /// Null yields no strategy object. Any value not handled here throws.
         /// </summary>
         public IStrategy createAppropriateStrategy(MapSettings.Strategy strategy)
         {
@@ -221,16 +221,15 @@ namespace StackLog
                 r.statistics(rsgd.Statistics);
                 // In each race, pieces whose settings allow them to be destroyed in an attack are
                 // held back. They are placed on their hexes only after that race's other pieces.
-                List<PieceSaveGameData> watchTowersForLast = new List<PieceSaveGameData>(rsgd.Piece.Count);
+                List<PieceSaveGameData> unitsForLast = new List<PieceSaveGameData>(rsgd.Piece.Count);
                 foreach (PieceSaveGameData psgd in rsgd.Piece)
                 {
                     // Saved pieces are matched by the settings' Name, not by the content path used
                     // as the dictionary key. First throws if no loaded setting has that name.
-                    KeyValuePair<string, PieceSettings> kvp = _pieceSetting.Where(kvp1 => kvp1.Value.Name == psgd.SettingsName).First();
-                    PieceSettings ps = kvp.Value;
+                    PieceSettings ps = _pieceSetting.Where(entry => entry.Value.Name == psgd.SettingsName).First().Value;
                     if (ps.CanBeDestroyedInAttack)
                     {
-                        watchTowersForLast.Add(psgd);
+                        unitsForLast.Add(psgd);
                     }
                     else
                     {
@@ -238,10 +237,9 @@ namespace StackLog
                         createPiece(ps, r, location, psgd);
                     }
                 }
-                foreach (PieceSaveGameData psgd in watchTowersForLast)
+                foreach (PieceSaveGameData psgd in unitsForLast)
                 {
-                    KeyValuePair<string, PieceSettings> kvp = _pieceSetting.Where(kvp1 => kvp1.Value.Name == psgd.SettingsName).First();
-                    PieceSettings ps = kvp.Value;
+                    PieceSettings ps = _pieceSetting.Where(entry => entry.Value.Name == psgd.SettingsName).First().Value;
                     Hex location = hex(psgd.X, psgd.Y);
                     createPiece(ps, r, location, psgd);
                 }
@@ -273,27 +271,27 @@ namespace StackLog
                     if (raceRef != null)
                     {
                         List<PieceSettings> listPieceSettings = new List<PieceSettings>(kvp.Value.Count);
-                        foreach (string s in kvp.Value)
+                        foreach (string piecePath in kvp.Value)
                         {
-                            listPieceSettings.Add(_pieceSetting[s]);
+                            listPieceSettings.Add(_pieceSetting[piecePath]);
                         }
                         dicRsToPsettings.Add(raceRef, listPieceSettings);
                     }
                 }
-                foreach (Race r1 in _race)
+                foreach (Race race in _race)
                 {
-                    if (!dicRsToPsettings.ContainsKey(r1))
+                    if (!dicRsToPsettings.ContainsKey(race))
                     {
-                        dicRsToPsettings.Add(r1, new List<PieceSettings>(0));
+                        dicRsToPsettings.Add(race, new List<PieceSettings>(0));
                     }
                 }
             }
             else
             {
                 dicRsToPsettings = new Dictionary<Race, List<PieceSettings>>(0);
-                foreach (Race r1 in _race)
+                foreach (Race race in _race)
                 {
-                    dicRsToPsettings.Add(r1, new List<PieceSettings>(0));
+                    dicRsToPsettings.Add(race, new List<PieceSettings>(0));
                 }
             }
             {
@@ -315,27 +313,27 @@ namespace StackLog
                                 if (raceRef != null)
                                 {
                                     List<PieceSettings> listPieceSettings = new List<PieceSettings>(kvp.Value.Count);
-                                    foreach (string aString in kvp.Value)
+                                    foreach (string piecePath in kvp.Value)
                                     {
-                                        listPieceSettings.Add(_pieceSetting[aString]);
+                                        listPieceSettings.Add(_pieceSetting[piecePath]);
                                     }
                                     upgradesDicRsToPsettings.Add(raceRef, listPieceSettings);
                                 }
                             }
-                            foreach (Race r1 in _race)
+                            foreach (Race race in _race)
                             {
-                                if (!upgradesDicRsToPsettings.ContainsKey(r1))
+                                if (!upgradesDicRsToPsettings.ContainsKey(race))
                                 {
-                                    upgradesDicRsToPsettings.Add(r1, new List<PieceSettings>(0));
+                                    upgradesDicRsToPsettings.Add(race, new List<PieceSettings>(0));
                                 }
                             }
                         }
                         else
                         {
                             upgradesDicRsToPsettings = new Dictionary<Race, List<PieceSettings>>(0);
-                            foreach (Race r1 in _race)
+                            foreach (Race race in _race)
                             {
-                                upgradesDicRsToPsettings.Add(r1, new List<PieceSettings>(0));
+                                upgradesDicRsToPsettings.Add(race, new List<PieceSettings>(0));
                             }
                         }
                         upgrades.Add(new PieceUpgrade(pusettings, upgradesDicRsToPsettings));
@@ -379,7 +377,7 @@ namespace StackLog
                 {
                     _hex[x][y] = new Hex(_settings.Hexes[x][y], x, y, this);
                     _hex[x][y].Beacon = _graph.addBeacon(new Vector2(x, y), 1);                    
-                    foreach (StackGameSettings.HexSettings.StartingPiece sp in _settings.Hexes[x][y].Pieces)
+                    foreach (HexSettings.StartingPiece sp in _settings.Hexes[x][y].Pieces)
                     {
                         // Hex starting pieces are loaded straight from content by their path
                         // rather than taken from the shared dictionary. They belong to whoever
@@ -461,29 +459,29 @@ namespace StackLog
             Hex hAdjacent = null;          
             int changeX = 0;
             int changeY = 0;
-            bool i_even = ((i % 2) == 0);
+            bool evenColumn = ((i % 2) == 0);
             switch (direction)
             {
                 case Hex.MoveDirection.NORTH:
                     changeY = -1;
                     break;
                 case Hex.MoveDirection.NORTH_EAST:
-                    if (!i_even) changeY = -1;
+                    if (!evenColumn) changeY = -1;
                     changeX = +1;
                     break;
                 case Hex.MoveDirection.NORTH_WEST:
-                    if (!i_even) changeY = -1;
+                    if (!evenColumn) changeY = -1;
                     changeX = -1;
                     break;
                 case Hex.MoveDirection.SOUTH:
                     changeY = +1;
                     break;
                 case Hex.MoveDirection.SOUTH_EAST:
-                    if (i_even) changeY = +1;
+                    if (evenColumn) changeY = +1;
                     changeX = +1;
                     break;
                 case Hex.MoveDirection.SOUTH_WEST:
-                    if (i_even) changeY = +1;
+                    if (evenColumn) changeY = +1;
                     changeX = -1;
                     break;
             }
@@ -711,9 +709,9 @@ namespace StackLog
             }
         }
 
-        internal void addUserMessage(DesiredUserMessage dum)
+        internal void addUserMessage(DesiredUserMessage message)
         {
-            _desiredMessages.Add(dum);            
+            _desiredMessages.Add(message);            
         }
 
         public bool hasUserMessage()
@@ -832,10 +830,10 @@ namespace StackLog
         /// Collects hexes reached by stepping through neighbours up to the given depth. A depth of
         /// 0 returns an empty list.
         /// </summary>
-        internal List<Hex> hexesWithinRadius(Hex location, int p)
+        internal List<Hex> hexesWithinRadius(Hex location, int radius)
         {
             List<Hex> ret = new List<Hex>(10);
-            recursiveAddHexesWithinRadius(ret, location, p);
+            recursiveAddHexesWithinRadius(ret, location, radius);
             return ret;
         }
 
