@@ -12,7 +12,7 @@ namespace StackLog
 		/// </summary>
 		public static Hex findNearestSettlementWithSpace (Race race, Random random, Hex start)
 		{
-			List<Hex> lh = new List<Hex> (100);
+			List<Hex> settlementsWithSpace = new List<Hex> (100);
 
 			for (int i = 0; i != race.Map.Width; i++) {
 				for (int j = 0; j != race.Map.Height; j++) {
@@ -20,18 +20,18 @@ namespace StackLog
 					if (h.IsOccupied && h.OccupiedBy == race && 
 						h.status().HasSettlement && 
 					    h.IsMovePiecesToMeAllowed(race, 2)) {
-						lh.Add (h);
+						settlementsWithSpace.Add (h);
 					}
 				}
 			}
-			if (lh.Count > 0) {
+			if (settlementsWithSpace.Count > 0) {
 				if (start == null) {
-					return lh [random.Next (lh.Count)];
+					return settlementsWithSpace [random.Next (settlementsWithSpace.Count)];
 				}
-				lh.Sort ((Hex x, Hex y) => {
+				settlementsWithSpace.Sort ((Hex x, Hex y) => {
 					return x.sqrDistanceTo (start).CompareTo (y.sqrDistanceTo (start));
 				});
-				return lh.First ();
+				return settlementsWithSpace.First ();
 			}
 			return null;
 		}
@@ -42,31 +42,29 @@ namespace StackLog
 		/// </summary>
 		public static Hex findTargetForStack (Race race, Random random, Hex start)
 		{
-			List<Hex> settlements = new List<Hex> (10);
-			List<Hex> playerOccupied = new List<Hex> (10);
-			List<Hex> settlementOccupied = new List<Hex> (10);
+			List<Hex> ownOccupied = new List<Hex> (10);
+			List<Hex> enemyOccupied = new List<Hex> (10);
+			List<Hex> enemySettlements = new List<Hex> (10);
 			for (int i = 0; i != race.Map.Width; i++) {
 				for (int j = 0; j != race.Map.Height; j++) {
 					Hex h = race.Map.hex (i, j);
 					if (h.IsOccupied && h.OccupiedBy == race) {
-						settlements.Add (h);
+						ownOccupied.Add (h);
 					} else if (h.IsOccupied && h.OccupiedBy != race && !h.OccupiedBy.isAlly(race)) {
-						playerOccupied.Add (h);
+						enemyOccupied.Add (h);
 						if (h.status ().HasSettlement) {
-							settlementOccupied.Add (h);
+							enemySettlements.Add (h);
 						}
 					}
 				}
 			}
-			if (settlementOccupied.Count > 0) {
-				settlementOccupied.Sort ((Hex x, Hex y) => {
+			if (enemySettlements.Count > 0) {
+				enemySettlements.Sort ((Hex x, Hex y) => {
 					return start.sqrDistanceTo (x).CompareTo (start.sqrDistanceTo (y));
 				});
-				Hex byDistance = settlementOccupied [0];
-				return byDistance;
-			} else if (playerOccupied.Count > 0) {
-				Hex random1 = playerOccupied [random.Next (playerOccupied.Count)];
-				return random1;
+				return enemySettlements [0];
+			} else if (enemyOccupied.Count > 0) {
+				return enemyOccupied [random.Next (enemyOccupied.Count)];
 			}
 			return null;
 		}
