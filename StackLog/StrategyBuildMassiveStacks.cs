@@ -75,16 +75,16 @@ namespace StackLog
                                     if (!_piece[_pieceIndex].moveTowardsTargetLocation(ref possibleHex))
                                         if (possibleHex != null)
                                         {
-                                            Hex.OccupanyStatus status = possibleHex.status();
+                                            possibleHex.status();
                                             if (possibleHex.OccupiedBy != _race)
                                             {
-                                                bool canBegin = true;
+                                                bool allCanAttack = true;
                                                 foreach (Piece p in _piece[_pieceIndex].Location.Occupants)
                                                     if (!p.canAttack())
-                                                        canBegin = false;
+                                                        allCanAttack = false;
                                                 // A stack that cannot attack together gives up this
                                                 // target and the next piece goes on.
-                                                if (!canBegin)
+                                                if (!allCanAttack)
                                                 {
                                                     _piece[_pieceIndex].TargetLocation = null;
                                                     _pieceIndex++;
@@ -169,11 +169,11 @@ namespace StackLog
 
         private void setMoveablePiecesNewLocation(Hex hex, Hex target)
         {
-            List<Piece> removeList = new List<Piece>(hex.Occupants.Count);
+            List<Piece> moveablePieces = new List<Piece>(hex.Occupants.Count);
             foreach (Piece p in hex.Occupants)
                 if(p.Settings.CanBeDestroyedInAttack)
-                    removeList.Add(p);
-            foreach (Piece p in removeList)
+                    moveablePieces.Add(p);
+            foreach (Piece p in moveablePieces)
                     p.TargetLocation = target;
             
         }
@@ -184,8 +184,8 @@ namespace StackLog
             // Settlement hexes keep 2 non-settlement pieces back as a garrison. For example, 8
             // occupants on a settlement, one of them the settlement, send at most 5.
             int spacesRemaining = occupants.Count;
-            bool infrastucture = occupants[0].Location.status().HasSettlement;
-            if (infrastucture)
+            bool onSettlement = occupants[0].Location.status().HasSettlement;
+            if (onSettlement)
                 spacesRemaining = occupants.Count(p => !p.IsSettlement) - 2;
             foreach (Piece p in occupants)
                 if (!p.IsSettlement)
@@ -260,7 +260,7 @@ namespace StackLog
 
         public StackGameSettings.MapSettings.Strategy StrategyType()
         {
-            // Reports SimpleAI, so a saved game restores this race with the SimpleAI strategy.
+            // Reports BuildMassiveStacks, so a saved game restores this race with this strategy.
             return Strategy.BuildMassiveStacks;
         }
 
