@@ -27,7 +27,7 @@ namespace StackLog
 
         public bool determinePieceAction(int maximumPieces)
         {
-            bool stillThinking = false;
+            bool done = false;
             // While an attack is in progress the state machine is paused, so one call never starts
             // a second attack.
             if (!_race.isAttacking)
@@ -70,12 +70,12 @@ namespace StackLog
                             // This returns true only after a full round with no stack still
                             // moving, which tells the caller the turn's planning is done. It then
                             // starts again from StartStrategy.
-                            stillThinking = true;
+                            done = true;
                         }
                         break;
                 }
             }
-            return stillThinking;
+            return done;
         }
 
         private void buildAllStacks()

@@ -31,7 +31,7 @@ namespace StackLog
 
       public bool determinePieceAction(int maximumPieces)
       {
-         bool atLeastOnePieceWantsToMove = false;
+         bool done = false;
 
          // don't attack, just move towards a settlement
          if (_race.isAttacking == false)
@@ -75,7 +75,7 @@ namespace StackLog
 
                            // True is returned only after a full pass in which no piece can still
                            // move towards a target.
-                           atLeastOnePieceWantsToMove = true;
+                           done = true;
                         }
                      }
                      else
@@ -83,16 +83,16 @@ namespace StackLog
                         if (_piece[_pieceIndex].hasTargetLocation() &&
                              _piece[_pieceIndex].IsAbleToMove())
                         {
-                           Hex toFill = null;
-                           if (_piece[_pieceIndex].moveTowardsTargetLocation(ref toFill) == false)
+                           Hex nextHex = null;
+                           if (_piece[_pieceIndex].moveTowardsTargetLocation(ref nextHex) == false)
                            {
-                              if (toFill != null)
+                              if (nextHex != null)
                               {
-                                 toFill.status();
+                                 nextHex.status();
                                  // A blocked hex held by another side can't be entered, so the
                                  // target is dropped and the index is not advanced; the next call
                                  // revisits this piece.
-                                 if ((object)toFill.OccupiedBy != (object)_race)
+                                 if (nextHex.OccupiedBy != _race)
                                  {
                                     // this piece can't reach the target location so just clear it as a target
                                     _piece[_pieceIndex].TargetLocation = null;
@@ -115,7 +115,7 @@ namespace StackLog
             }
          }
 
-         return atLeastOnePieceWantsToMove;
+         return done;
       }
 
       /// <summary>
@@ -170,16 +170,16 @@ namespace StackLog
       /// </summary>
       private void setMoveablePiecesNewLocation(Hex hex, Hex target)
       {
-         List<Piece> makeOrderCopy = new List<Piece>(hex.Occupants.Count);
+         List<Piece> moveablePieces = new List<Piece>(hex.Occupants.Count);
          foreach (Piece p in hex.Occupants)
          {
             if (p.IsSettlement == false)
             {
-               makeOrderCopy.Add(p);
+               moveablePieces.Add(p);
             }
          }
 
-         foreach (Piece p in makeOrderCopy)
+         foreach (Piece p in moveablePieces)
          {
              p.TargetLocation = target;
          }

@@ -27,7 +27,7 @@ namespace StackLog
 
         public bool determinePieceAction(int maximumPieces)
         {
-            bool stillThinking = false;
+            bool done = false;
             if (!_race.isAttacking)
             {
                 switch (_state)
@@ -60,7 +60,7 @@ namespace StackLog
                             if (!anyPiecesStillWantToMove())
                             {
                                 _state = State.StartStrategy;
-                                stillThinking = true;
+                                done = true;
                             }
                             break;
                         }
@@ -73,7 +73,7 @@ namespace StackLog
                                 if (targetHex != null)
                                 {
                                     // See whether was an invalid target
-                                    Hex.OccupanyStatus occupancy = targetHex.status();
+                                    targetHex.status();
                                     // The move stopped at an occupied hex that isn't ours, so it
                                     // turns into an attack on the pieces there. The index is not
                                     // advanced, so the same piece is retried after the attack.
@@ -95,7 +95,7 @@ namespace StackLog
                         break;
                 }
             }
-            return stillThinking;
+            return done;
         }
 
         private bool anyPiecesStillWantToMove()
