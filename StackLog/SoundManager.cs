@@ -28,7 +28,7 @@ namespace StackLog
                 _volume = volume;
                 // Single-instance sounds only ever use index 0, while multi-instance sounds start
                 // with all five instances already created.
-                _sfi = new List<SoundEffectInstance>(5);
+                _sfi = new List<SoundEffectInstance>(_maxInstances);
                 if (!_multiinstance)
                 {
                     _sfi.Add(createInstance());
@@ -62,11 +62,11 @@ namespace StackLog
             }
             public void Stop()
             {
-                foreach (SoundEffectInstance i in _sfi)
+                foreach (SoundEffectInstance sfi in _sfi)
                 {
-                    if (i.State == SoundState.Playing || i.State == SoundState.Paused)
+                    if (sfi.State == SoundState.Playing || sfi.State == SoundState.Paused)
                     {
-                        i.Stop();
+                        sfi.Stop();
                     }
                 }
             }
@@ -115,11 +115,11 @@ namespace StackLog
                     bool playwasCalled = false;
                     // Picks the first stopped instance. Paused instances are skipped, so pausing
                     // all copies makes later plays silent until they resume or stop.
-                    foreach (SoundEffectInstance i in _sfi)
+                    foreach (SoundEffectInstance sfi in _sfi)
                     {
-                        if (i.State == SoundState.Stopped)
+                        if (sfi.State == SoundState.Stopped)
                         {
-                            i.Play();
+                            sfi.Play();
                             playwasCalled = true;
                             break;
                         }
@@ -413,11 +413,11 @@ namespace StackLog
             // skip ahead. With three songs, track 2 wraps back to 0.
             if (MediaPlayer.GameHasControl && !isPlayingASong())
             {
-                int maxValue = _allSongs.Count;
-                if (maxValue > 0)
+                int songCount = _allSongs.Count;
+                if (songCount > 0)
                 {
                     ++_musicTrack;
-                    if (_musicTrack >= maxValue)
+                    if (_musicTrack >= songCount)
                     {
                         _musicTrack = 0;
                     }
@@ -436,9 +436,7 @@ namespace StackLog
 
         public bool isPlayingASong()
         {
-            bool isActiveSongPlaying;
-            isActiveSongPlaying = MediaPlayer.State == MediaState.Playing;
-            return isActiveSongPlaying;
+            return MediaPlayer.State == MediaState.Playing;
         }
 
 
