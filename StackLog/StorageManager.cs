@@ -154,7 +154,7 @@ namespace StackLog
             // saves in the same second share a name and the second overwrites the first.
             string filename = saveType == SaveType.Autosave ? "autosave.sav" :
                 String.Format("HordeOfTheDamned-{0}.sav", DateTime.Now.ToString("yyyyMMddTHHmmss", 
-                System.Globalization.CultureInfo.InvariantCulture));
+                CultureInfo.InvariantCulture));
 
             if (_storageDevice != null)
             {
@@ -242,7 +242,7 @@ namespace StackLog
         /// Callback for the device selector; the AsyncState must be the StorageManager passed to
         /// BeginShowSelector.
         /// </summary>
-        public static void ShowStorageCallback(System.IAsyncResult state)
+        public static void ShowStorageCallback(IAsyncResult state)
         {
             if (state != null && state.IsCompleted)
             {
@@ -273,7 +273,7 @@ namespace StackLog
                     string[] filenames = container.GetFileNames();
                     foreach (string filename in filenames)
                     {
-                        System.Console.WriteLine("Saved game name {0}", filename);
+                        Console.WriteLine("Saved game name {0}", filename);
 
                         // Only files ending in .sav are parsed; the options file and others are
                         // skipped.
@@ -289,8 +289,7 @@ namespace StackLog
                                     typeof(PieceUpgradeSaveGameData), typeof(PieceUpgradeSaveGameData),
                                     typeof(BuildQueueEntrySaveGameData),
                                     typeof(BuildQueueUpgradeEntrySaveGameData)});
-                                    SaveGameData data = new SaveGameData();
-                                    data = (SaveGameData)serializer.Deserialize(stream);
+                                    SaveGameData data = (SaveGameData)serializer.Deserialize(stream);
 
                                     _savedGames.Add(data);
                                 }
@@ -394,17 +393,17 @@ namespace StackLog
         /// <summary>
         /// Throws KeyNotFoundException for a name never added to the pool.
         /// </summary>
-        public bool globalVariable(string p)
+        public bool globalVariable(string name)
         {
-            return _globalVariable[p];
+            return _globalVariable[name];
         }
 
         /// <summary>
         /// Indexer assignment, so an unknown name is added rather than rejected.
         /// </summary>
-        public void setGlobalVariable(string p, bool newValue)
+        public void setGlobalVariable(string name, bool newValue)
         {
-            _globalVariable[p] = newValue;
+            _globalVariable[name] = newValue;
         }
 
         /// <summary>
@@ -444,8 +443,7 @@ namespace StackLog
                             {
                                 // Convert the preferences file back into an object.
                                 XmlSerializer serializer = new XmlSerializer(typeof(OptionsData));
-                                OptionsData data = new OptionsData();
-                                data = (OptionsData)serializer.Deserialize(stream);
+                                OptionsData data = (OptionsData)serializer.Deserialize(stream);
 
                                 // Only the two volumes are applied; PlayMusic is read but not used
                                 // here.
