@@ -64,14 +64,14 @@ namespace StackLog
             _currentMap.populateSaveGame(sgd);
         }
 
-        public MenuSettings.FlowControl setMapOnSettings(string p, ContentManager content, SaveGameData sgd)
+        public MenuSettings.FlowControl setMapOnSettings(string settingsPath, ContentManager content, SaveGameData sgd)
         {
             // TOTAL is returned when no map definition matches the saved settings path.
             MenuSettings.FlowControl flow = MenuSettings.FlowControl.TOTAL;
             _currentMap = null;
             foreach (CampaignSettings.MapDefinition mapDefinition in _settings.Maps)
             {
-                if (mapDefinition.Settings == p)
+                if (mapDefinition.Settings == settingsPath)
                 {
                     flow = mapDefinition.Flow;
                     _currentMap = new Map(mapDefinition.Settings, content, this, sgd);
@@ -96,18 +96,18 @@ namespace StackLog
             return _settings.WantsAutoSave;
         }
 
-        public static void loadSavedGameCampaign(ContentManager content, SaveGameData _saveGameData, 
-            out Campaign _campaign, out MenuSettings.FlowControl _flow)
+        public static void loadSavedGameCampaign(ContentManager content, SaveGameData saveGameData, 
+            out Campaign campaign, out MenuSettings.FlowControl flow)
         {
             // The constructor resets the global variables to the campaign defaults. The saved
             // values are applied after it, so they win.
-            _campaign = new Campaign(_saveGameData.CampaignSettings, content);
-            _flow = _campaign.setMapOnSettings(_saveGameData.MapSettings, content, _saveGameData);
-            foreach (string globalVariable in _saveGameData.SetVariablesToTrue)
+            campaign = new Campaign(saveGameData.CampaignSettings, content);
+            flow = campaign.setMapOnSettings(saveGameData.MapSettings, content, saveGameData);
+            foreach (string globalVariable in saveGameData.SetVariablesToTrue)
             {
                 StorageManager.Instance().setGlobalVariable(globalVariable, true);
             }
-            foreach (string globalVariable in _saveGameData.SetVariablesToFalse)
+            foreach (string globalVariable in saveGameData.SetVariablesToFalse)
             {
                 StorageManager.Instance().setGlobalVariable(globalVariable, false);
             }

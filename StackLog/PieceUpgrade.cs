@@ -27,10 +27,10 @@ namespace StackLog
             get { return _piece; }
             set { _piece = value; }
         }
-        public PieceUpgrade(StackGameSettings.PieceUpgradeSettings s, Dictionary<Race, List<StackGameSettings.PieceSettings>> atr)
+        public PieceUpgrade(StackGameSettings.PieceUpgradeSettings settings, Dictionary<Race, List<StackGameSettings.PieceSettings>> ableToRecruit)
         {
-            _ableToRecruit = atr;
-            _settings = s;
+            _ableToRecruit = ableToRecruit;
+            _settings = settings;
         }
 
         /// <summary>
