@@ -58,8 +58,8 @@ namespace StackLog
                } break;
             case StackGameSettings.MapSettings.Action.ActionType.DisplayUserMessage:
                {
-                  // ShowMessage reuses SetVariableTrue as the message text and SetVariableFalse as
-                  // its second argument.
+                  // DisplayUserMessage reuses SetVariableTrue as the message text and SetVariableFalse
+                  // as its sound.
                   _condition.Race.Map.addUserMessage(new DesiredUserMessage(_action.SetVariableTrue, _action.SetVariableFalse));
                } break;
             case StackGameSettings.MapSettings.Action.ActionType.SuicideAllAllyPieces:
@@ -93,7 +93,7 @@ namespace StackLog
                      // The reference comparison keeps the condition's own race from winning when
                      // it does not count as its own ally.
                      if (r.isAlly(_condition.Race) == false &&
-                         (object)r != (object)_condition.Race)
+                         r != _condition.Race)
                      {
                         r.setHasWon();
                      }

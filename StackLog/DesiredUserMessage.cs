@@ -10,7 +10,7 @@ namespace StackLog
         /// <summary>
         /// A null or empty sound name means text only.
         /// </summary>
-        public bool wantsToPlaySound { get { return !System.String.IsNullOrEmpty(_sound); } }
+        public bool wantsToPlaySound { get { return !string.IsNullOrEmpty(_sound); } }
 
         public DesiredUserMessage(string text, string sound)
         {
