@@ -283,7 +283,7 @@ namespace StackLog
                             {
                                 using (Stream stream = container.OpenFile(filename, FileMode.Open))
                                 {
-                                    // Convert the preferences file back into an object.
+                                    // Convert the saved game file back into an object.
                                     XmlSerializer serializer = new XmlSerializer(typeof(SaveGameData),
                                         new Type[] {typeof(RaceSaveGameData), typeof(PieceSaveGameData), 
                                     typeof(PieceUpgradeSaveGameData), typeof(PieceUpgradeSaveGameData),

@@ -258,7 +258,7 @@ namespace StackLog
         {
         }
 
-        public StackGameSettings.MapSettings.Strategy StrategyType()
+        public Strategy StrategyType()
         {
             // Reports BuildMassiveStacks, so a saved game restores this race with this strategy.
             return Strategy.BuildMassiveStacks;

@@ -164,7 +164,7 @@ namespace StackLog
         }
 
         /// <summary>
-        /// Configure a PieceStrategy instance for a particular race.
+        /// Configure a Strategy instance for a particular race.
         /// </summary>
         public Race Race
         {
