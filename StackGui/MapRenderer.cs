@@ -14,7 +14,7 @@ namespace StackGui
 {
   internal class MapRenderer : IGuiControl, IDisposable
     {
-    public System.Collections.Generic.Dictionary<string, Microsoft.Xna.Framework.Graphics.Texture2D> Icons
+    public Dictionary<string, Texture2D> Icons
     {
         get { return _icons; }
     }
@@ -26,14 +26,14 @@ namespace StackGui
       CentreOnScreen=1
     }
 
-    public SettlementControl settlementControl(StackLog.Race r) { return _settlementControl[r]; }
-    public void settlementControl(StackLog.Race r, SettlementControl value) { _settlementControl[r] = value; value.Icons = _icons; }
-    public StackGui.ArmyDisplayControl armyDisplayControl(StackLog.Race r) { return _armyDisplayControl[r]; }
-    public void armyDisplayControl(StackLog.Race r, StackGui.ArmyDisplayControl value) { _armyDisplayControl[r] = value; value.Icons = _icons; }
-    public BuildingQueueControl buildingQueueControl(StackLog.Race r) { return _buildingQueueControl[r]; }
-    public void buildingQueueControl(StackLog.Race r, BuildingQueueControl value) { _buildingQueueControl[r] = value; value.Icons = _icons; }
+    public SettlementControl settlementControl(Race r) { return _settlementControl[r]; }
+    public void settlementControl(Race r, SettlementControl value) { _settlementControl[r] = value; value.Icons = _icons; }
+    public ArmyDisplayControl armyDisplayControl(Race r) { return _armyDisplayControl[r]; }
+    public void armyDisplayControl(Race r, ArmyDisplayControl value) { _armyDisplayControl[r] = value; value.Icons = _icons; }
+    public BuildingQueueControl buildingQueueControl(Race r) { return _buildingQueueControl[r]; }
+    public void buildingQueueControl(Race r, BuildingQueueControl value) { _buildingQueueControl[r] = value; value.Icons = _icons; }
 
-    public List<StackLog.Piece> Selected { get { return _selectedPieces; } }
+    public List<Piece> Selected { get { return _selectedPieces; } }
     public Rectangle ControlRectangle { get { return _targetRect; } }
 
     private float _scale = 1f;
@@ -231,12 +231,12 @@ namespace StackGui
 
     private Rectangle? correctSourceRectangle(int i, int j)
     {
-      return new Rectangle?(this._rectangle[(int) this._map.hex(i, j).Terrain]);
+      return this._rectangle[(int) this._map.hex(i, j).Terrain];
     }
 
     private Rectangle? correctRaceSourceRectangle(int i, int j)
     {
-      return new Rectangle?(this._rectangle[14]);
+      return this._rectangle[14];
     }
 
     private Rectangle? correctSelectedSourceRectangle(int i, int j)
@@ -246,19 +246,19 @@ namespace StackGui
         case Mode.PlacePiece:
           // In placement mode, frame 9 marks a hex where the current race may deploy and frame 10
           // marks one where it may not.
-          return !_map.hex(i, j).IsDeployAllowed(_map.WhosTurn) ? new Rectangle?(this._rectangle[10]) : new Rectangle?(this._rectangle[9]);
+          return !_map.hex(i, j).IsDeployAllowed(_map.WhosTurn) ? this._rectangle[10] : this._rectangle[9];
         case Mode.MovePiece:
           // In move mode, the frame comes from _currentRectangle, which setTextOnHexMovePiece
           // sets: 11 for attack, 12 for move, 13 for not allowed.
-          return new Rectangle?(this._rectangle[this._currentRectangle]);
+          return this._rectangle[this._currentRectangle];
         default:
-          return new Rectangle?(this._rectangle[8]);
+          return this._rectangle[8];
       }
     }
 
     private Rectangle? correctPlacePieceSourceRectangle(int i, int j)
     {
-      return new Rectangle?(this._rectangle[9]);
+      return this._rectangle[9];
     }
 
     private Rectangle rectangleRequired(float scale)
@@ -378,7 +378,7 @@ namespace StackGui
           if (this._cameFrom != null && this._mode == Mode.PlacePiece)
           {
             this._active = false;
-            this._cameFrom.Activate((IGuiControl) this);
+            this._cameFrom.Activate(this);
             this._microHelp.BeNotifiedButtonJustPressed( Buttons.B, gameTime);
             rc = this._cameFrom;
             SoundManager.Instance().PlaySound("menu_back");
@@ -404,7 +404,7 @@ namespace StackGui
               {
                 SoundManager.Instance().PlaySound("menu_select");
                 this._active = false;
-                this._cameFrom.Activate((IGuiControl) this);
+                this._cameFrom.Activate(this);
                 rc = this._cameFrom;
               }
               break;
@@ -444,9 +444,9 @@ namespace StackGui
                 ArmyDisplayControl gc = this._armyDisplayControl[this._map.WhosTurn];
                 gc.Piece = actualOccupants[0];
                 gc.SelectionCollection = this._selectedPieces;
-                gc.Activate((IGuiControl) this);
+                gc.Activate(this);
                 this._active = false;
-                rc = (IGuiControl) gc;
+                rc = gc;
               }
 
               break;
@@ -475,9 +475,9 @@ namespace StackGui
           {
             SettlementControl sc = this._settlementControl[this._map.WhosTurn];
             sc.Piece = occupyStatus.Settlement;
-            sc.Activate((IGuiControl) this);
+            sc.Activate(this);
             this._active = false;
-            rc = (IGuiControl) sc;
+            rc = sc;
           }
         }
         else if (this.buttonJustPressed(Buttons.RightShoulder))
@@ -489,7 +489,7 @@ namespace StackGui
         {
           SoundManager.Instance().PlaySound("menu_select");
           this._active = false;
-          this._buildingQueueControl[this._map.WhosTurn].Activate((IGuiControl) this);
+          this._buildingQueueControl[this._map.WhosTurn].Activate(this);
           this._microHelp.BeNotifiedButtonJustPressed( Buttons.LeftShoulder, gameTime);
           rc = this._buildingQueueControl[this._map.WhosTurn];
         }
@@ -497,7 +497,7 @@ namespace StackGui
         {
           SoundManager.Instance().PlaySound("menu_select");
           this._active = false;
-          this._buildingQueueControl[this._map.WhosTurn].Activate((IGuiControl) this);
+          this._buildingQueueControl[this._map.WhosTurn].Activate(this);
           this._microHelp.BeNotifiedButtonJustPressed( Buttons.Start, gameTime);
           // The build-queue panel gets this same frame's input straight away, and its return value
           // becomes the next active control.
@@ -528,9 +528,9 @@ namespace StackGui
 
     private void processTriggers()
     {
-      if ((double) this._current.Triggers.Left > 0.0)
+      if (this._current.Triggers.Left > 0.0)
         this.zoomIn();
-      if ((double) this._current.Triggers.Right <= 0.0)
+      if (this._current.Triggers.Right <= 0.0)
         return;
       this.zoomOut();
     }
@@ -580,14 +580,14 @@ namespace StackGui
 
     private void zoomOut()
     {
-      if ((double) this._scale > this._minScale)
+      if (this._scale > this._minScale)
         this._scale -= 0.05f;
       this.resetDestinationRectangles(ScrollToCentre.JustOnScreen);
     }
 
     private void zoomIn()
     {
-      if ((double) this._scale < this._maxScale)
+      if (this._scale < this._maxScale)
         this._scale += 0.05f;
       this.resetDestinationRectangles(ScrollToCentre.JustOnScreen);
     }
@@ -667,8 +667,8 @@ namespace StackGui
       {
         this._activePiece.assignTo(hex);
         this._pieceOwner.removePiece(this._activePiece);
-        this._activePiece = (Piece) null;
-        this._pieceOwner = (IPieceOwner) null;
+        this._activePiece = null;
+        this._pieceOwner = null;
       }
     }
 
@@ -932,8 +932,8 @@ namespace StackGui
           if (this._active && this._map.WhosTurn.PlayerType == PlayerType.HUMAN && i == this._x[this._map.WhosTurn] && j == this._y[this._map.WhosTurn])
           {
             this._rotation = (float) gameTime.TotalGameTime.TotalSeconds*MathHelper.PiOver2;
-            Vector2 size = new Vector2(this._scale) + Vector2.Multiply(new Vector2(0.25f), (float) Math.Sin((double) this._rotation));
-            spriteBatch.Draw(this._hexTexture, new Vector2((float)this._dest[i][j].Center.X,(float)this._dest[i][j].Center.Y), (Rectangle?)this.correctSelectedSourceRectangle(i, j), this.correctRaceColour(), 0.0f, this._origin, size, SpriteEffects.None, 0.0f);
+            Vector2 size = new Vector2(this._scale) + Vector2.Multiply(new Vector2(0.25f), (float) Math.Sin(this._rotation));
+            spriteBatch.Draw(this._hexTexture, new Vector2(this._dest[i][j].Center.X,this._dest[i][j].Center.Y), this.correctSelectedSourceRectangle(i, j), this.correctRaceColour(), 0.0f, this._origin, size, SpriteEffects.None, 0.0f);
             if (_currentRectangle == 12 || _currentRectangle == 11)
             {
               if (_mode == Mode.MovePiece)
@@ -943,9 +943,9 @@ namespace StackGui
                 float angle = (float) Math.Atan2((_dest[i][j].Center.Y - _dest[_startx][_starty].Center.Y),
                                                  (_dest[i][j].Center.X - _dest[_startx][_starty].Center.X));
                 spriteBatch.Draw(this._arrowTexture,
-                                 new Vector2((float) _dest[_startx][_starty].Center.X,
-                                             (float) _dest[_startx][_starty].Center.Y),
-                                 new Rectangle?(_arrowSourceRect),
+                                 new Vector2(_dest[_startx][_starty].Center.X,
+                                             _dest[_startx][_starty].Center.Y),
+                                 _arrowSourceRect,
                                  correctRaceColour(),
                                  angle,
                                  _arrowOrigin,
@@ -953,9 +953,9 @@ namespace StackGui
                                  SpriteEffects.None,
                                  0);
                 spriteBatch.Draw(this._arrowTextureInside,
-                                 new Vector2((float) _dest[_startx][_starty].Center.X,
-                                             (float) _dest[_startx][_starty].Center.Y),
-                                 new Rectangle?(_arrowSourceRect),
+                                 new Vector2(_dest[_startx][_starty].Center.X,
+                                             _dest[_startx][_starty].Center.Y),
+                                 _arrowSourceRect,
                                  Color.Multiply(correctRaceColour(), (float) Math.Sin(_rotation)),
                                  angle,
                                  _arrowOrigin,
@@ -1072,12 +1072,12 @@ namespace StackGui
 
     public void Dispose()
     {
-        this._hexTexture = (Texture2D)null;
-        this._blank = (Texture2D)null;
+        this._hexTexture = null;
+        this._blank = null;
         this._icons.Clear();
-        this._font = (SpriteFont) null;
-        this._attackHighlight = (Texture2D)null;
-        this._defendHighlight = (Texture2D) null;
+        this._font = null;
+        this._attackHighlight = null;
+        this._defendHighlight = null;
         _attackAnimation.Dispose();
     }
 
