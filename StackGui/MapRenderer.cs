@@ -19,7 +19,6 @@ namespace StackGui
         get { return _icons; }
     }
 
-    private const int magicNumber = 0;
     public enum ScrollToCentre
     {
       JustOnScreen=0,
@@ -151,7 +150,6 @@ namespace StackGui
         int i1 = this._x[this._map.WhosTurn];
         int i2 = this._y[this._map.WhosTurn];
         Vector2 zero = Vector2.Zero;
-        new Vector2((float) (_dest[i1][i2].Width/2), (float) (_dest[i1][i2].Height/2));
         int left = scrollBehaviour == ScrollToCentre.JustOnScreen ? this._targetRect.Left : this._targetRect.Center.X;
         int right = scrollBehaviour == ScrollToCentre.JustOnScreen ? this._targetRect.Right : this._targetRect.Center.X;
         int top = scrollBehaviour == ScrollToCentre.JustOnScreen ? this._targetRect.Top : this._targetRect.Center.Y;
@@ -469,7 +467,6 @@ namespace StackGui
         {
           SoundManager.Instance().PlaySound("menu_select");
           this._microHelp.BeNotifiedButtonJustPressed( Buttons.Y, gameTime);
-          List<Piece> pieces = this.getSelectedHexOccupantsForCurrentRace();
           Hex.OccupanyStatus occupyStatus = this.getSelectedHexForCurrentRace().status();
           if (occupyStatus.HasSettlement)
           {
