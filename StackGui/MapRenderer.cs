@@ -131,13 +131,13 @@ namespace StackGui
 
     private bool scrollRequired()
     {
-      int index1 = this._x[this._map.WhosTurn];
-      int index2 = this._y[this._map.WhosTurn];
+      int column = this._x[this._map.WhosTurn];
+      int row = this._y[this._map.WhosTurn];
       // The test uses strict inequalities, so a hex that only touches an edge of the target
       // rectangle still counts as off screen and needs a scroll.
-      bool flag = this._dest[index1][index2].Left > this._targetRect.Left && this._dest[index1][index2].Right < this._targetRect.Right &&
-                  this._dest[index1][index2].Top > this._targetRect.Top && this._dest[index1][index2].Bottom < this._targetRect.Bottom;
-      return !flag;
+      bool onScreen = this._dest[column][row].Left > this._targetRect.Left && this._dest[column][row].Right < this._targetRect.Right &&
+                  this._dest[column][row].Top > this._targetRect.Top && this._dest[column][row].Bottom < this._targetRect.Bottom;
+      return !onScreen;
     }
 
     private void checkAndOffsetDestinationRectangles(ScrollToCentre scrollBehaviour)
@@ -147,29 +147,29 @@ namespace StackGui
       // limits collapse to the centre point, so the hex is moved onto the centre.
       if (scrollRequired())
       {
-        int i1 = this._x[this._map.WhosTurn];
-        int i2 = this._y[this._map.WhosTurn];
-        Vector2 zero = Vector2.Zero;
+        int column = this._x[this._map.WhosTurn];
+        int row = this._y[this._map.WhosTurn];
+        Vector2 offset = Vector2.Zero;
         int left = scrollBehaviour == ScrollToCentre.JustOnScreen ? this._targetRect.Left : this._targetRect.Center.X;
         int right = scrollBehaviour == ScrollToCentre.JustOnScreen ? this._targetRect.Right : this._targetRect.Center.X;
         int top = scrollBehaviour == ScrollToCentre.JustOnScreen ? this._targetRect.Top : this._targetRect.Center.Y;
         int bottom = scrollBehaviour == ScrollToCentre.JustOnScreen ? this._targetRect.Bottom : this._targetRect.Center.Y;
         // Left wins over right and top over bottom. If the hex is wider than the target, only its
         // left and top edges are brought into view.
-        if (this._dest[i1][i2].Left < left)
-          zero.X = (float) (left - this._dest[i1][i2].Left);
-        else if (this._dest[i1][i2].Right > right)
-          zero.X = (float) (right - this._dest[i1][i2].Right);
-        if (this._dest[i1][i2].Top < top)
-          zero.Y = (float) (top - this._dest[i1][i2].Top);
-        else if (this._dest[i1][i2].Bottom > bottom)
-          zero.Y = (float) (bottom - this._dest[i1][i2].Bottom);
-        for (int index1 = 0; index1 != this._map.Width; ++index1)
+        if (this._dest[column][row].Left < left)
+          offset.X = left - this._dest[column][row].Left;
+        else if (this._dest[column][row].Right > right)
+          offset.X = right - this._dest[column][row].Right;
+        if (this._dest[column][row].Top < top)
+          offset.Y = top - this._dest[column][row].Top;
+        else if (this._dest[column][row].Bottom > bottom)
+          offset.Y = bottom - this._dest[column][row].Bottom;
+        for (int i = 0; i != this._map.Width; ++i)
         {
-          for (int index2 = 0; index2 != this._map.Height; ++index2)
+          for (int j = 0; j != this._map.Height; ++j)
           {
-            this._dest[index1][index2].X += (int) zero.X;
-            this._dest[index1][index2].Y += (int) zero.Y;
+            this._dest[i][j].X += (int) offset.X;
+            this._dest[i][j].Y += (int) offset.Y;
           }
         }
       }
@@ -209,13 +209,13 @@ namespace StackGui
 
     private Rectangle correctDestinationRectangle(int i, int j, Vector2 positionOnScreen, float scale)
     {
-      int itemp = (int)positionOnScreen.X;
-      int jtemp = (int)positionOnScreen.Y;
-      int baseWidthHexes = 48;
+      int originX = (int)positionOnScreen.X;
+      int originY = (int)positionOnScreen.Y;
+      int columnSpacing = 48;
       // Columns are spaced 48 px apart while each hex is 64 px wide, so neighbouring columns
       // overlap by 16 px. With scale 1, column 3 starts at positionOnScreen.X + 144.
-      int x = (int)(itemp + (i * baseWidthHexes * scale));
-      int y = (int)(jtemp + (j * baseHeight * scale));
+      int x = (int)(originX + (i * columnSpacing * scale));
+      int y = (int)(originY + (j * baseHeight * scale));
       // Even columns drop half a hex (28 px at scale 1), which staggers the grid. With scale 1,
       // hex (2,0) sits 28 px lower than hex (1,0).
       if (i % 2 == 0)
@@ -266,34 +266,34 @@ namespace StackGui
 
     public float scaleRequired(ref Rectangle targetRect)
     {
-      var itemp = targetRect.X;
-      var jtemp = targetRect.Y;
-      float num1 = (float) targetRect.Width/(float) (this._map.Width*baseWidth);
+      var targetX = targetRect.X;
+      var targetY = targetRect.Y;
+      float widthScale = (float) targetRect.Width/(float) (this._map.Width*baseWidth);
       // The height uses Height + 1 rows to leave room for the half-hex drop of even columns. For
       // example, a 1280x720 target with a 20x12 map gives min(1280/1280, 720/728) = 0.989.
-      float num2 = (float) targetRect.Height/(float) ((this._map.Height + 1)*baseHeight);
-      float num3 = Math.Min(num1, num2);
+      float heightScale = (float) targetRect.Height/(float) ((this._map.Height + 1)*baseHeight);
+      float fitScale = Math.Min(widthScale, heightScale);
       // rectangleRequired returns a rectangle at the origin, so the caller's X and Y are saved
       // beforehand and put back on _targetRect below. The caller's targetRect keeps origin (0,0).
-      targetRect = this.rectangleRequired(num3);
+      targetRect = this.rectangleRequired(fitScale);
       // When the map fits at more than 1x, the minimum zoom is that fit scale and the maximum is
       // at least 4. Otherwise zoom runs from the fit scale up to 4.
-      if ((double)num3 > 1.0)
+      if (fitScale > 1.0)
       {
-        this._minScale = num3;
-        this._maxScale = Math.Max(4f, num3);
+        this._minScale = fitScale;
+        this._maxScale = Math.Max(4f, fitScale);
       }
       else 
       {
         this._maxScale = 4f;
-        this._minScale = num3;
+        this._minScale = fitScale;
       }
       this._targetRect = targetRect;
-      this._targetRect.X = itemp;
-      this._targetRect.Y = jtemp;
+      this._targetRect.X = targetX;
+      this._targetRect.Y = targetY;
       _attackAnimation.Centre = new Vector2(_targetRect.Center.X, _targetRect.Bottom - 32);
       _attackAnimation.TotalWidth = _targetRect.Width;
-      return num3;
+      return fitScale;
     }
 
     public bool IsEnabled()
@@ -362,7 +362,7 @@ namespace StackGui
 
     public IGuiControl ProcessGamePadState(GameTime gameTime, GamePadState current, GamePadState previous)
     {
-      IGuiControl rc = this;
+      IGuiControl nextControl = this;
       this._current = current;
       this._previous = previous;
       // Triggers zoom on every frame they are held, in every mode, before any button handling.
@@ -378,7 +378,7 @@ namespace StackGui
             this._active = false;
             this._cameFrom.Activate(this);
             this._microHelp.BeNotifiedButtonJustPressed( Buttons.B, gameTime);
-            rc = this._cameFrom;
+            nextControl = this._cameFrom;
             SoundManager.Instance().PlaySound("menu_back");
           }
           else if (this._mode == Mode.MovePiece)
@@ -403,7 +403,7 @@ namespace StackGui
                 SoundManager.Instance().PlaySound("menu_select");
                 this._active = false;
                 this._cameFrom.Activate(this);
-                rc = this._cameFrom;
+                nextControl = this._cameFrom;
               }
               break;
             case Mode.SelectPiece:
@@ -439,12 +439,12 @@ namespace StackGui
               var actualOccupants = this.getSelectedHexOccupantsForCurrentRace();
               if (actualOccupants.Count > 0)
               {
-                ArmyDisplayControl gc = this._armyDisplayControl[this._map.WhosTurn];
-                gc.Piece = actualOccupants[0];
-                gc.SelectionCollection = this._selectedPieces;
-                gc.Activate(this);
+                ArmyDisplayControl armyDisplay = this._armyDisplayControl[this._map.WhosTurn];
+                armyDisplay.Piece = actualOccupants[0];
+                armyDisplay.SelectionCollection = this._selectedPieces;
+                armyDisplay.Activate(this);
                 this._active = false;
-                rc = gc;
+                nextControl = armyDisplay;
               }
 
               break;
@@ -470,17 +470,17 @@ namespace StackGui
           Hex.OccupanyStatus occupyStatus = this.getSelectedHexForCurrentRace().status();
           if (occupyStatus.HasSettlement)
           {
-            SettlementControl sc = this._settlementControl[this._map.WhosTurn];
-            sc.Piece = occupyStatus.Settlement;
-            sc.Activate(this);
+            SettlementControl settlementPanel = this._settlementControl[this._map.WhosTurn];
+            settlementPanel.Piece = occupyStatus.Settlement;
+            settlementPanel.Activate(this);
             this._active = false;
-            rc = sc;
+            nextControl = settlementPanel;
           }
         }
         else if (this.buttonJustPressed(Buttons.RightShoulder))
         {
           // A null return lets the owner end the turn or otherwise leave this control.
-          rc = null;
+          nextControl = null;
         }
         else if (this.buttonJustPressed(Buttons.LeftShoulder))
         {
@@ -488,7 +488,7 @@ namespace StackGui
           this._active = false;
           this._buildingQueueControl[this._map.WhosTurn].Activate(this);
           this._microHelp.BeNotifiedButtonJustPressed( Buttons.LeftShoulder, gameTime);
-          rc = this._buildingQueueControl[this._map.WhosTurn];
+          nextControl = this._buildingQueueControl[this._map.WhosTurn];
         }
         else if (this.buttonJustPressed(Buttons.Start))
         {
@@ -498,7 +498,7 @@ namespace StackGui
           this._microHelp.BeNotifiedButtonJustPressed( Buttons.Start, gameTime);
           // The build-queue panel gets this same frame's input straight away, and its return value
           // becomes the next active control.
-          rc = this._buildingQueueControl[this._map.WhosTurn].ProcessGamePadState(gameTime, current, previous);
+          nextControl = this._buildingQueueControl[this._map.WhosTurn].ProcessGamePadState(gameTime, current, previous);
         }
         // Cursor movement runs after button handling, in every interactive mode, even when a
         // button has just handed focus elsewhere.
@@ -510,7 +510,7 @@ namespace StackGui
         this.ProcessAttackAnimationGamePadState(gameTime, current, previous);
       }
 
-      return rc;
+      return nextControl;
     }
 
     private List<Piece> getSelectedHexOccupantsForCurrentRace()
@@ -534,11 +534,11 @@ namespace StackGui
 
     private void processDPadandThumbSticks(GameTime gameTime, GamePadState current)
     {
-      float secs = 0.2f;
+      float repeatDelay = 0.2f;
       int x, y;
       // The cursor moves at most once every 0.2 s, so holding a direction gives a steady step
       // rate.
-      if (gameTime.TotalGameTime.TotalSeconds - _lastUpdateTime <= secs) return;//SlowDown
+      if (gameTime.TotalGameTime.TotalSeconds - _lastUpdateTime <= repeatDelay) return;//SlowDown
       x = 0;
       y = 0;
       if (current.ThumbSticks.Left.X < -0.4) x = -1;
@@ -551,16 +551,16 @@ namespace StackGui
       if (current.IsButtonDown(Buttons.DPadRight)) x = 1;
       if (current.IsButtonDown(Buttons.DPadUp)) y = -1;
       if (current.IsButtonDown(Buttons.DPadDown)) y = 1;
-      int itemp = this._x[this._map.WhosTurn] + x;
-      int jtemp =this._y[this._map.WhosTurn] + y;
+      int column = this._x[this._map.WhosTurn] + x;
+      int row =this._y[this._map.WhosTurn] + y;
 
 
-      // The clamped itemp and jtemp are computed but not used. The actual step goes through
+      // The clamped column and row are computed but not used. The actual step goes through
       // HexAtOffset, and a null result leaves the cursor where it was.
-      if (itemp < 0) itemp = 0;
-      if (jtemp < 0) jtemp = 0;
-      if (itemp >= this._map.Width) itemp = this._map.Width - 1;
-      if (jtemp >= this._map.Height) jtemp = this._map.Height - 1;
+      if (column < 0) column = 0;
+      if (row < 0) row = 0;
+      if (column >= this._map.Width) column = this._map.Width - 1;
+      if (row >= this._map.Height) row = this._map.Height - 1;
       if (x != 0 || y != 0)
       {
         Hex hex = this.getSelectedHexForCurrentRace().HexAtOffset(x, y);
@@ -592,14 +592,14 @@ namespace StackGui
     private void processSelectPieces(GameTime gameTime)
     {
       List<Piece> occupants = this.getSelectedHexOccupantsForCurrentRace();
-      int num = destroyablePieceCount(occupants);
+      int destroyableCount = destroyablePieceCount(occupants);
       // Only a stack whose first occupant belongs to the current race and holds at least one
       // destroyable piece can be selected. Settlements and other non-destroyable pieces are left
       // out of the selection.
-      if (num > 0 && occupants.Count > 0 && occupants[0].Race == this._map.WhosTurn)
+      if (destroyableCount > 0 && occupants.Count > 0 && occupants[0].Race == this._map.WhosTurn)
       {
         this._selected = true;
-        this._selectedPieces = new List<Piece>(num);
+        this._selectedPieces = new List<Piece>(destroyableCount);
         foreach (Piece piece in occupants)
         {
           if (piece.Settings.CanBeDestroyedInAttack)
@@ -763,8 +763,8 @@ namespace StackGui
       // the defender's hex. Otherwise every attacker uses up some movement and stays where it is.
       if (defendingPieceCount == 0 && _map.WhosTurn.Attackers.Count>0)
       {
-        var occas = _map.WhosTurn.Attackers.ToList();
-        foreach (Piece p in occas)
+        var remainingAttackers = _map.WhosTurn.Attackers.ToList();
+        foreach (Piece p in remainingAttackers)
         {
           if (p.IsAlive && p.IsSettlement==false)
           {
@@ -990,22 +990,22 @@ namespace StackGui
       Hex hexToDrawAttacker = attacker.Location;
       Hex hexToDrawDefender = defender.Location;
       Vector2 size = new Vector2(_scale / 2);
-      Color tempCol = Color.White;
+      Color tint = Color.White;
       Point location = _dest[hexToDrawAttacker.X][hexToDrawAttacker.Y].Center;
       Vector2 position = new Vector2(location.X, location.Y);
 
-      spriteBatch.Draw(_attackHighlight, position, null, tempCol, (float) gameTime.TotalGameTime.TotalSeconds, _originAttackHighlight, size, SpriteEffects.None, 0f);
-      spriteBatch.Draw(_attackHighlight, position, null, tempCol, (float)gameTime.TotalGameTime.TotalSeconds*1.8f, _originAttackHighlight, size, SpriteEffects.None, 0f);
-      spriteBatch.Draw(_attackHighlight, position, null, tempCol, -(float)gameTime.TotalGameTime.TotalSeconds, _originAttackHighlight, size, SpriteEffects.None, 0f);
-      spriteBatch.Draw(_attackHighlight, position, null, tempCol, -(float)gameTime.TotalGameTime.TotalSeconds*1.7f, _originAttackHighlight, size, SpriteEffects.None, 0f);
+      spriteBatch.Draw(_attackHighlight, position, null, tint, (float) gameTime.TotalGameTime.TotalSeconds, _originAttackHighlight, size, SpriteEffects.None, 0f);
+      spriteBatch.Draw(_attackHighlight, position, null, tint, (float)gameTime.TotalGameTime.TotalSeconds*1.8f, _originAttackHighlight, size, SpriteEffects.None, 0f);
+      spriteBatch.Draw(_attackHighlight, position, null, tint, -(float)gameTime.TotalGameTime.TotalSeconds, _originAttackHighlight, size, SpriteEffects.None, 0f);
+      spriteBatch.Draw(_attackHighlight, position, null, tint, -(float)gameTime.TotalGameTime.TotalSeconds*1.7f, _originAttackHighlight, size, SpriteEffects.None, 0f);
 
       location = _dest[hexToDrawDefender.X][hexToDrawDefender.Y].Center;
       position = new Vector2(location.X, location.Y);
 
-      spriteBatch.Draw(_defendHighlight, position, null, tempCol, (float)gameTime.TotalGameTime.TotalSeconds, _originAttackHighlight, size, SpriteEffects.None, 0f);
-      spriteBatch.Draw(_defendHighlight, position, null, tempCol, (float)gameTime.TotalGameTime.TotalSeconds*1.8f, _originAttackHighlight, size, SpriteEffects.None, 0f);
-      spriteBatch.Draw(_defendHighlight, position, null, tempCol, -(float)gameTime.TotalGameTime.TotalSeconds, _originAttackHighlight, size, SpriteEffects.None, 0f);
-      spriteBatch.Draw(_defendHighlight, position, null, tempCol, -(float)gameTime.TotalGameTime.TotalSeconds*1.7f, _originAttackHighlight, size, SpriteEffects.None, 0f);
+      spriteBatch.Draw(_defendHighlight, position, null, tint, (float)gameTime.TotalGameTime.TotalSeconds, _originAttackHighlight, size, SpriteEffects.None, 0f);
+      spriteBatch.Draw(_defendHighlight, position, null, tint, (float)gameTime.TotalGameTime.TotalSeconds*1.8f, _originAttackHighlight, size, SpriteEffects.None, 0f);
+      spriteBatch.Draw(_defendHighlight, position, null, tint, -(float)gameTime.TotalGameTime.TotalSeconds, _originAttackHighlight, size, SpriteEffects.None, 0f);
+      spriteBatch.Draw(_defendHighlight, position, null, tint, -(float)gameTime.TotalGameTime.TotalSeconds*1.7f, _originAttackHighlight, size, SpriteEffects.None, 0f);
     }
 
     private void DrawHexes(SpriteBatch spriteBatch)
@@ -1165,23 +1165,23 @@ namespace StackGui
     internal void setTextOnHexSelectPiece()
     {
       var occupants = getSelectedHexOccupantsForCurrentRace();
-      int num = getSelectedHexForCurrentRace().status().DestroyablePieceCount;
+      int destroyableCount = getSelectedHexForCurrentRace().status().DestroyablePieceCount;
       Race whosTurn = this._map.WhosTurn;
       if (occupants.Count > 0)
       {
         if (occupants[0].Race == this._map.WhosTurn)
         {
-          if (num > 0)
+          if (destroyableCount > 0)
           {
-            if (num == occupants.Count)
+            if (destroyableCount == occupants.Count)
             {
-              if (num>1)
-                this._microHelp.setText(null, String.Format("|(A)| to select (|(Stack)|{0} |(Men)|{1}) |(X)| to select individual pieces", num, totalArmyHealth(occupants)));
+              if (destroyableCount>1)
+                this._microHelp.setText(null, String.Format("|(A)| to select (|(Stack)|{0} |(Men)|{1}) |(X)| to select individual pieces", destroyableCount, totalArmyHealth(occupants)));
               else 
                 this._microHelp.setText(null,"|(A)| to select piece");
             }
             else {
-              this._microHelp.setText(null, String.Format("|(A)| to select (|(Stack)|{0} |(Men)|{1}) |(X)| to select individual pieces |(Y)| to select settlement", num, totalArmyHealth(occupants)));
+              this._microHelp.setText(null, String.Format("|(A)| to select (|(Stack)|{0} |(Men)|{1}) |(X)| to select individual pieces |(Y)| to select settlement", destroyableCount, totalArmyHealth(occupants)));
             }
           }
           else
@@ -1232,21 +1232,21 @@ namespace StackGui
       var canMove = anyPiecesCanMoveMore(_selectedPieces);
       var canAttack = anyPiecesCanAttackMore(_selectedPieces);
       var isMovable = _map.hex(_startx, _starty).IsMoveAllowed(_x[_map.WhosTurn], _y[_map.WhosTurn]);
-      var potentialHex = getSelectedHexOccupantsForCurrentRace();
+      var targetOccupants = getSelectedHexOccupantsForCurrentRace();
       Race whosTurn = this._map.WhosTurn;
       // A move onto an ally's hex counts as not allowed, and any enemy there is not treated as an
       // attack target.
-      if (potentialHex.Count > 0 && whosTurn.isAlly(potentialHex[0].Race)) isMovable = false;//Can move pieces to ally hexes, thus can't attack them.
+      if (targetOccupants.Count > 0 && whosTurn.isAlly(targetOccupants[0].Race)) isMovable = false;//Can move pieces to ally hexes, thus can't attack them.
       // This reads _selectedPieces[0], so move mode must never be entered with an empty selection.
-      var statusFlags = getSelectedHexForCurrentRace().IsMovePiecesToMeAllowed(
+      var roomForStack = getSelectedHexForCurrentRace().IsMovePiecesToMeAllowed(
         _selectedPieces[0].Race,
         canMove.Count);
       bool samehex = this._x[this._map.WhosTurn] == _startx && this._y[this._map.WhosTurn] == _starty;
       // A partial move applies only when the race's stacks must move together and some pieces have
       // no moves left. Then only X, not A, moves the rest.
       bool movingPart = canMove.Count != _selectedPieces.Count && _map.WhosTurn.StackMovesTogether;
-      int numDestroyable = destroyablePieceCount(potentialHex);
-      bool isEnemy = numDestroyable > 0 && potentialHex[0].Race != whosTurn && !whosTurn.isAlly(potentialHex[0].Race);
+      int numDestroyable = destroyablePieceCount(targetOccupants);
+      bool isEnemy = numDestroyable > 0 && targetOccupants[0].Race != whosTurn && !whosTurn.isAlly(targetOccupants[0].Race);
 
       if (canMove.Count == 0)
       {
@@ -1276,18 +1276,18 @@ namespace StackGui
 
             if (movingPart)
             {
-              this._microHelp.setText(null, String.Format("{1} piece(s) cannot attack. Attack would be |(Stack)|{0} [|(Men)|{2} vs |(Men)|{3} |(Defense)|x{4}] |(B)| to cancel current selection", canMove.Count, _selectedPieces.Count - canMove.Count, totalArmyHealth(canMove), totalArmyHealth(potentialHex),getSelectedHexForCurrentRace().status().Multiplier));
+              this._microHelp.setText(null, String.Format("{1} piece(s) cannot attack. Attack would be |(Stack)|{0} [|(Men)|{2} vs |(Men)|{3} |(Defense)|x{4}] |(B)| to cancel current selection", canMove.Count, _selectedPieces.Count - canMove.Count, totalArmyHealth(canMove), totalArmyHealth(targetOccupants),getSelectedHexForCurrentRace().status().Multiplier));
             }
             else
             {
-              this._microHelp.setText(null, String.Format("|(A)| attack with |(Stack)|{0} [|(Men)|{1} vs |(Men)|{2} |(Defense)|x{3}] |(B)| to cancel current selection", canMove.Count, totalArmyHealth(canMove), totalArmyHealth(potentialHex),getSelectedHexForCurrentRace().status().Multiplier));
+              this._microHelp.setText(null, String.Format("|(A)| attack with |(Stack)|{0} [|(Men)|{1} vs |(Men)|{2} |(Defense)|x{3}] |(B)| to cancel current selection", canMove.Count, totalArmyHealth(canMove), totalArmyHealth(targetOccupants),getSelectedHexForCurrentRace().status().Multiplier));
             }
           }
           
         }
         else
         {
-          if (statusFlags)
+          if (roomForStack)
           {
             //movement allowed
             if (movingPart)
