@@ -6,7 +6,6 @@ using StackRen;
 using static StackGui.MicroHelpControl;
 using StackLog;
 using Microsoft.Xna.Framework.Input;
-using static StackGui.MicroHelpControl;
 using System.Linq;
 
 namespace StackGui
@@ -40,9 +39,7 @@ namespace StackGui
         #region Stage
 
         private double _lastUpdateTime;
-        private double _timeGap = 0.1;
         private double _finishTime;
-        private double _endTime;
 
         private double _nextMoveTime;
 
@@ -429,8 +426,6 @@ namespace StackGui
             {
                 moveAndFightDefenderTroops();
             }
-
-            return;
         }
 
         private void moveAndFightAttackerTroops()
@@ -1497,7 +1492,6 @@ namespace StackGui
                 }
                 if (_finished)
                 {
-                    _finished = true;
                     _position.Y = vector2.Y;
                     _rotation = 0;
                 }
