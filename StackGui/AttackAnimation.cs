@@ -185,9 +185,9 @@ namespace StackGui
                 this._defenders = d;
                 _stage = Stage.Start;
 
-                foreach (Die i in _dice)
+                foreach (Die die in _dice)
                 {
-                    i.IsActive = false;
+                    die.IsActive = false;
                 }
                 _totalAttack = totalAttack;
                 _totalDefense = totalDefense;
@@ -492,18 +492,18 @@ namespace StackGui
         private void createArrowAnimation(PieceDisplay pd)
         {
             // Fixed offset: the arrow starts at the shooter and reaches the target in 25 frames.
-            Arrow aro = new Arrow(pd, _icons["textures/icons/arrow"], Arrow.PositionOffset.Fixed, _random);
-            _arrows.Add(aro);
+            Arrow arrow = new Arrow(pd, _icons["textures/icons/arrow"], Arrow.PositionOffset.Fixed, _random);
+            _arrows.Add(arrow);
         }
 
         private void createDefendAnimation(PieceDisplay pieceDisplay)
         {
             // Zero velocity keeps the shield where it appears; it fades out over its lifetime.
-            Arrow aro = new Arrow(pieceDisplay, _icons["textures/buttons/shield"], Arrow.PositionOffset.RandomOffsetLocation, _random);
-            aro.Velocity = Vector2.Zero;
-            aro.Fade = true;
-            aro.AddParticleEmitter(new ParticleEmitter("particleemitters/spark_particles", aro.Position, Vector2.Zero));
-            _arrows.Add(aro);
+            Arrow shield = new Arrow(pieceDisplay, _icons["textures/buttons/shield"], Arrow.PositionOffset.RandomOffsetLocation, _random);
+            shield.Velocity = Vector2.Zero;
+            shield.Fade = true;
+            shield.AddParticleEmitter(new ParticleEmitter("particleemitters/spark_particles", shield.Position, Vector2.Zero));
+            _arrows.Add(shield);
             SoundManager.Instance().PlaySound("shield");
         }
 
@@ -511,18 +511,18 @@ namespace StackGui
         /// Blood marker showing the damage number; particles only for real hits, not for the small
         /// damage on a miss.
         /// </summary>
-        private void createHitAnimation(PieceDisplay pieceDisplay, int damage, ShowParticles sp)
+        private void createHitAnimation(PieceDisplay pieceDisplay, int damage, ShowParticles particles)
         {
-            Arrow aro = new Arrow(pieceDisplay, _icons["textures/icons/blood"], Arrow.PositionOffset.RandomOffsetLocation, _random);
-            aro.Velocity = Vector2.Zero;
-            aro.Text = damage.ToString();
-            aro.Font = _titleFont;
-            aro.Fade = true;
-            if (sp == ShowParticles.Show)
+            Arrow blood = new Arrow(pieceDisplay, _icons["textures/icons/blood"], Arrow.PositionOffset.RandomOffsetLocation, _random);
+            blood.Velocity = Vector2.Zero;
+            blood.Text = damage.ToString();
+            blood.Font = _titleFont;
+            blood.Fade = true;
+            if (particles == ShowParticles.Show)
             {
-                aro.AddParticleEmitter(new ParticleEmitter("particleemitters/blood_particles", aro.Position, Vector2.Zero));
+                blood.AddParticleEmitter(new ParticleEmitter("particleemitters/blood_particles", blood.Position, Vector2.Zero));
             }
-            _arrows.Add(aro);
+            _arrows.Add(blood);
         }
 
         private void moveAndFightDefenderTroops()
@@ -673,9 +673,9 @@ namespace StackGui
             int visibleCount = destroyableCount(_defenders);
             // The row width uses the first piece's icon for every slot. Example: 5 pieces with 64
             // px icons give 5 × 80 = 400 px.
-            int pixelWeight = visibleCount * (_icons[_defenders[0].Settings.Icon].Width + 16);
+            int rowWidth = visibleCount * (_icons[_defenders[0].Settings.Icon].Width + 16);
             //centre around Centre.X
-            Vector2 position = new Vector2(Centre.X - pixelWeight / 2, Centre.Y);
+            Vector2 position = new Vector2(Centre.X - rowWidth / 2, Centre.Y);
 
             // Background sized from the first defender's icon. A 64 px icon gives a 800 × 512
             // rectangle, ten 80 px slots wide, whose top is 448 px above Centre.
@@ -696,8 +696,8 @@ namespace StackGui
             //attackers are below
             visibleCount = destroyableCount(_attackers);
             _attackerIcons = new List<PieceDisplay>(_attackers.Count);
-            pixelWeight = visibleCount * (_icons[_attackers[0].Settings.Icon].Width + 16);
-            position = new Vector2(Centre.X - pixelWeight / 2, Centre.Y - _icons[_attackers[0].Settings.Icon].Height * 6);
+            rowWidth = visibleCount * (_icons[_attackers[0].Settings.Icon].Width + 16);
+            position = new Vector2(Centre.X - rowWidth / 2, Centre.Y - _icons[_attackers[0].Settings.Icon].Height * 6);
             // The title sits one line of text above the attacker row.
             _titlePosition = new Vector2(Centre.X, position.Y - _titleFont.MeasureString("Wj").Y);
             List<PieceDisplay> defenders = _defenderIcons.ToList<PieceDisplay>();
@@ -823,16 +823,16 @@ namespace StackGui
             int index = 0;
             for (int i = 0; i != _totalAttack; i++)
             {
-                Die a = findInActiveDie();
-                a.IsAttacker = true;
-                a.goToStartPosition(index, scale);
+                Die die = findInActiveDie();
+                die.IsAttacker = true;
+                die.goToStartPosition(index, scale);
                 index++;
             }
             for (int i = 0; i != _totalDefense; i++)
             {
-                Die a = findInActiveDie();
-                a.IsAttacker = false;
-                a.goToStartPosition(index, scale);
+                Die die = findInActiveDie();
+                die.IsAttacker = false;
+                die.goToStartPosition(index, scale);
                 index++;
             }
         }
@@ -859,18 +859,18 @@ namespace StackGui
         /// </summary>
         public void result(ref List<Piece> deadAttackers, ref List<Piece> deadDefenders)
         {
-            foreach (PieceDisplay a in _attackerIcons)
+            foreach (PieceDisplay pd in _attackerIcons)
             {
-                if (a.Health <= 0)
+                if (pd.Health <= 0)
                 {
-                    deadAttackers.Add(a.Piece);
+                    deadAttackers.Add(pd.Piece);
                 }
             }
-            foreach (PieceDisplay a in _defenderIcons)
+            foreach (PieceDisplay pd in _defenderIcons)
             {
-                if (a.Health <= 0)
+                if (pd.Health <= 0)
                 {
-                    deadDefenders.Add(a.Piece);
+                    deadDefenders.Add(pd.Piece);
                 }
             }
             _stage = Stage.Start;
@@ -1455,10 +1455,10 @@ namespace StackGui
             /// the bounce speed drops under 2, and a settled die is pinned to the floor with no
             /// spin.
             /// </summary>
-            internal void Draw(GameTime gameTime, SpriteBatch spriteBatch, Vector2 vector2 , Color shade)
+            internal void Draw(GameTime gameTime, SpriteBatch spriteBatch, Vector2 anchor , Color shade)
             {
-                float _bounceFactor = 0.5f;
-                spriteBatch.Draw(_texture, new Vector2(_position.X + vector2.X, _position.Y), _rectangle[_value - 1], shade, _rotation, _origin, _scale, SpriteEffects.None, 0.0f);
+                float bounceFactor = 0.5f;
+                spriteBatch.Draw(_texture, new Vector2(_position.X + anchor.X, _position.Y), _rectangle[_value - 1], shade, _rotation, _origin, _scale, SpriteEffects.None, 0.0f);
 
                 _velocity.Y += _gravity;
 
@@ -1468,14 +1468,14 @@ namespace StackGui
                 {
                     // Dice with a defined position land 40 px below their target's Y, not at the Y
                     // passed in.
-                    vector2.Y = _targetY + 40;
+                    anchor.Y = _targetY + 40;
                 }
-                if (_position.Y > vector2.Y && !_finished)
+                if (_position.Y > anchor.Y && !_finished)
                 {
                     _value = _random.Next(1, 7);
 
 
-                    _velocity.Y = -_velocity.Y * _bounceFactor;
+                    _velocity.Y = -_velocity.Y * bounceFactor;
                     _rotationVelocity = getNewRotationVelocity();
                     _bounces++;
 
@@ -1492,7 +1492,7 @@ namespace StackGui
                 }
                 if (_finished)
                 {
-                    _position.Y = vector2.Y;
+                    _position.Y = anchor.Y;
                     _rotation = 0;
                 }
             }
@@ -1518,12 +1518,12 @@ namespace StackGui
             /// Drops the die above a given point. Its X is fixed, and it lands just below that
             /// point's Y.
             /// </summary>
-            internal void goToStartPosition(Vector2 vector2, float scale)
+            internal void goToStartPosition(Vector2 position, float scale)
             {
                 _scale = scale;
-                _position.X = vector2.X;
+                _position.X = position.X;
                 _position.Y = (float)(0 - _random.NextDouble() * 128);
-                _targetY = vector2.Y;
+                _targetY = position.Y;
                 _rotation = (float)(_random.NextDouble() * Math.PI * 2);
                 _rotationVelocity = getNewRotationVelocity();
                 _value = _random.Next(1, 7);
