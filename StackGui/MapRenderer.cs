@@ -965,21 +965,21 @@ namespace StackGui
           //Draw cities name
           if (piecesAlive)
           {
-            float y = 0;
+            float nameHeight = 0;
             if (this._map.hex(i, j).status().HasSettlement)
             {
               string settlementName = _map.hex(i, j).status().Settlement.Name();
-              Vector2 vectorSize = this._font.MeasureString(settlementName);
-              y = vectorSize.Y;
-              spriteBatch.DrawString(this._font, settlementName, new Vector2(1 + _dest[i][j].Center.X - (vectorSize.X / 2), 1 + _dest[i][j].Center.Y + (vectorSize.Y / 2)), Color.Black);
-              spriteBatch.DrawString(this._font, settlementName, new Vector2(_dest[i][j].Center.X -(vectorSize.X/2),_dest[i][j].Center.Y + (vectorSize.Y/2)), Color.White);
+              Vector2 nameSize = this._font.MeasureString(settlementName);
+              nameHeight = nameSize.Y;
+              spriteBatch.DrawString(this._font, settlementName, new Vector2(1 + _dest[i][j].Center.X - (nameSize.X / 2), 1 + _dest[i][j].Center.Y + (nameSize.Y / 2)), Color.Black);
+              spriteBatch.DrawString(this._font, settlementName, new Vector2(_dest[i][j].Center.X -(nameSize.X/2),_dest[i][j].Center.Y + (nameSize.Y/2)), Color.White);
             }
             // The label shows the hex's destroyable piece count and the product of the occupants'
             // defence multipliers.
-            string moveString = String.Format("{0} {1}", _map.hex(i, j).status().DestroyablePieceCount, multiplier);
-            Vector2 vectorSize2 = this._font.MeasureString(moveString);
-            spriteBatch.DrawString(this._font, moveString, new Vector2(1 + _dest[i][j].Center.X - (vectorSize2.X / 2), y + 1 + _dest[i][j].Center.Y + (vectorSize2.Y / 2)), Color.Black);
-            spriteBatch.DrawString(this._font, moveString, new Vector2(_dest[i][j].Center.X - (vectorSize2.X / 2), y + _dest[i][j].Center.Y + (vectorSize2.Y / 2)), Color.White);
+            string label = String.Format("{0} {1}", _map.hex(i, j).status().DestroyablePieceCount, multiplier);
+            Vector2 labelSize = this._font.MeasureString(label);
+            spriteBatch.DrawString(this._font, label, new Vector2(1 + _dest[i][j].Center.X - (labelSize.X / 2), nameHeight + 1 + _dest[i][j].Center.Y + (labelSize.Y / 2)), Color.Black);
+            spriteBatch.DrawString(this._font, label, new Vector2(_dest[i][j].Center.X - (labelSize.X / 2), nameHeight + _dest[i][j].Center.Y + (labelSize.Y / 2)), Color.White);
           }
         }
       }
