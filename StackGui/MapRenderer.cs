@@ -111,7 +111,7 @@ namespace StackGui
           _dest[i][j] = this.correctDestinationRectangle(i, j, positionOnScreen,scale);
         }
       }
-      // Multiplying and dividing by 56f leaves the scale as it was.
+      // Multiplying and dividing by 56f leaves the scale as it was or one float step off.
       this._scale = scale * 56f / 56f;
     }
 
@@ -746,8 +746,8 @@ namespace StackGui
         p.BecomeDead();
         Race raceKilled = p.Race;
         Race raceGettingKill = raceKilled.Map.otherRace(raceKilled);
-        // Each dead piece scores a kill for the race that otherwise races with its own, as
-        // returned by otherRace. One kill is counted per piece.
+        // Each dead piece scores a kill for the side that otherRace returns: the human race for
+        // an AI piece, the AI race otherwise. One kill is counted per piece.
         raceGettingKill.statistics().Kills = raceGettingKill.statistics().Kills+1;
       }
       foreach (Piece p in defendersToRemove)
