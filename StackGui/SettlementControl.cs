@@ -167,11 +167,11 @@ namespace StackGui
 
         public void BeNotifiedButtonJustPressed(Buttons buttons, GameTime gameTime)
         {
-            foreach (MicroHelpControl.TextComponent a in _summaryComponents)
+            foreach (MicroHelpControl.TextComponent component in _summaryComponents)
             {
-                if (a._button == buttons)
+                if (component._button == buttons)
                 {
-                    a._pressedAtTime = gameTime.TotalGameTime.TotalSeconds;
+                    component._pressedAtTime = gameTime.TotalGameTime.TotalSeconds;
                 }
             }
         }
@@ -212,8 +212,6 @@ namespace StackGui
 
         public void Draw(GameTime gameTime, SpriteBatch spriteBatch)
         {
-            Vector2 aPoint = _font.MeasureString("Wj");
-
             spriteBatch.Draw(_background, _targetBackground, Color.White);
             spriteBatch.DrawString(_font, _piece.Name(), _namePosition, Color.Black);
             foreach (MicroHelpControl.TextComponent component in _summaryComponents)
@@ -416,9 +414,9 @@ namespace StackGui
                 // the count indexes garrisoned units only.
                 if (p != _piece)
                 {
-                    Texture2D tx = _icons[p.Settings.Icon];
+                    Texture2D icon = _icons[p.Settings.Icon];
                     spriteBatch.Draw(_blank, iconPosition, Color.White);
-                    spriteBatch.Draw(tx, iconPosition, Color.White);
+                    spriteBatch.Draw(icon, iconPosition, Color.White);
                     if (count == _currentSelection && _selectionOnNewRecruits && !_selectionOnUpgrades)
                     {
                         spriteBatch.Draw(_blankSelectionSurround, iconPosition, Color.White);
@@ -436,10 +434,10 @@ namespace StackGui
                     float percentHealth = (float) p.Health/(float) p.StartingHealth;
                     
                     spriteBatch.Draw(_healthBar, 
-                        new Rectangle((int)iconPosition.X, (int)(iconPosition.Y - 8), (int)(tx.Width * percentHealth), 8), 
+                        new Rectangle((int)iconPosition.X, (int)(iconPosition.Y - 8), (int)(icon.Width * percentHealth), 8), 
                         Color.Lerp(Color.Red, Color.Green, percentHealth));
                         
-                    spriteBatch.DrawString(_font, text, new Vector2(iconPosition.X + tx.Width/2 - fontSize.X/2, iconPosition.Y + tx.Height), Color.Black);
+                    spriteBatch.DrawString(_font, text, new Vector2(iconPosition.X + icon.Width/2 - fontSize.X/2, iconPosition.Y + icon.Height), Color.Black);
 
                     if (p.isEligibleForHealthRecharge())
                     {
@@ -453,7 +451,7 @@ namespace StackGui
                         spriteBatch.Draw(_healthRecharge, rechargeDestination, Color.Multiply(Color.White, timeMultiplier));
                     }                 
 
-                    iconPosition.X += tx.Width*1.1f;
+                    iconPosition.X += icon.Width*1.1f;
                     count++;
                 }
             }
@@ -465,9 +463,9 @@ namespace StackGui
             foreach (PieceUpgrade p in _piece.Upgrades)
             {
 
-                Texture2D tx = _icons[p.Settings.Icon];
+                Texture2D icon = _icons[p.Settings.Icon];
                 spriteBatch.Draw(_blank, iconPosition, Color.White);
-                spriteBatch.Draw(tx, iconPosition, Color.White);
+                spriteBatch.Draw(icon, iconPosition, Color.White);
                 // The flag combination here is the same one the upgrade row uses in ShowInfo mode.
                 if (count == _currentSelection && _selectionOnNewRecruits && _selectionOnUpgrades)
                 {
@@ -477,7 +475,7 @@ namespace StackGui
                     moveHighlightRectangle();
                     _extendedInfoBlockItem.PieceUpgrade(p);
                 }
-                iconPosition.X += tx.Width*1.1f;
+                iconPosition.X += icon.Width*1.1f;
                 count++;
             }
         }
@@ -485,11 +483,11 @@ namespace StackGui
         #region buttonprocessing
         public IGuiControl ProcessGamePadState(GameTime gameTime, GamePadState current, GamePadState previous)
         {
-            IGuiControl aReturnValue = this;
+            IGuiControl nextControl = this;
             _current = current;
             _previous = previous;
 
-            bool endOfTurn = false;
+            bool selectionMoved = false;
             bool leftpad = false;
             bool rightpad = false;
             bool uppad = false;
@@ -550,10 +548,10 @@ namespace StackGui
                 switch (_mode)
                 {
                     case State.ShowInfo:
-                        endOfTurn = moveCorrectSelectionLeftShowInfo(gameTime);
+                        selectionMoved = moveCorrectSelectionLeftShowInfo(gameTime);
                         break;
                     case State.ChooseBuildPiece:
-                        endOfTurn = moveCorrectSelectionLeft(gameTime);
+                        selectionMoved = moveCorrectSelectionLeft(gameTime);
                         break;
                 }
             }
@@ -565,17 +563,17 @@ namespace StackGui
                     case State.ShowInfo:
                         // Right is OR-ed into the left result, so a sound plays if either move
                         // changed the selection.
-                        endOfTurn |= moveCorrectSelectionRightShowInfo(gameTime);
+                        selectionMoved |= moveCorrectSelectionRightShowInfo(gameTime);
                         break;
                     case State.ChooseBuildPiece:
-                        endOfTurn |= moveCorrectSelectionRight(gameTime);
+                        selectionMoved |= moveCorrectSelectionRight(gameTime);
                         break;
                 }
             }
 
             // Only when neither left nor right moved the selection are up and down handled in this
             // tick.
-            if (endOfTurn)
+            if (selectionMoved)
             {
                 SoundManager.Instance().PlaySound("menu_highlight");
             } else
@@ -683,7 +681,7 @@ namespace StackGui
             if (buttonJustPressed(Buttons.B))
             {
                 SoundManager.Instance().PlaySound("menu_back");
-                aReturnValue = returnControlToMapRenderer(gameTime);
+                nextControl = returnControlToMapRenderer(gameTime);
             }
 
             if (buttonJustPressed(Buttons.X))
@@ -718,7 +716,7 @@ namespace StackGui
                     }
                 }
             }
-            return aReturnValue;
+            return nextControl;
         }     
 
         /// <summary>
@@ -1195,23 +1193,18 @@ namespace StackGui
         private Rectangle _highlightRectangle;
         private Rectangle _highlightRectangleInfo;
         private Rectangle _highlightRectangleBuild;
-        private Color _targetUnitColourSelected;
-        private Color _targetUnitColourNonSelected;
 
         private SpriteFont _font;
         private GamePadState _current;
         private GamePadState _previous;
 
-        private bool _displayInfo;
         private MicroHelpControl _microhelp;
         private IGuiControl _cameFrom;
         private MapRenderer _mapRenderer;
-        private double _buttonPressedAtTime;
         private Piece _piece;
         private string _microHelpLineTwoText;
         private Dictionary<string, Texture2D> _icons;
         private List<MicroHelpControl.TextComponent> _summaryComponents;
-        private List<MicroHelpControl.TextComponent> _incomeComponents;
         private int _currentSelection;
         private int _currentRecruitingSelection;
         private bool _selectionOnUpgrades;
