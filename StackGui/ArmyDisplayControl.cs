@@ -58,16 +58,10 @@ namespace StackGui
 
         Rectangle _highlightRectangle;
 
-        Color _targetUnitColourSelected;
-
-        Color _targetUnitColourNonSelected;
-
         // Control state
         SpriteFont _font;
 
         GamePadState _current, _previous;
-
-        bool _displayInfo;
 
         enum Mode
         {
@@ -80,8 +74,6 @@ namespace StackGui
         IGuiControl _cameFrom;
 
         MapRenderer _mapRenderer;
-
-        double _buttonPressedAtTime;
 
         TimeSpan _lastUpdateTime;
 
@@ -220,9 +212,7 @@ namespace StackGui
 
         public void Draw(GameTime gameTime, SpriteBatch spriteBatch)
         {
-            // Unused measurement; drawing the background first puts it behind everything DrawInfo
-            // renders.
-            Vector2 topStringDimensions = _font.MeasureString("Wj");
+            // Drawing the background first puts it behind everything DrawInfo renders.
             spriteBatch.Draw(_background, _targetBackground, Color.White);
             DrawInfo(gameTime, spriteBatch);
         }
@@ -243,20 +233,20 @@ namespace StackGui
             }
             Vector2 iconLocation = _iconLocation;
             iconLocation.X += 32;
-            Vector2 mouseLocation = _iconLocation;
+            Vector2 markLocation = _iconLocation;
             // Centres the tick or cross icon vertically on the selection button, then raises it a
             // further 8 pixels.
-            mouseLocation.Y += (_selectionButton.Height/2 - _icons["textures/controls/checked"].Height/2) - 8;
+            markLocation.Y += (_selectionButton.Height/2 - _icons["textures/controls/checked"].Height/2) - 8;
             // Draw stack stuff
-            int foo = 0;
+            int row = 0;
             foreach (Piece drawPiece in _moveablePieces)
             {
                 Texture2D icon = _icons[drawPiece.Settings.Icon];
                 // Only the current row gets the button, the animated highlight and the extended
                 // info; the highlight moves once per frame because only one row matches.
-                if (foo == _currentSelection)
+                if (row == _currentSelection)
                 {
-                    Rectangle rectangle = new Rectangle((int)mouseLocation.X, (int)iconLocation.Y - 12, _targetBackground.Width - 64, _selectionButton.Height);
+                    Rectangle rectangle = new Rectangle((int)markLocation.X, (int)iconLocation.Y - 12, _targetBackground.Width - 64, _selectionButton.Height);
                     spriteBatch.Draw(_selectionButton, rectangle, null, Color.White);
                     spriteBatch.Draw(_highlight, rectangle, _highlightRectangle, Color.White);
                     moveHighlightRectangle();
@@ -264,7 +254,7 @@ namespace StackGui
                 }
                 spriteBatch.Draw(_blank, iconLocation, Color.White);
                 spriteBatch.Draw(icon, iconLocation, Color.White);
-                foreach (MicroHelpControl.TextComponent component in _textComponents[foo])
+                foreach (MicroHelpControl.TextComponent component in _textComponents[row])
                 {
                     component.Draw(gameTime, spriteBatch, _font, Color.Black, Color.Black, MicroHelpControl.TextComponent.RenderShadow.DoNotRender);
                 }
@@ -274,20 +264,20 @@ namespace StackGui
                 {
                     if (_selectionCollection.Contains(drawPiece))
                     {                        
-                        spriteBatch.Draw(_icons["textures/controls/checked"], mouseLocation, Color.White);
+                        spriteBatch.Draw(_icons["textures/controls/checked"], markLocation, Color.White);
                     }
                     else
                     {
-                        spriteBatch.Draw(_icons["textures/controls/crossed"], mouseLocation, Color.White);
+                        spriteBatch.Draw(_icons["textures/controls/crossed"], markLocation, Color.White);
                     }
                 }
                 // Fraction of health left, e.g. 30 of 40 men gives 0.75: the bar is three quarters
                 // of the icon width and three quarters of the way from red to green.
-                float healthDivisor = (float)drawPiece.Health / (float)drawPiece.StartingHealth;
-                spriteBatch.Draw(_healthBar, new Rectangle((int)iconLocation.X, (int)(iconLocation.Y - 8), (int)(icon.Width * healthDivisor), 8), Color.Lerp(Color.Red, Color.Green, healthDivisor));
+                float healthFraction = (float)drawPiece.Health / (float)drawPiece.StartingHealth;
+                spriteBatch.Draw(_healthBar, new Rectangle((int)iconLocation.X, (int)(iconLocation.Y - 8), (int)(icon.Width * healthFraction), 8), Color.Lerp(Color.Red, Color.Green, healthFraction));
                 iconLocation.Y += yGap;
-                mouseLocation.Y += yGap;
-                foo++;
+                markLocation.Y += yGap;
+                row++;
             }
         }
 
@@ -418,11 +408,11 @@ namespace StackGui
                 case Mode.SelectPiece:
                     {
                         // Select / unselect the piece
-                        int foo = 0;
+                        int row = 0;
                         foreach (Piece drawPiece in _moveablePieces)
                         {
                             // Rows of other races are counted but never toggled.
-                            if (foo == _currentSelection && drawPiece.Race == _race)
+                            if (row == _currentSelection && drawPiece.Race == _race)
                             {
                                 if (_selectionCollection.Contains(drawPiece))
                                 {
@@ -436,7 +426,7 @@ namespace StackGui
                                 _microhelp.BeNotifiedButtonJustPressed(Buttons.A, gameTime);
                                 break;
                             }
-                            foo++;
+                            row++;
                         }
 
                     }
@@ -610,10 +600,10 @@ namespace StackGui
         /// </summary>
         private void setupSecondaryCoordinates()
         {
-            Vector2 opponentStrDim = _font.MeasureString(_piece.Name());
+            Vector2 nameSize = _font.MeasureString(_piece.Name());
             _bannerLocation = new Vector2(_targetBackground.X + 24, _targetBackground.Top + 16);
-            _iconLocation = new Vector2(_bannerLocation.X, _bannerLocation.Y + (opponentStrDim.Y * 1.5f));
-            _extendedInfoBlockLocation = new Vector2(_bannerLocation.X, _bannerLocation.Y + (opponentStrDim.Y * 8));
+            _iconLocation = new Vector2(_bannerLocation.X, _bannerLocation.Y + (nameSize.Y * 1.5f));
+            _extendedInfoBlockLocation = new Vector2(_bannerLocation.X, _bannerLocation.Y + (nameSize.Y * 8));
         }
         #endregion
 
