@@ -99,14 +99,14 @@ namespace StackGui
             {
                 foreach (TextComponent c in _components)
                 {
-                    c.Draw(gameTime, spriteBatch, _font, Color.WhiteSmoke, Color.DarkGray, MicroHelpControl.TextComponent.RenderShadow.DoNotRender);
+                    c.Draw(gameTime, spriteBatch, _font, Color.WhiteSmoke, Color.DarkGray, TextComponent.RenderShadow.DoNotRender);
                 }
             }
             if (_components2 != null)
             {
                 foreach (TextComponent c in _components2)
                 {
-                    c.Draw(gameTime, spriteBatch, _font, Color.WhiteSmoke, Color.DarkGray, MicroHelpControl.TextComponent.RenderShadow.DoNotRender);
+                    c.Draw(gameTime, spriteBatch, _font, Color.WhiteSmoke, Color.DarkGray, TextComponent.RenderShadow.DoNotRender);
                 }
             }
         }
@@ -176,12 +176,12 @@ namespace StackGui
             if (text.Length > 0)
             {
                 string[] lines = text.Split('\n');
-                foreach (string l1 in lines)
+                foreach (string rawLine in lines)
                 {
                     // Trimming lets "\r\n" line endings and surrounding spaces be ignored both in
                     // the measurement and in the pieces.
-                    string l = l1.Trim();
-                    size = font.MeasureString(l);
+                    string line = rawLine.Trim();
+                    size = font.MeasureString(line);
                     // A blank line measures zero. The height of "Wj" is used instead so that a
                     // blank line still advances Y by one line.
                     if (size == Vector2.Zero)
@@ -195,9 +195,9 @@ namespace StackGui
                     
                     // Tokens are matched case-sensitively and only as a whole piece. "(A)"
                     // embedded in other text stays literal text.
-                    string[] pipelinecomponents = l.Split('|');
+                    string[] pipelinecomponents = line.Split('|');
                     float offsetforthisline = 0;
-                    List<TextComponent> components2 = new List<TextComponent>(10);
+                    List<TextComponent> lineComponents = new List<TextComponent>(10);
                     foreach (string s in pipelinecomponents)
                     {
                         if (s == "(A)")
@@ -207,56 +207,56 @@ namespace StackGui
                             Texture2D button = icons["textures/buttons/buttona"];
                             // _height is the line height, not the icon height, so every piece on a
                             // line shares one height.
-                            components2.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _button = Buttons.A, _height = size.Y, _width = button.Width});
+                            lineComponents.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _button = Buttons.A, _height = size.Y, _width = button.Width});
                             t.X += button.Width;
                             offsetforthisline += button.Width;
                         }
                         else if (s == "(B)")
                         {
                             Texture2D button = icons["textures/buttons/buttonb"];
-                            components2.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _button = Buttons.B, _height = size.Y, _width = button.Width });
+                            lineComponents.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _button = Buttons.B, _height = size.Y, _width = button.Width });
                             t.X += button.Width;
                             offsetforthisline += button.Width; 
                         }
                         else if (s == "(X)")
                         {
                             Texture2D button = icons["textures/buttons/buttonx"];
-                            components2.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _button = Buttons.X, _height = size.Y, _width = button.Width });
+                            lineComponents.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _button = Buttons.X, _height = size.Y, _width = button.Width });
                             t.X += button.Width;
                             offsetforthisline += button.Width; 
                         }
                         else if (s == "(Y)")
                         {
                             Texture2D button = icons["textures/buttons/buttony"];
-                            components2.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _button = Buttons.Y, _height = size.Y, _width = button.Width });
+                            lineComponents.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _button = Buttons.Y, _height = size.Y, _width = button.Width });
                             t.X += button.Width;
                             offsetforthisline += button.Width; 
                         }
                         else if (s == "(RB)")
                         {
                             Texture2D button = icons["textures/buttons/buttonrb"];
-                            components2.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _button = Buttons.RightShoulder, _height = size.Y, _width = button.Width });
+                            lineComponents.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _button = Buttons.RightShoulder, _height = size.Y, _width = button.Width });
                             t.X += button.Width;
                             offsetforthisline += button.Width; 
                         }
                         else if (s == "(LB)")
                         {
                             Texture2D button = icons["textures/buttons/buttonlb"];
-                            components2.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _button = Buttons.LeftShoulder, _height = size.Y, _width = button.Width });
+                            lineComponents.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _button = Buttons.LeftShoulder, _height = size.Y, _width = button.Width });
                             t.X += button.Width;
                             offsetforthisline += button.Width; 
                         }
                         else if (s == "(Back)")
                         {
                             Texture2D button = icons["textures/buttons/buttonback"];
-                            components2.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _button = Buttons.Back, _height = size.Y, _width = button.Width });
+                            lineComponents.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _button = Buttons.Back, _height = size.Y, _width = button.Width });
                             t.X += button.Width;
                             offsetforthisline += button.Width; 
                         }
                         else if (s == "(Start)")
                         {
                             Texture2D button = icons["textures/buttons/buttonstart"];
-                            components2.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _button = Buttons.Start, _height = size.Y, _width = button.Width });
+                            lineComponents.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _button = Buttons.Start, _height = size.Y, _width = button.Width });
                             t.X += button.Width;
                             offsetforthisline += button.Width; 
                         }
@@ -265,53 +265,53 @@ namespace StackGui
                             Texture2D button = icons["textures/buttons/sword"];
                             // Game icons leave _button at its default value, which is not a single
                             // button flag, so a button press never flashes them.
-                            components2.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _height = size.Y, _width = button.Width });
+                            lineComponents.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _height = size.Y, _width = button.Width });
                             t.X += button.Width;
                             offsetforthisline += button.Width; 
                         }
                         else if (s == "(Defense)")
                         {
                             Texture2D button = icons["textures/buttons/shield"];
-                            components2.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _height = size.Y, _width = button.Width });
+                            lineComponents.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _height = size.Y, _width = button.Width });
                             t.X += button.Width;
                             offsetforthisline += button.Width; 
                         }
                         else if (s == "(Movement)")
                         {
                            Texture2D button = icons["textures/buttons/movement"];
-                           components2.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _height = size.Y, _width = button.Width });
+                           lineComponents.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _height = size.Y, _width = button.Width });
                            t.X += button.Width;
                            offsetforthisline += button.Width;
                         }
                         else if (s == "(Gold)")
                         {
                            Texture2D button = icons["textures/buttons/gold"];
-                           components2.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _height = size.Y, _width = button.Width });
+                           lineComponents.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _height = size.Y, _width = button.Width });
                            t.X += button.Width;
                            offsetforthisline += button.Width;
                         }
                         else if (s == "(Men)")
                         {
                            Texture2D button = icons["textures/buttons/men"];
-                           components2.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _height = size.Y, _width = button.Width });
+                           lineComponents.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _height = size.Y, _width = button.Width });
                            t.X += button.Width;
                            offsetforthisline += button.Width;
                         }
                         else if (s == "(Stack)")
                         {
                            Texture2D button = icons["textures/buttons/stack"];
-                           components2.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _height = size.Y, _width = button.Width });
+                           lineComponents.Add(new TextComponent { _icon = button, _position = t, _text = string.Empty, _height = size.Y, _width = button.Width });
                            t.X += button.Width;
                            offsetforthisline += button.Width;
                         }
                         else
                         {
                             // normal text...
-                            Vector2 size2 = font.MeasureString(s);
+                            Vector2 pieceSize = font.MeasureString(s);
                             // Text pieces take their own measured width but share the line height.
-                            components2.Add(new TextComponent { _icon = null, _position = t, _text = s, _height = size.Y, _width = size2.X });
-                            t.X += size2.X;
-                            offsetforthisline += size2.X;
+                            lineComponents.Add(new TextComponent { _icon = null, _position = t, _text = s, _height = size.Y, _width = pieceSize.X });
+                            t.X += pieceSize.X;
+                            offsetforthisline += pieceSize.X;
                         }
                     }
                     switch (justify)
@@ -320,22 +320,22 @@ namespace StackGui
                             {
                                 // Moves the pieces so the line's right edge lands at
                                 // startPosition.X minus 32, whatever the tokens' text width was.
-                                float o = size.X - offsetforthisline;
+                                float shift = size.X - offsetforthisline;
 
-                                foreach (TextComponent c in components2)
+                                foreach (TextComponent c in lineComponents)
                                 {
-                                    c._position.X += o;
+                                    c._position.X += shift;
                                     components.Add(c);
                                 }
                             }
                             break;
                         case Justifification.Centre:
                             {
-                                float o = size.X - (offsetforthisline / 2);
+                                float shift = size.X - (offsetforthisline / 2);
                                 
-                                foreach (TextComponent c in components2)
+                                foreach (TextComponent c in lineComponents)
                                 {
-                                    c._position.X += o;
+                                    c._position.X += shift;
                                     components.Add(c);
                                 }
                             }
@@ -344,11 +344,11 @@ namespace StackGui
                             {
                                 // Cancels the starting offset exactly (-size.X - 32 + size.X +
                                 // 32), so the line begins at startPosition.X.
-                                float o = size.X + 32;
+                                float shift = size.X + 32;
 
-                                foreach (TextComponent c in components2)
+                                foreach (TextComponent c in lineComponents)
                                 {
-                                    c._position.X += o;
+                                    c._position.X += shift;
                                     components.Add(c);
                                 }
                             }
@@ -597,29 +597,29 @@ namespace StackGui
         /// When addBigVersion is true, a second texture is stored under the key path + "_big", and
         /// that asset must exist or Load throws.
         /// </summary>
-        private static void addTextureToIcons(ContentManager content, Dictionary<string, Texture2D> icons, string p, bool addBigVersion)
+        private static void addTextureToIcons(ContentManager content, Dictionary<string, Texture2D> icons, string path, bool addBigVersion)
         {
-            icons.Add(p, content.Load<Texture2D>(p));
+            icons.Add(path, content.Load<Texture2D>(path));
             if (addBigVersion)
             {
-                string p2 = p + "_big";
-                icons.Add(p2, content.Load<Texture2D>(p2));
+                string bigPath = path + "_big";
+                icons.Add(bigPath, content.Load<Texture2D>(bigPath));
             }
         }
 
 
         /// <summary>
-        /// Builds the "(Attack) n (Defense) m" strip, left-justified from vector2. The new list
+        /// Builds the "(Attack) n (Defense) m" strip, left-justified from position. The new list
         /// created here is replaced by componentiseText.
         /// </summary>
-        internal static List<TextComponent> createPieceComponentisedText(Piece p, Vector2 vector2, SpriteFont font, Dictionary<string, Texture2D> icons)
+        internal static List<TextComponent> createPieceComponentisedText(Piece p, Vector2 position, SpriteFont font, Dictionary<string, Texture2D> icons)
         {
             List<TextComponent> components = new List<TextComponent>(4);
-            MicroHelpControl.componentiseText(
+            componentiseText(
                 "|(Attack)|" + p.Attack().ToString() + "|(Defense)|" + p.Defense().ToString(),
                 font,
                 ref components,
-                ref vector2,
+                ref position,
                 icons,
                 Justifification.Left);
 
