@@ -146,7 +146,6 @@ namespace StackGui
 
         public void Draw(GameTime gameTime, SpriteBatch spriteBatch)
         {
-            Vector2 headerPos = _font.MeasureString("Wj");
             Vector2 pos = _iconLocation;
 
             spriteBatch.Draw(_background, _targetBackground, Color.White);
@@ -279,7 +278,7 @@ namespace StackGui
                     {
                         // Movement is clamped to the first five modes, so it never steps into a
                         // confirm or choose screen.
-                        if ((int)_mode < ((int)Mode.SaveAndExit))
+                        if (_mode < Mode.SaveAndExit)
                         {
                             _mode++;
 
@@ -291,7 +290,7 @@ namespace StackGui
                     if (current.IsButtonDown(Buttons.DPadUp) ||
                         current.ThumbSticks.Left.Y > 0.0f)
                     {
-                        if ((int)_mode > (int)Mode.ReturnToGame && (int)_mode <= (int)Mode.SaveAndExit)
+                        if (_mode > Mode.ReturnToGame && _mode <= Mode.SaveAndExit)
                         {
                             _mode--;
                             SoundManager.Instance().PlaySound("menu_highlight");
@@ -538,11 +537,11 @@ namespace StackGui
 
         void setupSecondaryCoordinates()
         {
-            Vector2 headerPos = _font.MeasureString("Wj");
+            Vector2 lineSize = _font.MeasureString("Wj");
             _bannerLocation = new Vector2(_targetBackground.X + 24, _targetBackground.Top + 16);
             // First computed position of the entries; Activate replaces its Y once the banner has
             // been laid out.
-            _iconLocation = new Vector2(_bannerLocation.X, _bannerLocation.Y + headerPos.Y * 1.5f);
+            _iconLocation = new Vector2(_bannerLocation.X, _bannerLocation.Y + lineSize.Y * 1.5f);
         }
 
         public MicroHelpControl MicroHelp
