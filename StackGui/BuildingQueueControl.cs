@@ -289,10 +289,10 @@ namespace StackGui
 			bool downNow = buttonJustPressed(Buttons.DPadDown);
 			bool upNow = buttonJustPressed(Buttons.DPadUp);
 			
-			TimeSpan stickCurrent = gameTime.TotalGameTime - _lastUpdateTime;
+			TimeSpan sinceLastUpdate = gameTime.TotalGameTime - _lastUpdateTime;
 			// Holding the d-pad or tilting the stick repeats a move every 0.2 seconds; any stick
 			// tilt, however small, counts.
-			if (stickCurrent.TotalSeconds > 0.2)
+			if (sinceLastUpdate.TotalSeconds > 0.2)
 			{
 				if(current.IsButtonDown(Buttons.DPadUp))
 					upNow = true;
