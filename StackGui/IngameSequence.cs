@@ -18,7 +18,7 @@ namespace StackGui
     /// </summary>
     public class IngameSequence : IGuiSequence, IDisposable
     {
-        private StackGameSettings.SequenceSettings _settings;
+        private SequenceSettings _settings;
         private Texture2D _background;
 
         private bool _hasStarted;
@@ -368,7 +368,7 @@ namespace StackGui
 
         public bool Update(GameTime gameTime)
         {
-            GamePadState tmp = GamePad.GetState(_sequencer.Player());
+            GamePadState current = GamePad.GetState(_sequencer.Player());
             // A queued map message takes all input until dismissed; turns advance only while none
             // is showing.
             if (! this._finished) {
@@ -379,17 +379,17 @@ namespace StackGui
                 }
                 if (this._messageDisplayControl.IsActive())
                 {
-                    this._messageDisplayControl.ProcessGamePadState(gameTime, tmp, _previousState);
+                    this._messageDisplayControl.ProcessGamePadState(gameTime, current, _previousState);
                 }
                 else
                 {
                     bool normalProcessing = true;
                     // Narration can consume the input; the active control then skips this frame,
                     // but quit and turn-end checks still run.
-                    if (_voiceOverControl != null) normalProcessing = _voiceOverControl.ProcessGamePadState(gameTime, tmp, _previousState);
+                    if (_voiceOverControl != null) normalProcessing = _voiceOverControl.ProcessGamePadState(gameTime, current, _previousState);
                     if (_activeControl != null)
                     {
-                        if (normalProcessing) _activeControl = _activeControl.ProcessGamePadState(gameTime, tmp, _previousState);
+                        if (normalProcessing) _activeControl = _activeControl.ProcessGamePadState(gameTime, current, _previousState);
 
                         if (_campaign.CurrentMap.HumanRace().wantsToQuit)
                         {
@@ -418,12 +418,12 @@ namespace StackGui
             else
             {
                 // A releases the summary at once; B only after the two-second delay.
-                _finishedDisplayOfWinner = (tmp.IsButtonUp(Buttons.A) && _previousState.IsButtonDown(Buttons.A)) ||
-                    (tmp.IsButtonUp(Buttons.B) && _previousState.IsButtonDown(Buttons.B) && gameTime.TotalGameTime.TotalSeconds > this._finishDisplayOfWinnerTime);
+                _finishedDisplayOfWinner = (current.IsButtonUp(Buttons.A) && _previousState.IsButtonDown(Buttons.A)) ||
+                    (current.IsButtonUp(Buttons.B) && _previousState.IsButtonDown(Buttons.B) && gameTime.TotalGameTime.TotalSeconds > this._finishDisplayOfWinnerTime);
             }
             // Button presses are detected as release edges, so the previous state must be saved
             // every frame.
-            _previousState = tmp;
+            _previousState = current;
             return false;
         }
 
