@@ -487,23 +487,23 @@ namespace StackGui
 
         internal void autoResizeRectangle()
         {
-            Vector2 minimum = new Vector2(_microhelpbackgroundRect.Right, _microhelpbackgroundRect.Top);
-            Vector2 maximum = new Vector2(_microhelpbackgroundRect.Right, _microhelpbackgroundRect.Top);
+            Vector2 bottomLeft = new Vector2(_microhelpbackgroundRect.Right, _microhelpbackgroundRect.Top);
+            Vector2 topRight = new Vector2(_microhelpbackgroundRect.Right, _microhelpbackgroundRect.Top);
             foreach (TextComponent c in _components)
             {
-                if (c._position.X < minimum.X)
+                if (c._position.X < bottomLeft.X)
                 {
-                    minimum.X = c._position.X;
+                    bottomLeft.X = c._position.X;
                 }
-                if (c._position.Y + c._height > minimum.Y)
+                if (c._position.Y + c._height > bottomLeft.Y)
                 {
-                    minimum.Y = c._position.Y + c._height;
+                    bottomLeft.Y = c._position.Y + c._height;
                 }
             }
-            _microhelpbackgroundRect.X = (int)minimum.X;
-            _microhelpbackgroundRect.Y = (int)maximum.Y;
-            _microhelpbackgroundRect.Width = (int)(maximum.X - minimum.X);
-            _microhelpbackgroundRect.Height = (int)(minimum.Y - maximum.Y);
+            _microhelpbackgroundRect.X = (int)bottomLeft.X;
+            _microhelpbackgroundRect.Y = (int)topRight.Y;
+            _microhelpbackgroundRect.Width = (int)(topRight.X - bottomLeft.X);
+            _microhelpbackgroundRect.Height = (int)(bottomLeft.Y - topRight.Y);
         }
 
         internal string lineTwoText()
