@@ -56,8 +56,7 @@ namespace StackGui
             }
             else
             {
-                TimeSpan tsFromGame = gameTime.TotalGameTime;
-                if (tsFromGame.TotalSeconds > _nextUpdateTime)
+                if (gameTime.TotalGameTime.TotalSeconds > _nextUpdateTime)
                 {
                     setText(null, "Thinking...      " + _loops);
 
@@ -123,7 +122,7 @@ namespace StackGui
         IGuiControl _cameFrom;
         MicroHelpControl _microHelp;
 
-        StackLog.Race _race;
+        Race _race;
 
         double _firstUpdateTime;
         double _nextUpdateTime;
@@ -131,7 +130,7 @@ namespace StackGui
         int _loops;
 
         MapRenderer _mapRenderer;
-		public AITurnReporter(GraphicsDevice graphics, ContentManager content, StackLog.Race race, MapRenderer mapRenderer)
+		public AITurnReporter(GraphicsDevice graphics, ContentManager content, Race race, MapRenderer mapRenderer)
         {            
             _race = race;
             _mapRenderer = mapRenderer;
