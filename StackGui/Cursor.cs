@@ -41,8 +41,7 @@ namespace StackGui
 
             if (_isAnimated)
             {
-                TimeSpan elapsedTime = gameTime.TotalGameTime;
-                if (elapsedTime.TotalSeconds > _nextFrameAdvanceTime)
+                if (gameTime.TotalGameTime.TotalSeconds > _nextFrameAdvanceTime)
                 {
                     _frame++;
                     // Animated rows are assumed to hold exactly four frames, 0 to 3.
@@ -68,14 +67,14 @@ namespace StackGui
         public void Type(CursorSettings.CursorType newType)
         {
             _type = newType;
-            CursorSettings.CursorAnimation ca = _settings.Cursor[_type];
+            CursorSettings.CursorAnimation animation = _settings.Cursor[_type];
             _frame = 0;
-            _width = ca.Width;
-            _height = ca.Height;
+            _width = animation.Width;
+            _height = animation.Height;
             // The row index is multiplied by this type's height, so all types on the sheet are
             // assumed to share one row height.
-            _lineTop = ca.line * _height;
-            _isAnimated = ca.IsAnimated;
+            _lineTop = animation.line * _height;
+            _isAnimated = animation.IsAnimated;
             // Zero makes the next draw of an animated type advance the frame at once.
             _nextFrameAdvanceTime = 0;
         }
