@@ -34,10 +34,6 @@ namespace StackGui
         private Color _targetUnitColourSelected;
         private Color _targetUnitColourNonSelected;
         private SpriteFont _font;
-        /// <summary>
-        /// Unused here.
-        /// </summary>
-        private const int yGap = 80;
         private GamePadState _current, _previous;
         private bool _displayInfo;
         private MicroHelpControl _microhelp;
@@ -113,8 +109,8 @@ namespace StackGui
             _highlightRectangle = new Rectangle(96, 0, 64, 32);
 
             _bannerLocation = new Vector2(
-                                    (float)(_targetBackground.X + 32),
-                                    (float)(_targetBackground.Y + 32));
+                                    _targetBackground.X + 32,
+                                    _targetBackground.Y + 32);
         }
 
         private void moveHighlightRectangle()
@@ -147,7 +143,6 @@ namespace StackGui
         /// </summary>
         public void Draw(GameTime gameTime, SpriteBatch spriteBatch)
         {
-            Vector2 temp = _font.MeasureString("Wj");
             spriteBatch.Draw(_background, _targetBackground, Color.White);
 
             DrawInfo(gameTime, spriteBatch);
@@ -166,9 +161,7 @@ namespace StackGui
         /// </summary>
         public IGuiControl ProcessGamePadState(GameTime gameTime, GamePadState current, GamePadState previous)
         {
-            IGuiControl nextControl = this;
-
-            return nextControl;
+            return this;
         }
 
         private void setTextOnMode(GameTime gameTime)
@@ -267,12 +260,12 @@ namespace StackGui
             // The human side's block comes right after the announcement and the AI side's second,
             // whoever won. Only the AI block gets the extra blank lines.
             string announcement = string.Format("{0} wins!\n\n", _campaign.CurrentMap.Winner.Colour.ToString());
-            string loser = string.Format("  {0},\nTotal gold earnt {1}|(Gold)|\nTotal pieces recruited |(Stack)|{2}\nTotal enemies killed |(Stack)|{3}", _campaign.CurrentMap.HumanRace().Colour, _campaign.CurrentMap.HumanRace().statistics().Gold, _campaign.CurrentMap.HumanRace().statistics().Pieces, _campaign.CurrentMap.HumanRace().statistics().Kills);
-            string winner = string.Format("  \n\n{0},\nTotal gold earnt {1}|(Gold)|\nTotal pieces recruited |(Stack)|{2}\nTotal enemies killed |(Stack)|{3}", _campaign.CurrentMap.AIRace().Colour, _campaign.CurrentMap.AIRace().statistics().Gold, _campaign.CurrentMap.AIRace().statistics().Pieces, _campaign.CurrentMap.AIRace().statistics().Kills);
+            string humanSummary = string.Format("  {0},\nTotal gold earnt {1}|(Gold)|\nTotal pieces recruited |(Stack)|{2}\nTotal enemies killed |(Stack)|{3}", _campaign.CurrentMap.HumanRace().Colour, _campaign.CurrentMap.HumanRace().statistics().Gold, _campaign.CurrentMap.HumanRace().statistics().Pieces, _campaign.CurrentMap.HumanRace().statistics().Kills);
+            string aiSummary = string.Format("  \n\n{0},\nTotal gold earnt {1}|(Gold)|\nTotal pieces recruited |(Stack)|{2}\nTotal enemies killed |(Stack)|{3}", _campaign.CurrentMap.AIRace().Colour, _campaign.CurrentMap.AIRace().statistics().Gold, _campaign.CurrentMap.AIRace().statistics().Pieces, _campaign.CurrentMap.AIRace().statistics().Kills);
             // _bannerLocation is passed by ref, so componentiseText may advance it. Calling
             // Activate again would then start from the moved position.
             MicroHelpControl.componentiseText(
-                    announcement + loser + winner,
+                    announcement + humanSummary + aiSummary,
                     _font,
                     ref _summaryComponents,
                     ref _bannerLocation,
@@ -288,7 +281,7 @@ namespace StackGui
 
             // The victory sound plays only when the winner is a local player. AI wins play the
             // defeat sound.
-            if (_campaign.CurrentMap.Winner.PlayerType == StackGameSettings.MapSettings.PlayerType.HUMAN)
+            if (_campaign.CurrentMap.Winner.PlayerType == MapSettings.PlayerType.HUMAN)
             {
                 SoundManager.Instance().PlaySound("extra_life");
             }
