@@ -15,8 +15,6 @@ namespace StackGui
     /// </summary>
     class MessageDisplayControl : IGuiControl, IDisposable
     {
-        const int yGap = 80;
-
         bool _active;
         Vector2 _position;
 
@@ -124,9 +122,9 @@ namespace StackGui
             _healthBar = _blank;
         }
 
-        public void addDesiredUserMessage(DesiredUserMessage dum)
+        public void addDesiredUserMessage(DesiredUserMessage message)
         {
-            _currentDesiredMessage = dum;
+            _currentDesiredMessage = message;
         }
 
         public void Draw(GameTime gameTime, SpriteBatch spriteBatch)
@@ -149,7 +147,6 @@ namespace StackGui
 
         public IGuiControl ProcessGamePadState(GameTime gameTime, GamePadState current, GamePadState previous)
         {
-            IGuiControl returnObj = this;
             _current = current;
             _previous = previous;
 
@@ -164,7 +161,7 @@ namespace StackGui
                 Enable(false);
             }
 
-            return returnObj;
+            return this;
         }
 
         void setTextOnMode(GameTime gameTime)

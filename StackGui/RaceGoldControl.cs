@@ -83,10 +83,7 @@ namespace StackGui
 
         public IGuiControl ProcessGamePadState(GameTime gameTime, GamePadState current, GamePadState previous)
         {
-            IGuiControl result = this;
-
-
-            return result;
+            return this;
         }
 
         private bool buttonJustPressed(Buttons buttons)
