@@ -65,10 +65,10 @@ namespace StackGui
       // filter for the signed in profile if settings say so
       {
         _settings.Option = new List<MenuSettings.MenuOption>(settings.Option.Count);
-        SignedInGamer sig = StorageManager.Instance().getSignedInGamer();
+        SignedInGamer gamer = StorageManager.Instance().getSignedInGamer();
         settings.Option.ForEach(mo =>
         {
-          MenuSettings.MenuOption newmo = new MenuSettings.MenuOption()
+          MenuSettings.MenuOption visibleOption = new MenuSettings.MenuOption()
           {
             Text = mo.Text,
             Flow = mo.Flow,
@@ -94,13 +94,13 @@ namespace StackGui
           // option that also needs a signed-in save game shows whenever a gamer is signed in.
           if (mo.DisplayIfSignedInSaveGame)
           {
-            display = (sig != null);
+            display = (gamer != null);
           }
           // Each later check only narrows: once display is false, no following rule can turn it
           // back on.
           if (display && mo.DisplayIfNotSignedIn)
           {
-            display = sig == null;
+            display = gamer == null;
           }
           if (display && !string.IsNullOrEmpty(mo.DisplayTrueGlobalVariable))
           {
@@ -116,19 +116,19 @@ namespace StackGui
             // reflected in the text.
             if (mo.Text.Contains("%gamertag%"))
             {
-              if (sig == null)
+              if (gamer == null)
               {
-                newmo.Text = mo.Text.Replace("%gamertag%", "not signed in");
+                visibleOption.Text = mo.Text.Replace("%gamertag%", "not signed in");
               }
               else
               {
-                newmo.Text = mo.Text.Replace("%gamertag%", sig.Gamertag);
+                visibleOption.Text = mo.Text.Replace("%gamertag%", gamer.Gamertag);
               }
             }
             // Only visible options are copied, so indexes into _settings.Option (selection,
             // particle emitters, Flow) count visible entries, not the entries in the passed
             // settings.
-            _settings.Option.Add(newmo);
+            _settings.Option.Add(visibleOption);
           }
         });
       }
@@ -145,12 +145,12 @@ namespace StackGui
 
       // Lines are stacked upward from the bottom of the title safe area, so _menuPosition ends at
       // the top line. With three 30 pixel lines and a bottom of 680, the options start at 590.
-      int largestWith = 0;
+      int largestWidth = 0;
       for (int i = 0; i != _settings.Option.Count; i++)
       {
         Vector2 size = _font.MeasureString(_settings.Option[i].Text);
         _menuPosition.Y -= size.Y;
-        if (size.X > largestWith) largestWith = (int)size.X;
+        if (size.X > largestWidth) largestWidth = (int)size.X;
         Rectangle emitterRect = new Rectangle(0, (int)_menuPosition.Y, (int)size.X, (int)size.Y);
         // One emitter per visible option, added in the same order, so _particleEmitter[i] always
         // matches _settings.Option[i].
@@ -163,17 +163,17 @@ namespace StackGui
       {
         Vector2 size = _font.MeasureString(_settings.Prompt);
         _menuPosition.Y -= size.Y;
-        if (size.X > largestWith) largestWith = (int)size.X;
+        if (size.X > largestWidth) largestWidth = (int)size.X;
       }
 
 
       // locate the microhelp max width to fit everyting nicely
-      _bigTextPosition = new Vector2(largestWith + 32, _device.Viewport.TitleSafeArea.Top);
+      _bigTextPosition = new Vector2(largestWidth + 32, _device.Viewport.TitleSafeArea.Top);
 
       // calculate our the micro help bounds
       _microHelp = new MicroHelpControl(graphics, content,
-        new Rectangle(largestWith, _device.Viewport.TitleSafeArea.Top,
-        _device.Viewport.TitleSafeArea.Right - largestWith, _device.Viewport.TitleSafeArea.Height));
+        new Rectangle(largestWidth, _device.Viewport.TitleSafeArea.Top,
+        _device.Viewport.TitleSafeArea.Right - largestWidth, _device.Viewport.TitleSafeArea.Height));
       _microHelp.Font = bigtextfont;
       // Indexes _settings.Option[0], so an empty visible option list throws here.
       setMicrohelpText();
@@ -188,10 +188,10 @@ namespace StackGui
       return gps.IsButtonUp(buttons) && _previousState.IsButtonDown(buttons);
     }
 
-    void checkAndMoveSelectedLine(int p)
+    void checkAndMoveSelectedLine(int step)
     {
       // Movement stops at the ends and does not wrap; an out of range step plays no sound.
-      int newSel = _currentSelection + p;
+      int newSel = _currentSelection + step;
       if (newSel < 0 || newSel >= _settings.Option.Count)
       {
         return;
@@ -230,10 +230,10 @@ namespace StackGui
 
       // Repeat rate for held input: the highlight moves at most once every 0.2 seconds while the
       // d-pad or stick is held.
-      TimeSpan tpan = gameTime.TotalGameTime - _lastUpdateTime;
+      TimeSpan sinceLastMove = gameTime.TotalGameTime - _lastUpdateTime;
 
       // move the highlight 
-      if (tpan.TotalSeconds > 0.2)
+      if (sinceLastMove.TotalSeconds > 0.2)
       {
         if (currentState.IsButtonDown(Buttons.DPadUp))
         {
@@ -395,31 +395,31 @@ namespace StackGui
         }
         if (display)
         {
-          Rectangle placeDeali = new Rectangle(
+          Rectangle graphicArea = new Rectangle(
           (int)(-_extraGraphicTexture[i].Width / 2 + _rectangle.Width * _settings.ExtraGraphic[i].Location.X / 1024f),
           (int)(-_extraGraphicTexture[i].Height / 2 + _rectangle.Height * _settings.ExtraGraphic[i].Location.Y / 1024f),
           _extraGraphicTexture[i].Width,
           _extraGraphicTexture[i].Height);
-          Color dealiccolor = new Color(85, 45, 8);
+          Color graphicColour = new Color(85, 45, 8);
           if (highlightExtraGraphic == i)
           {
             // The sine swings between -1 and 1, so the highlighted graphic grows and shrinks by up
             // to an eighth of its size each side.
             float sin = (float)Math.Sin(gameTime.TotalGameTime.TotalSeconds);
-            dealiccolor = Color.Red;
+            graphicColour = Color.Red;
             // Color.Red is fully opaque, so this floor never changes anything here.
-            if (dealiccolor.A < 64)
-              dealiccolor.A = 64;
+            if (graphicColour.A < 64)
+              graphicColour.A = 64;
 
-            Vector2 tsize = _font.MeasureString(_settings.ExtraGraphic[i].Label);
+            Vector2 labelSize = _font.MeasureString(_settings.ExtraGraphic[i].Label);
             spriteBatch.DrawString(_font, _settings.ExtraGraphic[i].Label,
-              new Vector2(placeDeali.Center.X - tsize.X / 2.0f,
-                placeDeali.Bottom), Color.White);
+              new Vector2(graphicArea.Center.X - labelSize.X / 2.0f,
+                graphicArea.Bottom), Color.White);
 
-            placeDeali.Inflate((int)(sin * placeDeali.Width / 8.0f), (int)(sin * placeDeali.Height / 8.0f));
+            graphicArea.Inflate((int)(sin * graphicArea.Width / 8.0f), (int)(sin * graphicArea.Height / 8.0f));
           }
 
-          spriteBatch.Draw(_extraGraphicTexture[i],placeDeali, dealiccolor);
+          spriteBatch.Draw(_extraGraphicTexture[i],graphicArea, graphicColour);
         }
       }
       _microHelp.Draw(gameTime, spriteBatch);
