@@ -94,29 +94,29 @@ namespace StackGui
         public void Draw(GameTime gameTime, SpriteBatch spriteBatch)
         {
             // Volumes are expected in 0..1; each slider splits its texture at that fraction.
-            float s = SoundManager.Instance().SfxVolume();
-            float m = SoundManager.Instance().MusicVolume();
+            float sfx = SoundManager.Instance().SfxVolume();
+            float music = SoundManager.Instance().MusicVolume();
 
             string label = "Sound FX Volume";
 
             Vector2 size = _font.MeasureString(label);
-            Color jocolor = focus == 0 ? Color.Goldenrod : Color.Black;
+            Color textColor = focus == 0 ? Color.Goldenrod : Color.Black;
 
-            spriteBatch.DrawString(_font, label, _sfxVolumeLabelPosition, jocolor, 0, Vector2.Zero, 1 , SpriteEffects.None, 0);
+            spriteBatch.DrawString(_font, label, _sfxVolumeLabelPosition, textColor, 0, Vector2.Zero, 1 , SpriteEffects.None, 0);
 
             // draw left version of slider
-            Rectangle left = new Rectangle(0, 0, (int)(_slider.Width * s), _slider.Height);
+            Rectangle left = new Rectangle(0, 0, (int)(_slider.Width * sfx), _slider.Height);
             // Source split, e.g. a 100-pixel slider at volume 0.3 takes 30 pixels for the filled
             // part and 70 for the red rest.
-            Rectangle right = new Rectangle((int)(_slider.Width * s),0, (int)(_slider.Width * (1 - s)), _slider.Height);
+            Rectangle right = new Rectangle((int)(_slider.Width * sfx),0, (int)(_slider.Width * (1 - sfx)), _slider.Height);
             // The destination doubles each width, so the whole slider draws at twice the texture
             // width, starting just right of the label.
-            Rectangle leftt = new Rectangle((int)_sfxVolumePosition.X + (int) size.X, (int)_sfxVolumePosition.Y, (int)(_slider.Width * s * 2), _slider.Height);
-            Rectangle rightt = new Rectangle((int)_sfxVolumePosition.X + (int)(_slider.Width * s * 2) + (int) size.X,
-            (int)_sfxVolumePosition.Y, (int)(_slider.Width * (1 - s) * 2), _slider.Height);
+            Rectangle leftTarget = new Rectangle((int)_sfxVolumePosition.X + (int) size.X, (int)_sfxVolumePosition.Y, (int)(_slider.Width * sfx * 2), _slider.Height);
+            Rectangle rightTarget = new Rectangle((int)_sfxVolumePosition.X + (int)(_slider.Width * sfx * 2) + (int) size.X,
+            (int)_sfxVolumePosition.Y, (int)(_slider.Width * (1 - sfx) * 2), _slider.Height);
 
-            spriteBatch.Draw(_slider, leftt, left, Color.White);
-            spriteBatch.Draw(_slider, rightt, right, Color.Red);
+            spriteBatch.Draw(_slider, leftTarget, left, Color.White);
+            spriteBatch.Draw(_slider, rightTarget, right, Color.Red);
 
 
             if (focus == 0)
@@ -136,19 +136,19 @@ namespace StackGui
             // Music slider is placed using the effects label width, so both sliders start at the
             // same x.
             size = _font.MeasureString(label);
-            jocolor = focus == 1 ? Color.Goldenrod : Color.Black;
+            textColor = focus == 1 ? Color.Goldenrod : Color.Black;
 
-            spriteBatch.DrawString(_font, musicLabel, _musicVolumeLabelPosition, jocolor, 0, Vector2.Zero, 1, SpriteEffects.None, 0);
+            spriteBatch.DrawString(_font, musicLabel, _musicVolumeLabelPosition, textColor, 0, Vector2.Zero, 1, SpriteEffects.None, 0);
 
             // draw left version of slider
-            Rectangle mleft = new Rectangle(0, 0, (int)(_slider.Width * m), _slider.Height);
-            Rectangle mright = new Rectangle((int)(_slider.Width * m), 0, (int)(_slider.Width * (1 - m)), _slider.Height);
-            Rectangle mleftt = new Rectangle((int)_musicVolumePosition.X + (int)size.X, (int)_musicVolumePosition.Y, (int)(_slider.Width * m * 2), _slider.Height);
-            Rectangle mrightt = new Rectangle((int)_musicVolumePosition.X + (int)(_slider.Width * m * 2) + (int) size.X, (int) _musicVolumePosition.Y, 
-                (int) (_slider.Width * (1 - m) * 2), _slider.Height);
+            Rectangle musicLeft = new Rectangle(0, 0, (int)(_slider.Width * music), _slider.Height);
+            Rectangle musicRight = new Rectangle((int)(_slider.Width * music), 0, (int)(_slider.Width * (1 - music)), _slider.Height);
+            Rectangle musicLeftTarget = new Rectangle((int)_musicVolumePosition.X + (int)size.X, (int)_musicVolumePosition.Y, (int)(_slider.Width * music * 2), _slider.Height);
+            Rectangle musicRightTarget = new Rectangle((int)_musicVolumePosition.X + (int)(_slider.Width * music * 2) + (int) size.X, (int) _musicVolumePosition.Y, 
+                (int) (_slider.Width * (1 - music) * 2), _slider.Height);
 
-            spriteBatch.Draw(_slider, mleftt, mleft, Color.White);
-            spriteBatch.Draw(_slider, mrightt, mright, Color.Red);
+            spriteBatch.Draw(_slider, musicLeftTarget, musicLeft, Color.White);
+            spriteBatch.Draw(_slider, musicRightTarget, musicRight, Color.Red);
 
             if (focus == 1)
             {
