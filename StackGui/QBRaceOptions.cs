@@ -14,9 +14,9 @@ namespace StackGui
     public class QBRaceOptions
     {
         //
-        // Control's identifier
+        // Index of the focused sub-control
         //
-        private int _controlId;
+        private int _focusedControl;
 
         private bool _hasFocus;
 
@@ -28,15 +28,15 @@ namespace StackGui
         private StackLog.Race.QBAIDifficulty _AIDifficulty;
         private StackLog.Race.QBPieceSelection _pieceSelection;
         private Rectangle _area;
-        private Microsoft.Xna.Framework.Graphics.Texture2D _background;
-        private Microsoft.Xna.Framework.Graphics.Texture2D _kingdomPieces;
-        private Microsoft.Xna.Framework.Graphics.Texture2D _undeadPieces;
-        private Microsoft.Xna.Framework.Graphics.Texture2D _blank;
-        private Microsoft.Xna.Framework.Graphics.Texture2D _icon;
-        private Microsoft.Xna.Framework.Graphics.Texture2D _AButton;
+        private Texture2D _background;
+        private Texture2D _kingdomPieces;
+        private Texture2D _undeadPieces;
+        private Texture2D _blank;
+        private Texture2D _icon;
+        private Texture2D _AButton;
         private Vector2 _iconLocation;
         private Vector2 _lineGap;
-        private Microsoft.Xna.Framework.Graphics.SpriteFont _font;
+        private SpriteFont _font;
 
         //
         // My controls
@@ -151,10 +151,10 @@ namespace StackGui
 
             sp.DrawString(_font, typeString, typePos, textCol);
 
-            bool focus = _hasFocus && (_controlId == 0);
+            bool focus = _hasFocus && (_focusedControl == 0);
             _controls[0].Draw(gt, sp, focus, (_playerType != StackLog.Race.QBPlayerType.none), ref highlightRectangle);
 
-            focus = _hasFocus && (_controlId == 1);
+            focus = _hasFocus && (_focusedControl == 1);
             // Difficulty can only be chosen when the side is played by the computer.
             _controls[1].Draw(gt, sp, focus, (_playerType == StackLog.Race.QBPlayerType.AI), ref highlightRectangle);
         }
@@ -175,7 +175,7 @@ namespace StackGui
         /// </summary>
         internal void notifyAPressed(GameTime gameTime)
         {
-            _controls[_controlId].buttonAPressed(gameTime);
+            _controls[_focusedControl].buttonAPressed(gameTime);
             extractValuesfromSubControls();
         }
 
@@ -194,10 +194,10 @@ namespace StackGui
             bool ret = true;
 
             // Move our focus down
-            _controlId++;
-            if (_controlId >= _controls.Count)
+            _focusedControl++;
+            if (_focusedControl >= _controls.Count)
             {
-                _controlId = _controls.Count - 1;
+                _focusedControl = _controls.Count - 1;
                 ret = false;
             }
 
@@ -212,10 +212,10 @@ namespace StackGui
             bool ret = true;
 
             // Move our focus up
-            _controlId--;
-            if (_controlId < 0)
+            _focusedControl--;
+            if (_focusedControl < 0)
             {
-                _controlId = 0;
+                _focusedControl = 0;
                 ret = false;
             }
 
