@@ -14,7 +14,7 @@ namespace StackGui
     /// </summary>
     public class QuickbattleOptionsSequence : IGuiSequence
     {
-        private StackGameSettings.SequenceSettings _settings;
+        private SequenceSettings _settings;
         private Texture2D _background;
         private Texture2D _highlight;
         private bool _hasStarted;
@@ -31,7 +31,6 @@ namespace StackGui
         private List<QBRaceOptions> _race;
         private SubControl _map;
         System.TimeSpan _lastUpdateTime;
-        private SpriteFont _helptextfont;
         private SpriteFont _largeFont;
         private string _startPrompt = "Press Start Button to Play";
         private Vector2 _startPromptLocation;
@@ -51,7 +50,7 @@ namespace StackGui
 
             _sequencer = sequencer;
 
-            _settings = content.Load<StackGameSettings.SequenceSettings>("sequence/QuickbattleSequence");
+            _settings = content.Load<SequenceSettings>("sequence/QuickbattleSequence");
             _highlight = content.Load<Texture2D>("textures/controls/highlight");
 
             _background = content.Load<Texture2D>(_settings.BackgroundTexture);
@@ -69,16 +68,14 @@ namespace StackGui
 
             Rectangle[] targetRects = new Rectangle[4] { new Rectangle(), new Rectangle(), new Rectangle(), new Rectangle() };
 
-            int left = _safeRectangle.Left;
-
             // Each column is 272 px wide. Starting four widths' half (544 px) left of centre
             // centres all four columns; each is drawn 8 px narrower to leave a gap.
-            const int group = 272;
-            left = _safeRectangle.Center.X - (group * 2);
+            const int columnWidth = 272;
+            int left = _safeRectangle.Center.X - (columnWidth * 2);
 
             for (int index = 0; index != 4; ++index)
             {
-                targetRects[index] = new Rectangle(left + index * group, _safeRectangle.Top + 128, group - 8, 512);
+                targetRects[index] = new Rectangle(left + index * columnWidth, _safeRectangle.Top + 128, columnWidth - 8, 512);
             }
 
             _race.Add(new QBRaceOptions(HexSettings.RaceColour.Blue, Race.QBPieceSelection.Kingdom, Race.QBPlayerType.Local, targetRects[0], content, font));
@@ -351,30 +348,30 @@ namespace StackGui
         {
             if (_map.Index == 0)
             {
-                return new IngameSequence(StackGameSettings.MenuSettings.FlowControl.QuickbattleTinyMap, _campaign, _race);
+                return new IngameSequence(MenuSettings.FlowControl.QuickbattleTinyMap, _campaign, _race);
             }
 
             if (_map.Index == 1)
             {
-                return new IngameSequence(StackGameSettings.MenuSettings.FlowControl.QuickbattleSmallMap, _campaign, _race);
+                return new IngameSequence(MenuSettings.FlowControl.QuickbattleSmallMap, _campaign, _race);
             }
 
             if (_map.Index == 2)
             {
-                return new IngameSequence(StackGameSettings.MenuSettings.FlowControl.QuickbattleMediumMap, _campaign, _race);
+                return new IngameSequence(MenuSettings.FlowControl.QuickbattleMediumMap, _campaign, _race);
             }
 
             if (_map.Index == 3)
             {
-                return new IngameSequence(StackGameSettings.MenuSettings.FlowControl.QuickbattleMountainMap, _campaign, _race);
+                return new IngameSequence(MenuSettings.FlowControl.QuickbattleMountainMap, _campaign, _race);
             }
 
             if (_map.Index == 4)
             {
-                return new IngameSequence(StackGameSettings.MenuSettings.FlowControl.QuickbattleForestMap, _campaign, _race);
+                return new IngameSequence(MenuSettings.FlowControl.QuickbattleForestMap, _campaign, _race);
             }
 
-            return new IngameSequence(StackGameSettings.MenuSettings.FlowControl.QuickbattleLargeMap, _campaign, _race);
+            return new IngameSequence(MenuSettings.FlowControl.QuickbattleLargeMap, _campaign, _race);
         }
     }
 }
