@@ -63,10 +63,8 @@ namespace StackGui
             _rectangle = new Rectangle(0, 0, graphics.Viewport.Width, graphics.Viewport.Height);
             _safeRectangle = graphics.Viewport.TitleSafeArea;
 
-            Viewport v = graphics.Viewport;
-
             // figure out font
-            if (v.Width < 1920)
+            if (graphics.Viewport.Width < 1920)
             {
                 // The loaded font is discarded; the call only makes sure it is in the content
                 // cache.
@@ -110,24 +108,24 @@ namespace StackGui
             // The next button is hidden on the last page; the previous button always shows, since
             // left on page one leaves the screen.
             if (_screen < _instructions.Count-1) {
-                Color c2 = Color.White;
-                TimeSpan ts2 = gameTime.TotalGameTime - _lastScrollRightTime;
+                Color nextColour = Color.White;
+                TimeSpan sinceScrollRight = gameTime.TotalGameTime - _lastScrollRightTime;
                 // Tints the button cyan for 0.2 seconds after a page turn as feedback.
-                if (ts2.TotalSeconds < 0.2)
+                if (sinceScrollRight.TotalSeconds < 0.2)
                 {
-                    c2 = Color.Cyan;
+                    nextColour = Color.Cyan;
                 }
-                spriteBatch.Draw(_nextButton, _nextButtonPosition, null, c2, 0, _origin, scaleFactor, SpriteEffects.None, 0);
+                spriteBatch.Draw(_nextButton, _nextButtonPosition, null, nextColour, 0, _origin, scaleFactor, SpriteEffects.None, 0);
             }
  
 
-            Color c = Color.White;
-            TimeSpan ts = gameTime.TotalGameTime - _lastScrollLeftTime;
-            if (ts.TotalSeconds < 0.2)
+            Color prevColour = Color.White;
+            TimeSpan sinceScrollLeft = gameTime.TotalGameTime - _lastScrollLeftTime;
+            if (sinceScrollLeft.TotalSeconds < 0.2)
             {
-                c = Color.Cyan;
+                prevColour = Color.Cyan;
             }
-            spriteBatch.Draw(_prevButton, _prevButtonPosition, null, c, 0, _origin, scaleFactor, SpriteEffects.None, 0);
+            spriteBatch.Draw(_prevButton, _prevButtonPosition, null, prevColour, 0, _origin, scaleFactor, SpriteEffects.None, 0);
         }
 
         private bool buttonJustPressed(GamePadState gps, Buttons buttons)
