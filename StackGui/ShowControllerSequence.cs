@@ -79,22 +79,22 @@ namespace StackGui
 			float scale = 0.95f + (float)Math.Sin(gameTime.TotalGameTime.TotalSeconds)*0.05f;
 			if(_screen < (_instructions.Count - 1))
 			{
-				var colors = Color.White;
+				var nextColour = Color.White;
 				// Flashes the arrow cyan for 0.2 s after a page change.
 				if((gameTime.TotalGameTime-_lastScrollRightTime).TotalSeconds<0.2)
 				{
-					colors = Color.Cyan;
+					nextColour = Color.Cyan;
 				}
-				spriteBatch.Draw(_nextButton,_nextButtonPosition,null,colors,0.0f,_origin,scale,SpriteEffects.None,0.0f);
+				spriteBatch.Draw(_nextButton,_nextButtonPosition,null,nextColour,0.0f,_origin,scale,SpriteEffects.None,0.0f);
 			}
 
-			var col2 = Color.White;
+			var prevColour = Color.White;
 			if((gameTime.TotalGameTime-_lastScrollLeftTime).TotalSeconds<0.2)
 			{
-				col2 = Color.Cyan;
+				prevColour = Color.Cyan;
 			}
 			
-			spriteBatch.Draw(_prevButton,_prevButtonPosition,null,col2,0.0f,_origin,scale,SpriteEffects.None,0.0f);
+			spriteBatch.Draw(_prevButton,_prevButtonPosition,null,prevColour,0.0f,_origin,scale,SpriteEffects.None,0.0f);
 		}
 
 		bool buttonJustPressed(GamePadState gps,Buttons buttons)
