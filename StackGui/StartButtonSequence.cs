@@ -74,22 +74,22 @@ namespace StackGui
 
         private void setupCopyrightCoordinates(GraphicsDevice graphics)
         {
-            object[] att = System.Reflection.Assembly.GetCallingAssembly().GetCustomAttributes(true);
+            object[] attributes = Assembly.GetCallingAssembly().GetCustomAttributes(true);
 
-            this._versionInfo = System.Reflection.Assembly.GetCallingAssembly().GetName().Name + " " + System.Reflection.Assembly.GetCallingAssembly().GetName().Version.ToString();
-            foreach (Object o in att)
+            this._versionInfo = Assembly.GetCallingAssembly().GetName().Name + " " + Assembly.GetCallingAssembly().GetName().Version.ToString();
+            foreach (Object o in attributes)
             {
                 if (o is AssemblyCopyrightAttribute)
                     this._copyrightInfo = (o as AssemblyCopyrightAttribute).Copyright.ToString();
                 if (o is AssemblyTitleAttribute)
-                    this._versionInfo = (o as AssemblyTitleAttribute).Title + " " + System.Reflection.Assembly.GetCallingAssembly().GetName().Version.ToString();
+                    this._versionInfo = (o as AssemblyTitleAttribute).Title + " " + Assembly.GetCallingAssembly().GetName().Version.ToString();
             }
             {
-                Vector2 copyrightSize = _controlFont.MeasureString(this._versionInfo);
-                _versionPosition = new Vector2(graphics.Viewport.TitleSafeArea.Left, graphics.Viewport.TitleSafeArea.Bottom - copyrightSize.Y);
+                Vector2 textSize = _controlFont.MeasureString(this._versionInfo);
+                _versionPosition = new Vector2(graphics.Viewport.TitleSafeArea.Left, graphics.Viewport.TitleSafeArea.Bottom - textSize.Y);
 
-                copyrightSize = _controlFont.MeasureString(this._copyrightInfo);
-                _copyrightPosition = new Vector2(graphics.Viewport.TitleSafeArea.Right - copyrightSize.X, graphics.Viewport.TitleSafeArea.Bottom - copyrightSize.Y);
+                textSize = _controlFont.MeasureString(this._copyrightInfo);
+                _copyrightPosition = new Vector2(graphics.Viewport.TitleSafeArea.Right - textSize.X, graphics.Viewport.TitleSafeArea.Bottom - textSize.Y);
             }
         }
 
@@ -119,15 +119,15 @@ namespace StackGui
 
         public bool Update(GameTime gameTime)
         {
-            for (PlayerIndex tmp = PlayerIndex.One; tmp <= PlayerIndex.Four; tmp++)
+            for (PlayerIndex pad = PlayerIndex.One; pad <= PlayerIndex.Four; pad++)
             {
-                GamePadState s = GamePad.GetState(tmp);
+                GamePadState state = GamePad.GetState(pad);
                 // Accepts a release of Start or A, so the press that opened this screen does not
                 // count twice.
-                if ((s.IsButtonUp(Buttons.Start) && this._previousState[(int)tmp].IsButtonDown(Buttons.Start)) ||
-                    (s.IsButtonUp(Buttons.A) && this._previousState[(int)tmp].IsButtonDown(Buttons.A)))
+                if ((state.IsButtonUp(Buttons.Start) && this._previousState[(int)pad].IsButtonDown(Buttons.Start)) ||
+                    (state.IsButtonUp(Buttons.A) && this._previousState[(int)pad].IsButtonDown(Buttons.A)))
                 {
-                    this._player = tmp;
+                    this._player = pad;
                     this._finished = true;
                     this._sequencer.Player(this._player);
 
@@ -136,7 +136,7 @@ namespace StackGui
                     // screen is finishing anyway.
                     break;
                 }
-                this._previousState[(int)tmp] = s;
+                this._previousState[(int)pad] = state;
             }
             this.setCurrentColor();
             return false;
