@@ -41,7 +41,7 @@ namespace StackGui
         private double _buttonPressedTime;
         public int _id;
 
-        public SubControl(Vector2 ploc, Vector2 valuLoc, SpriteFont font, string prompt, List<string> values, Texture2D AButton, int id)
+        public SubControl(Vector2 promptLocation, Vector2 valueLocation, SpriteFont font, string prompt, List<string> values, Texture2D AButton, int id)
         {
             _index = 0;
             _displayValue = values;
@@ -65,8 +65,8 @@ namespace StackGui
             }
 
             _prompt = prompt;
-            PromptLocation = ploc;
-            ValueLocation = valuLoc;
+            PromptLocation = promptLocation;
+            ValueLocation = valueLocation;
             _AButton = AButton;
             _id = id;
         }
