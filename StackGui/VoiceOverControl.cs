@@ -20,12 +20,12 @@ namespace StackGui
 
         private bool _active;
 
-        private StackLog.Race _race;
+        private Race _race;
         
         private Vector2 _position;
 
-        private Microsoft.Xna.Framework.Graphics.Texture2D _highlight;
-        private Microsoft.Xna.Framework.Graphics.SpriteFont _font;
+        private Texture2D _highlight;
+        private SpriteFont _font;
 
         private MapRenderer _mapRenderer;
         IGuiControl _cameFrom;
@@ -52,13 +52,13 @@ namespace StackGui
         private float _startingMusicVolume;
         #endregion
 
-        public VoiceOverControl(GraphicsDevice graphics, ContentManager content, StackLog.Race race, string scriptSettings, MapRenderer mr, int startingStage)
+        public VoiceOverControl(GraphicsDevice graphics, ContentManager content, Race race, string scriptSettings, MapRenderer mapRenderer, int startingStage)
         {
             _race = race;
            
             _settings = content.Load<VoiceOverSettings>(scriptSettings);
 
-            _mapRenderer = mr;
+            _mapRenderer = mapRenderer;
 
             _stage = startingStage;
 
@@ -194,25 +194,25 @@ namespace StackGui
 
             foreach (Buttons b in _settings.Script[_stage].DesiredButton)
             {
-                bool checkPad = false;
+                bool stickMoved = false;
                 // Sticks count as pressed whenever they are off centre, not only on the frame the
                 // movement starts.
                 if (b == Buttons.LeftStick)
                 {
                     if (_current.ThumbSticks.Left.LengthSquared() > 0)
                     {
-                        checkPad = true;
+                        stickMoved = true;
                     }
                 }
                 if (b == Buttons.RightStick)
                 {
                     if (_current.ThumbSticks.Right.LengthSquared() > 0)
                     {
-                        checkPad = true;
+                        stickMoved = true;
                     }
                 }
 
-                if (buttonJustPressed(b) || checkPad )
+                if (buttonJustPressed(b) || stickMoved )
                 {
                     furtherNotificationRequired = true;
                     // Moves to the next stage but defers its sound and start until that stage's
@@ -233,23 +233,23 @@ namespace StackGui
             {
                 foreach (Buttons b in _settings.Script[_stage].PassThroughButton)
                 {
-                    bool checkPad = false;
+                    bool stickMoved = false;
                     if (b == Buttons.LeftStick)
                     {
                         if (_current.ThumbSticks.Left.LengthSquared() > 0)
                         {
-                            checkPad = true;
+                            stickMoved = true;
                         }
                     }
                     if (b == Buttons.RightStick)
                     {
                         if (_current.ThumbSticks.Right.LengthSquared() > 0)
                         {
-                            checkPad = true;
+                            stickMoved = true;
                         }
                     }
 
-                    if (buttonJustPressed(b) || checkPad )
+                    if (buttonJustPressed(b) || stickMoved )
                     {
                         furtherNotificationRequired = true;
                         break;
@@ -378,7 +378,7 @@ namespace StackGui
         }
         public void Dispose()
         {
-            StackLog.SoundManager.Instance().MusicVolume(_startingMusicVolume);
+            SoundManager.Instance().MusicVolume(_startingMusicVolume);
         }
         public bool IsActive()
         {
@@ -422,7 +422,7 @@ namespace StackGui
         /// <summary>
         /// The font to use for the menu items of this control
         /// </summary>
-        public Microsoft.Xna.Framework.Graphics.SpriteFont Font
+        public SpriteFont Font
         {
             get
             {
