@@ -18,7 +18,7 @@ namespace StackGui
     RenderTarget2D _currentSequenceTexture;
     Rectangle _previousSequenceTarget;
     Color _previousSequenceColor = new Color(0, 0, 0, 0);
-    int _xinc;
+    int _slideStep;
     bool _copyToPreviousRequired;
 
     public GuiSequencer(GraphicsDevice graphics, ContentManager content, IGuiSequence startSequence)
@@ -84,10 +84,10 @@ namespace StackGui
       {
         spriteBatch.Draw(_previousSequenceTexture, _previousSequenceTarget, Color.White * (_previousSequenceColor.A / 255f));
         _previousSequenceColor.A = (byte)Math.Max(0, _previousSequenceColor.A - 10);
-        _previousSequenceTarget.X += _xinc;
+        _previousSequenceTarget.X += _slideStep;
         // The slide speeds up by half each frame, with integer truncation: 10, 15, 22, 33 pixels
         // and so on.
-        _xinc = (int)(1.5 * _xinc);
+        _slideStep = (int)(1.5 * _slideStep);
       }
       spriteBatch.End();
     }
@@ -123,7 +123,7 @@ namespace StackGui
       _copyToPreviousRequired = true;
       _previousSequenceColor = Color.White;
       _previousSequenceTarget = _device.Viewport.Bounds;
-      _xinc = 10;
+      _slideStep = 10;
 
       // Next must be read before Dispose on the old sequence. A null result leaves the sequencer
       // idle and Update then returns false.
