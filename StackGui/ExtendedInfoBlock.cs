@@ -81,12 +81,12 @@ namespace StackGui
             _turnsToBuild = p.Settings.TurnsToBuild;
             // Only upgrades that follow this one are listed. An empty result leaves the list null,
             // which Draw skips.
-            List<StackLog.PieceUpgrade> u = p.Piece.downstreamUgrades(p);
+            List<StackLog.PieceUpgrade> laterUpgrades = p.Piece.downstreamUgrades(p);
             _allowsUpgrades = null;
-            if (u.Count > 0)
+            if (laterUpgrades.Count > 0)
             {
-                _allowsUpgrades = new List<string>(u.Count);
-                foreach (StackLog.PieceUpgrade s in u)
+                _allowsUpgrades = new List<string>(laterUpgrades.Count);
+                foreach (StackLog.PieceUpgrade s in laterUpgrades)
                 {
                     _allowsUpgrades.Add(s.Settings.Name);
                 }
