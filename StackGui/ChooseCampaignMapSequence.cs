@@ -40,17 +40,17 @@ namespace StackGui
             {
                 // Ok, it's safe to save the campaign now
                 _campaign.AutoSaveRequired = false;
-                SaveGameData sgd = new SaveGameData();
+                SaveGameData saveGame = new SaveGameData();
                 SignedInGamer gamer = StorageManager.Instance().getSignedInGamer();
                 if (gamer != null)
                 {
-                    sgd.PlayerTag = gamer.Gamertag;
+                    saveGame.PlayerTag = gamer.Gamertag;
                     // The save marks the player as being in the menus and resets the voice-over to
                     // stage 0, so a reload starts the tutorial script from its beginning.
-                    sgd.InMenus = true;
-                    _campaign.populateSaveGame(sgd);
-                    sgd.VoiceOverStage = 0;
-                    StorageManager.Instance().persistGame(sgd,StorageManager.SaveType.Autosave);
+                    saveGame.InMenus = true;
+                    _campaign.populateSaveGame(saveGame);
+                    saveGame.VoiceOverStage = 0;
+                    StorageManager.Instance().persistGame(saveGame,StorageManager.SaveType.Autosave);
                 }
             }
         }
@@ -58,11 +58,11 @@ namespace StackGui
 		/// <summary>
 		/// Resume an existing campaign
 		/// </summary>
-        public ChooseCampaignMapSequence(SaveGameData sgd)
+        public ChooseCampaignMapSequence(SaveGameData saveGame)
 		{			
 			// Only the save is stored here; the campaign and flow are rebuilt from it in
 			// startSequence, where content is available.
-			_desiredSaveGame = sgd;
+			_desiredSaveGame = saveGame;
 		}
 		
 		/// <summary>
