@@ -143,12 +143,12 @@ namespace StackGui
         }
 
         /// <summary>
-        /// Moves the selection by p and scrolls the window one row when the selection leaves it;
+        /// Moves the selection by step and scrolls the window one row when the selection leaves it;
         /// moves that would leave the list are ignored.
         /// </summary>
-        private void checkAndMoveSelectedLine(int p, GameTime gametime)
+        private void checkAndMoveSelectedLine(int step, GameTime gametime)
         {
-            int newSelection = _currentSelection + p;
+            int newSelection = _currentSelection + step;
             //bottom out
             if (newSelection < 0 || _savedGames == null)
                 return;
