@@ -12,10 +12,6 @@ namespace StackGui
     /// </summary>
     public class ExitGameConfirmedSequence : IGuiSequence, IDisposable
     {
-        private StackGameSettings.SequenceSettings _settings;
-        private StackGameSettings.MenuSettings _menuSettings;
-        private GuiSequencer _sequencer;
-
         public void startSequence(GameTime gt, GuiSequencer sequencer, GraphicsDevice graphics, ContentManager content)
         {
         }
