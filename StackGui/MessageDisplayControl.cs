@@ -11,7 +11,7 @@ namespace StackGui
 {
     /// <summary>
     /// Modal overlay that shows one DesiredUserMessage centred in the title-safe area and closes
-    /// when A or Start is released.
+    /// when A, B or Start is released.
     /// </summary>
     class MessageDisplayControl : IGuiControl, IDisposable
     {
