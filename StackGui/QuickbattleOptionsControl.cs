@@ -69,8 +69,8 @@ namespace StackGui
         {
             // Volumes are treated as fractions in 0..1, and the slider geometry below relies on
             // that range.
-            float sfx = StackLog.SoundManager.Instance().SfxVolume();
-            float music = StackLog.SoundManager.Instance().MusicVolume();
+            float sfx = SoundManager.Instance().SfxVolume();
+            float music = SoundManager.Instance().MusicVolume();
 
             String sfxText = "Sound FX Volume";
             Vector2 textSize = _font.MeasureString(sfxText);
@@ -261,7 +261,7 @@ namespace StackGui
                 switch (focus)
                 {
                     case 0:
-                        float sfx = StackLog.SoundManager.Instance().SfxVolume();
+                        float sfx = SoundManager.Instance().SfxVolume();
                         sfx-=0.1f;
                         // This clamps the value at 0. Repeated 0.1 float steps may not land
                         // exactly on 0 or 1, so the clamps keep the value in range.
@@ -269,18 +269,18 @@ namespace StackGui
                         {
                             sfx = 0f;
                         }
-                        StackLog.SoundManager.Instance().SfxVolume(sfx);
-                         StackLog.SoundManager.Instance().PlaySound("menu_select");
+                        SoundManager.Instance().SfxVolume(sfx);
+                         SoundManager.Instance().PlaySound("menu_select");
                         break;
                     case 1:
-                        float music = StackLog.SoundManager.Instance().MusicVolume();
+                        float music = SoundManager.Instance().MusicVolume();
                         music-=0.1f;
                         if (music < 0f)
                         {
                             music = 0f;
                         }
-                        StackLog.SoundManager.Instance().MusicVolume(music);
-                         StackLog.SoundManager.Instance().PlaySound("menu_select");
+                        SoundManager.Instance().MusicVolume(music);
+                         SoundManager.Instance().PlaySound("menu_select");
                         break;
                     default: break;
                 }
@@ -290,24 +290,24 @@ namespace StackGui
                 switch (focus)
                 {
                     case 0:
-                        float sfx = StackLog.SoundManager.Instance().SfxVolume();
+                        float sfx = SoundManager.Instance().SfxVolume();
                         sfx += 0.1f;
                         if (sfx > 1.0f)
                         {
                             sfx = 1.0f;
                         }
-                        StackLog.SoundManager.Instance().SfxVolume(sfx);
-                         StackLog.SoundManager.Instance().PlaySound("menu_select");
+                        SoundManager.Instance().SfxVolume(sfx);
+                         SoundManager.Instance().PlaySound("menu_select");
                         break;
                     case 1:
-                        float music = StackLog.SoundManager.Instance().MusicVolume();
+                        float music = SoundManager.Instance().MusicVolume();
                         music += 0.1f;
                         if (music > 1.0f)
                         {
                             music = 1.0f;
                         }
-                        StackLog.SoundManager.Instance().MusicVolume(music);
-                         StackLog.SoundManager.Instance().PlaySound("menu_select");
+                        SoundManager.Instance().MusicVolume(music);
+                         SoundManager.Instance().PlaySound("menu_select");
                         break;
                     default: break;
                 }
@@ -317,7 +317,7 @@ namespace StackGui
             // playback is always saved as on.
             if (buttonJustPressed(Buttons.A) || buttonJustPressed(Buttons.B))
             {
-                StackLog.StorageManager.Instance().persistOptions(new StackLog.OptionsData { MusicVolume = StackLog.SoundManager.Instance().MusicVolume(), SfxVolume = StackLog.SoundManager.Instance().SfxVolume(), PlayMusic = true });
+                StorageManager.Instance().persistOptions(new OptionsData { MusicVolume = SoundManager.Instance().MusicVolume(), SfxVolume = SoundManager.Instance().SfxVolume(), PlayMusic = true });
                 _finished = true;
             }
 
