@@ -139,7 +139,7 @@ namespace StackGui
                 List<MicroHelpControl.TextComponent> components = new List<MicroHelpControl.TextComponent>();
                 MicroHelpControl.componentiseText(string.Format("{0} [|(Men)|{1} |(Attack)|{2} |(Defense)|{3} |(Movement)|{4} Upkeep |(Gold)|{5}]",
                     piece.Name(), piece.Health, piece.Attack(), piece.Defense(), piece.Movement(), piece.subtractsFromGold()), _font, ref components,
-                    ref pos, _icons, MicroHelpControl.Justifification.Left);
+                    ref pos, _icons, MicroHelpControl.Justification.Left);
                 _textComponents.Add(components);
                 pos.Y += yGap;
             }
@@ -586,7 +586,7 @@ namespace StackGui
                 topText = "Examine enemy army";
             }
             MicroHelpControl.componentiseText(topText, _font, ref _summaryComponents,
-                                ref _bannerLocation, _icons, MicroHelpControl.Justifification.Left);
+                                ref _bannerLocation, _icons, MicroHelpControl.Justification.Left);
             // Relies on componentiseText having produced at least one component; Last throws on an
             // empty list.
             _iconLocation.Y = _summaryComponents.Last()._position.Y + (_font.MeasureString("Wj").Y * 1.5f);

@@ -157,7 +157,7 @@ namespace StackGui
             {
                 text = "|(A)| Skip the dice tumbling";
             }
-            MicroHelpControl.componentiseText(text, _displayFont, ref _commandAComponents, ref position, _icons, MicroHelpControl.Justifification.Left);
+            MicroHelpControl.componentiseText(text, _displayFont, ref _commandAComponents, ref position, _icons, MicroHelpControl.Justification.Left);
         }
 
         private void createCommandYComponents()
@@ -168,7 +168,7 @@ namespace StackGui
             {
                 text = "|(Y)| Attempt Withdraw!\n|(X)| Sally forth!";
             }
-            MicroHelpControl.componentiseText(text, _displayFont, ref _commandYComponents, ref position, _icons, MicroHelpControl.Justifification.Right);
+            MicroHelpControl.componentiseText(text, _displayFont, ref _commandYComponents, ref position, _icons, MicroHelpControl.Justification.Right);
         }
 
         /// <summary>

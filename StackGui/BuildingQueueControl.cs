@@ -134,7 +134,7 @@ namespace StackGui
 			_focusComponents = new List<MicroHelpControl.TextComponent> (10);
 			Vector2 initialPosition = new Vector2 (_targetHotkey.X + 32, _targetHotkey.Y + 16);
 			
-			MicroHelpControl.componentiseText ("Swap focus\nto Map\n|(LB)|", _font, ref _focusComponents, ref initialPosition, _icons, MicroHelpControl.Justifification.Centre);
+			MicroHelpControl.componentiseText ("Swap focus\nto Map\n|(LB)|", _font, ref _focusComponents, ref initialPosition, _icons, MicroHelpControl.Justification.Centre);
 			
 			// Moves the ready label and unit boxes to 32 pixels below the last line of the
 			// swap-focus text, replacing the estimate made in setupCoordinates.
@@ -147,12 +147,12 @@ namespace StackGui
 			_endTurnComponents = new List<MicroHelpControl.TextComponent> (10);
 			initialPosition = new Vector2 (_highlightEndTurnRectangle.X + 16, _highlightEndTurnRectangle.Y + 8);
 			
-			MicroHelpControl.componentiseText ("End Turn\n|(RB)|", _font, ref _endTurnComponents, ref initialPosition, _icons, MicroHelpControl.Justifification.Left);
+			MicroHelpControl.componentiseText ("End Turn\n|(RB)|", _font, ref _endTurnComponents, ref initialPosition, _icons, MicroHelpControl.Justification.Left);
 			
 			_optionsComponents = new List<MicroHelpControl.TextComponent> (10);
 			initialPosition = new Vector2 (_optionsMenuRectangle.X + 16, _optionsMenuRectangle.Y + 8);
 			
-			MicroHelpControl.componentiseText ("Ingame\nMenu|(Start)|", _font, ref _optionsComponents, ref initialPosition, _icons, MicroHelpControl.Justifification.Left);
+			MicroHelpControl.componentiseText ("Ingame\nMenu|(Start)|", _font, ref _optionsComponents, ref initialPosition, _icons, MicroHelpControl.Justification.Left);
 		
 		}
 

@@ -270,7 +270,7 @@ namespace StackGui
                     ref _summaryComponents,
                     ref _bannerLocation,
                     _icons,
-                    MicroHelpControl.Justifification.Left);
+                    MicroHelpControl.Justification.Left);
 
             // Places the icon row one and a half text lines below the last summary line. Last()
             // throws if componentiseText produced no components.

@@ -523,7 +523,7 @@ namespace StackGui
             string text = "Choose from the following options";
             // _bannerLocation is passed by ref, so componentiseText may move it on.
             MicroHelpControl.componentiseText(text, _font, ref _summaryComponents, ref _bannerLocation, _icons,
-                MicroHelpControl.Justifification.Left);
+                MicroHelpControl.Justification.Left);
 
             // One and a half line heights below the banner's last part; with a 20-pixel "Wj" the
             // first entry sits 30 pixels lower.

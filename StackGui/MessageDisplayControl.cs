@@ -239,7 +239,7 @@ namespace StackGui
             // Splits the message into positioned text and icon parts starting from the box centre;
             // the list must come back non-empty or Last() throws.
             MicroHelpControl.componentiseText(_currentDesiredMessage.Text, _font, ref _summaryComponents, ref center, _icons, 
-                MicroHelpControl.Justifification.Centre);
+                MicroHelpControl.Justification.Centre);
 
             // Leaves one and a half line heights below the last message part, measured with "Wj"
             // so ascenders and descenders are counted.

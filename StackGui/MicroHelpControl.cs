@@ -132,7 +132,7 @@ namespace StackGui
             _text2 = text;
             _textPosition2.X = _xmax;
             _textPosition2.Y = _microhelpbackgroundRect.Y;
-            componentiseText(text, _font, ref _components2, ref _textPosition2, _icons, Justifification.Right);
+            componentiseText(text, _font, ref _components2, ref _textPosition2, _icons, Justification.Right);
 
             // move down a bit...
             foreach (TextComponent c in _components2)
@@ -154,7 +154,7 @@ namespace StackGui
             _text = text;
             _textPosition.X = _xmax;
             _textPosition.Y = _microhelpbackgroundRect.Y;
-            componentiseText(text, _font, ref _components, ref _textPosition, _icons, Justifification.Right);
+            componentiseText(text, _font, ref _components, ref _textPosition, _icons, Justification.Right);
         }
 
         /// <summary>
@@ -165,7 +165,7 @@ namespace StackGui
         /// "Press", the (A) icon and "go" are 80, 40 and 30 wide (150 in all). Then t.X starts at
         /// 968, the shift is 50, and the last piece ends at 1168.
         /// </summary>
-        public static void componentiseText(string text, SpriteFont font, ref List<TextComponent> components, ref Vector2 startPosition, Dictionary<string, Texture2D> icons, Justifification justify)
+        public static void componentiseText(string text, SpriteFont font, ref List<TextComponent> components, ref Vector2 startPosition, Dictionary<string, Texture2D> icons, Justification justify)
         {
             Vector2 size = font.MeasureString(text);
             Vector2 t = startPosition;
@@ -316,7 +316,7 @@ namespace StackGui
                     }
                     switch (justify)
                     {
-                        case Justifification.Right:
+                        case Justification.Right:
                             {
                                 // Moves the pieces so the line's right edge lands at
                                 // startPosition.X minus 32, whatever the tokens' text width was.
@@ -329,7 +329,7 @@ namespace StackGui
                                 }
                             }
                             break;
-                        case Justifification.Centre:
+                        case Justification.Centre:
                             {
                                 float shift = size.X - (offsetforthisline / 2);
                                 
@@ -340,7 +340,7 @@ namespace StackGui
                                 }
                             }
                             break;
-                        case Justifification.Left:
+                        case Justification.Left:
                             {
                                 // Cancels the starting offset exactly (-size.X - 32 + size.X +
                                 // 32), so the line begins at startPosition.X.
@@ -368,7 +368,7 @@ namespace StackGui
             }
         }
 
-        public enum Justifification
+        public enum Justification
         {
             Left, Right, Centre
         };
@@ -621,7 +621,7 @@ namespace StackGui
                 ref components,
                 ref position,
                 icons,
-                Justifification.Left);
+                Justification.Left);
 
             return components;
         }

@@ -117,11 +117,11 @@ namespace StackGui
                     if (save.InMenus)
                     {
                         // Only the last '/'-separated part of each settings path is shown.
-                        MicroHelpControl.componentiseText(String.Format("(Autosave) Campaign: {0} Just beaten Map: {1}\nSaved: {2} {3}", save.CampaignSettings.Split(new char[] { '/' }).Last(), save.MapSettings.Split(new char[] { '/' }).Last(), save.SaveTime.ToLongDateString(), save.SaveTime.ToLongTimeString()), _font, ref components, ref position, _icons, Justifification.Left);
+                        MicroHelpControl.componentiseText(String.Format("(Autosave) Campaign: {0} Just beaten Map: {1}\nSaved: {2} {3}", save.CampaignSettings.Split(new char[] { '/' }).Last(), save.MapSettings.Split(new char[] { '/' }).Last(), save.SaveTime.ToLongDateString(), save.SaveTime.ToLongTimeString()), _font, ref components, ref position, _icons, Justification.Left);
                     }
                     else
                     {
-                        MicroHelpControl.componentiseText(String.Format("Campaign: {0} Map: {1} Turn: {4}\nSaved: {2} {3}", save.CampaignSettings.Split(new char[] { '/' }).Last(), save.MapSettings.Split(new char[] { '/' }).Last(), save.SaveTime.ToLongDateString(), save.SaveTime.ToLongTimeString(), save.TurnCount), _font, ref components, ref position, _icons, Justifification.Left);
+                        MicroHelpControl.componentiseText(String.Format("Campaign: {0} Map: {1} Turn: {4}\nSaved: {2} {3}", save.CampaignSettings.Split(new char[] { '/' }).Last(), save.MapSettings.Split(new char[] { '/' }).Last(), save.SaveTime.ToLongDateString(), save.SaveTime.ToLongTimeString(), save.TurnCount), _font, ref components, ref position, _icons, Justification.Left);
                     }
                     _textComponents.Add(components);
                     position.Y += yGap;

@@ -102,7 +102,7 @@ namespace StackGui
             // This fills _summaryComponents and _incomeLocation by ref. It runs after
             // setupSecondaryCoordinates, so the centred summary is laid out from the freshly
             // computed income location.
-            MicroHelpControl.componentiseText(summaryText, _font, ref _summaryComponents, ref _incomeLocation, _icons, MicroHelpControl.Justifification.Centre);
+            MicroHelpControl.componentiseText(summaryText, _font, ref _summaryComponents, ref _incomeLocation, _icons, MicroHelpControl.Justification.Centre);
             _recruiting = _piece.RecruitingQueue;
             _selectionOnNewRecruits = true;
             _currentSelection = 0;
