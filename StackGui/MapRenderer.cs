@@ -467,7 +467,7 @@ namespace StackGui
         {
           SoundManager.Instance().PlaySound("menu_select");
           this._microHelp.BeNotifiedButtonJustPressed( Buttons.Y, gameTime);
-          Hex.OccupanyStatus occupyStatus = this.getSelectedHexForCurrentRace().status();
+          Hex.OccupancyStatus occupyStatus = this.getSelectedHexForCurrentRace().status();
           if (occupyStatus.HasSettlement)
           {
             SettlementControl settlementPanel = this._settlementControl[this._map.WhosTurn];

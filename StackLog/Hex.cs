@@ -26,7 +26,7 @@ namespace StackLog
         private int _x, _y;
         private Beacon _beacon;
         private Race _ownedBy;
-        private OccupanyStatus _occupancyStatus;
+        private OccupancyStatus _occupancyStatus;
         private PieceStack _pieceStack;
 
         public HexSettings.TerrainType Terrain { get { return _settings.Terrain; } }
@@ -55,14 +55,14 @@ namespace StackLog
             _ownedBy = map.convertColourToRace(_settings.Colour);
             _x = x;
             _y = y;
-            _occupancyStatus = new OccupanyStatus();
+            _occupancyStatus = new OccupancyStatus();
         }
 
         /// <summary>
         /// OccupationStatus provides a an amalgamation of the attributes of the Hexes Occupants.
         /// Values are cached to avoid recomputation each time they are required.
         /// </summary>
-        public class OccupanyStatus
+        public class OccupancyStatus
         {
             public int Attack, Defense;
             public float Multiplier;
@@ -101,7 +101,7 @@ namespace StackLog
         /// <summary>
         /// Determine the final details for how this Hex looks. This entails some processing on each of the pieces occupying this hex space.
         /// </summary>
-        public OccupanyStatus status()
+        public OccupancyStatus status()
         {
             // The cache is keyed only on the turn number, so every change to the occupants within
             // a turn must call dirty() or stale totals are returned.

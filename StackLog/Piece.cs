@@ -604,7 +604,7 @@ namespace StackLog
 				List<Pathfind.Beacon> allsteps = route.route ();
 				if (allsteps.Count > 1) {
 					nextHex = _race.Map.hex ((int)allsteps [1].Position.X, (int)allsteps [1].Position.Y);
-					Hex.OccupanyStatus stat = nextHex.status ();
+					Hex.OccupancyStatus stat = nextHex.status ();
 					if (nextHex.IsMovePiecesToMeAllowed (_race, 1)) {
 						assignTo (nextHex);
 						isMoving = true;

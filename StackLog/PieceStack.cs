@@ -391,7 +391,7 @@ namespace StackLog
                             //  wasn't able to move there, is there an enemy there?
                             if (failedHex != null)
                             {
-                                Hex.OccupanyStatus status = failedHex.status();
+                                Hex.OccupancyStatus status = failedHex.status();
                                 if (failedHex.OccupiedBy != _race && !_race.isAlly(failedHex.OccupiedBy))
                                 {
                                     //  we only want to do this if every other stack member is also able to attack... otherwise should stop here
