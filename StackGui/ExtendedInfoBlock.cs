@@ -81,7 +81,7 @@ namespace StackGui
             _turnsToBuild = p.Settings.TurnsToBuild;
             // Only upgrades that follow this one are listed. An empty result leaves the list null,
             // which Draw skips.
-            List<StackLog.PieceUpgrade> laterUpgrades = p.Piece.downstreamUgrades(p);
+            List<StackLog.PieceUpgrade> laterUpgrades = p.Piece.downstreamUpgrades(p);
             _allowsUpgrades = null;
             if (laterUpgrades.Count > 0)
             {

@@ -683,7 +683,7 @@ namespace StackLog
 		/// <summary>
 		/// Lists upgrades that name p among their prerequisites.
 		/// </summary>
-		public List<PieceUpgrade> downstreamUgrades(PieceUpgrade p) {
+		public List<PieceUpgrade> downstreamUpgrades(PieceUpgrade p) {
 			List<PieceUpgrade> ret = new List<PieceUpgrade>(10);
 			foreach (PieceUpgrade pu in _allUpgrades) {
 				if (pu.Settings.PrerequisiteUpgrades != null) {
