@@ -35,7 +35,7 @@ namespace Stubs
             { Buttons.LeftShoulder, 9 }, { Buttons.RightShoulder, 10 },
             { Buttons.DPadUp, 11 }, { Buttons.DPadDown, 12 }, { Buttons.DPadLeft, 13 }, { Buttons.DPadRight, 14 },
         };
-        // SDL's trigger axes.
+        // SDL's trigger axes. SDL reads a trigger's whole range onto 0..1, so one rests at short.MinValue.
         private static readonly Dictionary<Buttons, int> TriggerAxis = new Dictionary<Buttons, int>
         {
             { Buttons.LeftTrigger, 4 }, { Buttons.RightTrigger, 5 },
@@ -66,6 +66,10 @@ namespace Stubs
             if (index >= 0)
             {
                 _joystick = SDL_JoystickOpen(index);
+                foreach (int axis in TriggerAxis.Values)
+                {
+                    SDL_JoystickSetVirtualAxis(_joystick, axis, short.MinValue);
+                }
             }
         }
 
@@ -90,7 +94,7 @@ namespace Stubs
             }
             if (TriggerAxis.ContainsKey(button))
             {
-                SDL_JoystickSetVirtualAxis(_joystick, TriggerAxis[button], down ? short.MaxValue : (short)0);
+                SDL_JoystickSetVirtualAxis(_joystick, TriggerAxis[button], down ? short.MaxValue : short.MinValue);
             }
             else
             {

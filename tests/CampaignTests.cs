@@ -226,6 +226,22 @@ namespace StackTests
             Assert.Contains(bait, p => p.Health < p.Settings.Health);
         }
 
+        [Fact]
+        public void TheLeftTriggerZoomsTheMapInAndTheRightOneOutOnlyWhileHeld()
+        {
+            GameHarness h = GameHarness.Start();
+            IngameSequence seq = startMap(h, "Campaigns/Tutorial", MenuSettings.FlowControl.TutorialCampaignMoveAndAttack);
+            Func<float> scale = () => (float)GameHarness.Field(GameHarness.Field(seq, "_mapRenderer"), "_scale");
+            float resting = scale();
+            h.Frames(5);
+            Assert.Equal(resting, scale());
+            h.Hold(Buttons.LeftTrigger, 5);
+            float zoomed = scale();
+            Assert.True(zoomed > resting);
+            h.Hold(Buttons.RightTrigger, 3);
+            Assert.True(scale() < zoomed);
+        }
+
         private static Map map(IGuiSequence seq)
         {
             return ((Campaign)GameHarness.Field(seq, "_campaign")).CurrentMap;
